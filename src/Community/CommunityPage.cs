@@ -1,4 +1,10 @@
 using System.ComponentModel;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using AvaloniaEdit.Utils;
@@ -8,7 +14,6 @@ using ModLaunch.Games;
 using ModLaunch.Minecraft;
 using ModLaunch.Mods;
 using ModLaunch.Social;
-using ModLaunch.Theming;
 
 namespace ModLaunch.Views;
 

@@ -10,7 +10,6 @@ using AvaloniaEdit;
 using AvaloniaEdit.Highlighting;
 using ModLaunch.Core;
 using ModScriptX;
-using F = ModLaunch.Features.Fluent;
 
 namespace ModLaunch.Creator;
 

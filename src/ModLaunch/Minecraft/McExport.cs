@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using ModLaunch.Core;
 using ModLaunch.Mods;
-using static ModLaunch.Core.Bridge;
 
 namespace ModLaunch.Minecraft;
 

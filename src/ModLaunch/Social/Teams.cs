@@ -7,19 +7,6 @@ using ModLaunch.Creator;
 
 namespace ModLaunch.Social;
 
-// v13.team: one team as the client keeps it.
-public record Team(string Id, string Name, string Tag, string Color, string About,
-    string Owner, List<string> Members, Dictionary<string, string> Names,
-    List<string> Invites, string Code, DateTime? Created, DateTime? Updated);
-
-// v13.team: one project copy kept by a team.
-public record TeamProject(string Id, string Name, string Game, string Version,
-    string By, string ByName, string Script, DateTime? Updated);
-
-// v13.team: raw editor input, untrimmed and unchecked. Check runs on this, so the form can
-// ask with whatever the player typed; Normalize has already run by the time anything saves.
-public record TeamDraft(string Name, string Tag, string Color, string About);
-
 // v13.team: team lists, membership and shared projects. Every change is one Hub commit.
 public static partial class Teams
 {

@@ -1,6 +1,3 @@
-using ModLaunch.Managers;
-using ModLaunch.Util;
-
 namespace ModLaunch.Creator;
 
 public sealed record Verdict(bool Ok, List<Finding> Findings, string Changes)

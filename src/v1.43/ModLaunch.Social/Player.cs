@@ -3,4 +3,4 @@ using System.Text.Json.Nodes;
 
 namespace ModLaunch.Social;
 
-public sealed class ServiceError : Exception { public string Code { get; } }
+public sealed class ServiceError(string code, string? message = null) : Exception(message ?? code) { public string Code { get; } = code; }

@@ -1,0 +1,70 @@
+using System.Reflection;
+using ModLaunch.Core;
+
+namespace ModLaunch;
+
+/// <summary>
+/// The start. No argument: the window. <c>--selfcheck</c>: every [SelfTest], no window. <c>--demo [outDir]</c>:
+/// the demo shots, headless. <c>--gen-steam [output]</c>: the Steam catalogue snapshot.
+/// </summary>
+public static class Program
+{
+    /// <summary>Demo data instead of the real services; Screenshot: the run renders the demo shots.</summary>
+    public static bool Demo, Screenshot;
+
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        var mode = args.FirstOrDefault() ?? "";
+        var self = mode == "--selfcheck" ? Directory.CreateTempSubdirectory("modlaunch-self-").FullName : null;
+        if (self is not null) Environment.SetEnvironmentVariable("MODLAUNCH_DATA", self);
+        I18n.Set(Settings.Data.Str("lang") ?? "ru");
+        switch (mode)
+        {
+            case "--selfcheck":
+                try { return SelfCheck(); }
+                finally { try { Directory.Delete(self!, true); } catch (IOException) { } }
+            default:
+                Console.Error.WriteLine(mode is "" or "--demo" or "--gen-steam"
+                    ? $"ModLaunch: {(mode == "" ? "the window" : mode)} is not in this build yet."
+                    : $"ModLaunch: unknown argument {mode}. Use --selfcheck, --demo [outDir] or --gen-steam [output].");
+                return 2;
+        }
+    }
+
+    /// <summary>Every [SelfTest] method of the program, in a fixed order.</summary>
+    public static List<MethodInfo> SelfTests() =>
+    [.. typeof(Program).Assembly.GetTypes()
+        .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+        .Where(m => m.IsDefined(typeof(SelfTestAttribute)) && m.ReturnType == typeof(string) && m.GetParameters().Length == 0)
+        .OrderBy(m => m.DeclaringType!.FullName).ThenBy(m => m.Name)];
+
+    /// <summary>Runs one self-test; what it throws comes out unwrapped.</summary>
+    public static string RunSelfTest(MethodInfo test)
+    {
+        try { return (string)test.Invoke(null, null)!; }
+        catch (TargetInvocationException e) when (e.InnerException is { } inner)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(inner);
+            throw;
+        }
+    }
+
+    static int SelfCheck()
+    {
+        int passed = 0, failed = 0;
+        foreach (var test in SelfTests())
+            try
+            {
+                Console.WriteLine($"ok    {test.Name}: {RunSelfTest(test)}");
+                passed++;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine($"FAIL  {test.Name}: {e.GetType().Name}: {e.Message}");
+                failed++;
+            }
+        Console.WriteLine($"{passed} passed, {failed} failed");
+        return failed > 0 ? 1 : 0;
+    }
+}
