@@ -1,5 +1,8 @@
 using System.Reflection;
+using Avalonia;
+using Avalonia.Headless;
 using ModLaunch.Core;
+using ModLaunch.Views;
 
 namespace ModLaunch;
 
@@ -18,18 +21,58 @@ public static class Program
         var mode = args.FirstOrDefault() ?? "";
         var self = mode == "--selfcheck" ? Directory.CreateTempSubdirectory("modlaunch-self-").FullName : null;
         if (self is not null) Environment.SetEnvironmentVariable("MODLAUNCH_DATA", self);
+        if (mode == "--demo" && Environment.GetEnvironmentVariable("MODLAUNCH_DATA") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("MODLAUNCH_DATA", Directory.CreateTempSubdirectory("modlaunch-demo-").FullName);
         I18n.Set(Settings.Data.Str("lang") ?? "ru");
         switch (mode)
         {
             case "--selfcheck":
                 try { return SelfCheck(); }
                 finally { try { Directory.Delete(self!, true); } catch (IOException) { } }
+            case "--demo":
+                return DemoRun(args.ElementAtOrDefault(1) ?? "demo-shots");
+            case "":
+                return App().StartWithClassicDesktopLifetime(args);
             default:
-                Console.Error.WriteLine(mode is "" or "--demo" or "--gen-steam"
-                    ? $"ModLaunch: {(mode == "" ? "the window" : mode)} is not in this build yet."
+                Console.Error.WriteLine(mode == "--gen-steam"
+                    ? "ModLaunch: --gen-steam is not in this build yet."
                     : $"ModLaunch: unknown argument {mode}. Use --selfcheck, --demo [outDir] or --gen-steam [output].");
                 return 2;
         }
+    }
+
+    static AppBuilder App() => AppBuilder.Configure<App>().UsePlatformDetect().WithInterFont().LogToTrace();
+
+    /// <summary>Every [DemoShots] method, headless with Skia, in one window; a shot that throws is reported and the rest go on.</summary>
+    static int DemoRun(string outDir)
+    {
+        Demo = Screenshot = true;
+        Directory.CreateDirectory(outDir);
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .WithInterFont().SetupWithoutStarting();
+        var window = new MainWindow();
+        window.Show();
+        var shots = new Shots(window, outDir);
+        shots.Pump(300);
+        int passed = 0, failed = 0;
+        foreach (var shot in typeof(Program).Assembly.GetTypes().OrderBy(t => t.FullName)
+                     .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                         .Where(m => m.IsDefined(typeof(DemoShotsAttribute))).OrderBy(m => m.MetadataToken)))
+            try
+            {
+                shot.Invoke(null, [shots]);
+                window.CloseDialog();
+                Console.WriteLine($"ok    {shot.Name}");
+                passed++;
+            }
+            catch (Exception e)
+            {
+                var inner = (e as TargetInvocationException)?.InnerException ?? e;
+                Console.WriteLine($"FAIL  {shot.Name}: {inner.GetType().Name}: {inner.Message}");
+                failed++;
+            }
+        Console.WriteLine($"{passed} passed, {failed} failed");
+        return failed > 0 ? 1 : 0;
     }
 
     /// <summary>Every [SelfTest] method of the program, in a fixed order.</summary>

@@ -68,7 +68,7 @@ public sealed class SteamGamesPage : Page
         topbar.Children.Add(UiHelpers.Col(6,
             UiHelpers.Row(12, UiHelpers.Text(I18n.T("v12w.steam.title"), "h2"),
                 UiHelpers.Text(apps.Count.ToString("N0", I18n.Culture), "h2", null, UiHelpers.Res("Faint"))),
-            UiHelpers.Text(I18n.T("v12w.steam.text"), "muted small", textWrap: true)));
+            UiHelpers.Text(I18n.T("v12w.steam.text"), "muted small", wrap: true)));
         col.Children.Add(topbar);
 
         if (_query != "")
@@ -80,7 +80,7 @@ public sealed class SteamGamesPage : Page
                 col.Children.Add(UiHelpers.Card(UiHelpers.Row(12, new ProgressBar { IsIndeterminate = true, Width = 120 },
                     UiHelpers.Text(I18n.T("v12w.steam.searching"), "muted")), 20));
             else if (_hits is { Count: 0 })
-                col.Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("v12w.steam.nothing"), "muted small", textWrap: true), 14));
+                col.Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("v12w.steam.nothing"), "muted small", wrap: true), 14));
             foreach (var h in _hits ?? new())
                 col.Children.Add(UiHelpers.Card(StoreRow(h), 12));
         }
@@ -88,7 +88,7 @@ public sealed class SteamGamesPage : Page
         if (apps.Count == 0)
             col.Children.Add(UiHelpers.Card(UiHelpers.Col(6,
                 UiHelpers.Text(I18n.T("v12w.steam.none"), "h3"),
-                UiHelpers.Text(I18n.T("v12w.steam.none.text"), "muted small", textWrap: true)), 18));
+                UiHelpers.Text(I18n.T("v12w.steam.none.text"), "muted small", wrap: true)), 18));
         else
         {
             col.Children.Add(StoreKit.Header(I18n.T("v12w.steam.installed"), extra: apps.Count.ToString()));

@@ -374,6 +374,7 @@ widget playtime s"),
         sb.AppendLine($"accent \"{Look.Accent}\"");
         sb.AppendLine($"font \"{Look.Font}\"");
         sb.AppendLine("radius " + Look.Radius);
+        sb.AppendLine("backdrop " + (s.Str("backdrop") ?? "plain"));
         sb.AppendLine("scale " + (Look.AutoScale ? "auto" : Look.Scale.ToString(CultureInfo.InvariantCulture)));
         sb.AppendLine("fx_scanlines " + (Look.Scanlines ? 1 : 0));
         sb.AppendLine("fx_vignette " + (Look.Vignette ? 1 : 0));

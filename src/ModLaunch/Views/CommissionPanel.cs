@@ -88,7 +88,7 @@ public sealed class CommissionPanel : UserControl
                 UiHelpers.Text(_error, "small muted", wrap: true),
                 UiHelpers.Text(I18n.T("v14.fee.rules"), "small muted", wrap: true),
                 UiHelpers.Button(I18n.T("cr.refresh"), () => { Reset(); Render(); },
-                    path: "M23 4v6h-6 M20.49 15a9 9 0 1 1-2.12-9.36L23 10")), padding: 22));
+                    icon: "M23 4v6h-6 M20.49 15a9 9 0 1 1-2.12-9.36L23 10")), padding: 22));
             Content = col;
             return;
         }
@@ -138,7 +138,7 @@ public sealed class CommissionPanel : UserControl
         UpdateExample();
 
         var save = UiHelpers.Button(I18n.T("v14.fee.save"), () => _ = Save((int)slider.Value),
-            style: "primary", path: "M20 6L9 17l-5-5");
+            variant: "primary", icon: "M20 6L9 17l-5-5");
         save.IsEnabled = !_busy;
 
         var rateCard = UiHelpers.Card(UiHelpers.Col(12,
@@ -149,8 +149,8 @@ public sealed class CommissionPanel : UserControl
 
         // ---- вывод с аккаунта: те же деньги, общий кошелёк -----------------
         var take = UiHelpers.Button(I18n.T("v14.fee.claim", ("sum", Market.Money(sum.Pending))),
-            () => _ = Claim(), style: "primary",
-            path: "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3");
+            () => _ = Claim(), variant: "primary",
+            icon: "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3");
         take.IsEnabled = sum.Pending > 0 && !_busy;
 
         var walletCard = UiHelpers.Card(UiHelpers.Col(12,
@@ -159,8 +159,8 @@ public sealed class CommissionPanel : UserControl
             UiHelpers.Row(10, take, UiHelpers.Button(I18n.T("v93.mk.tab.wallet"),
                 // хозяин уже на этом экране: уводим его на кошелёк
                 () => MainWindow.Current?.Navigate(() => new AccountPage("wallet")),
-                style: "ghost",
-                path: "M6 2L3 6v14a2 2 0 0 0 2 2h14a2 2 0 0 0 2-2V6l-3-4z M3 6h18 M16 10a4 4 0 0 1-8 0"))), padding: 22);
+                variant: "ghost",
+                icon: "M6 2L3 6v14a2 2 0 0 0 2 2h14a2 2 0 0 0 2-2V6l-3-4z M3 6h18 M16 10a4 4 0 0 1-8 0"))), padding: 22);
 
         var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 18 };
         top.Children.Add(rateCard);

@@ -28,7 +28,7 @@ public sealed partial class ProfilePage
         var all = builds.Sum(b => b.TotalMs);
         var root = UiHelpers.Col(10,
             UiHelpers.Row(10, UiHelpers.Icon(Icons.Journey, 18, UiHelpers.Res("Brand2")), UiHelpers.Text(I18n.T("v11.bt.title"), "h2")),
-            UiHelpers.Text(I18n.T("v11.bt.lead"), "muted", true),
+            UiHelpers.Text(I18n.T("v11.bt.lead"), "muted", wrap: true),
             UiHelpers.Row(28,
                 Tags2.Stat((all / 3600000).ToString(), I18n.T("v11.bt.stat.hours"), null, 26),
                 Tags2.Stat(builds.Count.ToString(), I18n.T("v11.bt.stat.builds"), null, 26),
@@ -37,7 +37,7 @@ public sealed partial class ProfilePage
         var col = UiHelpers.Col(12, UiHelpers.Card(root, 22));
         if (builds.Count == 0)
         {
-            col.Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("v11.bt.empty"), "muted", true), 20));
+            col.Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("v11.bt.empty"), "muted", wrap: true), 20));
             return col;
         }
         var max = Math.Max(1, builds[0].TotalMs);

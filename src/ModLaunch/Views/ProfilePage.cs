@@ -215,7 +215,7 @@ public sealed partial class ProfilePage : Page
         };
         var body = UiHelpers.Col(4,
             UiHelpers.Text(a.Title, "h3"),
-            UiHelpers.Text(a.Desc, "small muted", true),
+            UiHelpers.Text(a.Desc, "small muted", wrap: true),
             new ProgressBar { Minimum = 0, Maximum = 1, Value = a.Progress, Height = 4, Margin = new Avalonia.Thickness(0, 2) },
             UiHelpers.Row(8, tier1, UiHelpers.Text(a.Done ? I18n.T("v98.ach.done") : $"{Math.Min(a.Have, a.Need)} / {a.Need}", "small muted")));
 
@@ -255,7 +255,7 @@ public sealed partial class ProfilePage : Page
         var name = ProfileKit.PlayerName();
         // v16.0.50 — we show what a reward IS, by category, the way a store does it.
         var root = UiHelpers.Col(18);
-        root.Children.Add(UiHelpers.Text(I18n.T("v99.rewards.text"), "muted", true));
+        root.Children.Add(UiHelpers.Text(I18n.T("v99.rewards.text"), "muted", wrap: true));
         var catalog = Cosmetics.Catalog(all);
         foreach (var kind in Cosmetics.Shelves)
         {
@@ -318,7 +318,7 @@ public sealed partial class ProfilePage : Page
             UiHelpers.Row(28, Tags2.Stat(total.ToString(), I18n.T("v98.replay.hours"), null, 26), Tags2.Stat(sessions.ToString(), I18n.T("v98.replay.sessions"), null, 26),
                 Tags2.Stat(AiBuilds.All().Count.ToString(), I18n.T("v98.replay.builds"), null, 26)));
 
-        if (byGame.Count == 0) col.Children.Add(UiHelpers.Text(I18n.T("v98.replay.empty"), "muted", true));
+        if (byGame.Count == 0) col.Children.Add(UiHelpers.Text(I18n.T("v98.replay.empty"), "muted", wrap: true));
         foreach (var (g, ms) in byGame)
         {
             var bar = new Border

@@ -69,7 +69,7 @@ public static class CreatorBuilds
             catch { }
             Settings.Data["cbKept"] = true;
         }
-        Configs.Apply(Config(b), recordHistory: true);
+        Configs.Apply(Config(b), apply: true);
     }
 
     [SelfTest]
@@ -116,12 +116,12 @@ public static class CreatorBuilds
             // Чистый лист, чтобы не зависеть от того, как выглядит машинный config.json сейчас.
             foreach (var k in new[] { "smoothScroll", "compactLists", "splash", "animations", "config" })
                 backup.Remove(k);
-            Configs.Apply(Config(Find("light")!), recordHistory: false);
+            Configs.Apply(Config(Find("light")!), apply: false);
             if (backup.Bool("smoothScroll", true) || !backup.Bool("compactLists", false)
                 || backup.Bool("animations", true))
                 throw new Exception("«light» did not switch scrolling, compact lists and animations");
             var neutral = Configs.BuiltIn().First(c => c.Id == "modlaunch");
-            Configs.Apply(neutral, recordHistory: false);
+            Configs.Apply(neutral, apply: false);
             if (backup.ContainsKey("smoothScroll") || backup.ContainsKey("compactLists")
                 || backup.ContainsKey("splash") || backup.ContainsKey("animations"))
                 throw new Exception("the next config kept the creator build's settings");

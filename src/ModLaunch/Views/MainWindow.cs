@@ -1,0 +1,207 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using ModLaunch.Core;
+
+namespace ModLaunch.Views;
+
+/// <summary>
+/// The window: a rail of the top-level pages, the current page with its title and search box, toasts, a dialog
+/// layer and the screen effects on top. Navigate shows a page; a look change rebuilds it.
+/// </summary>
+public sealed class MainWindow : Window
+{
+    public static MainWindow? Current { get; private set; }
+
+    /// <summary>The rail: each top-level page with its icon.</summary>
+    static readonly (string Title, string Icon, Type Page, Func<Page> Make)[] Rail =
+    [
+        Entry("settings.title", "M12 15a3 3 0 1 0 0-6 3 3 0 0 0 0 6z M19.4 15a1.7 1.7 0 0 0 .3 1.8l.1.1a2 2 0 1 1-2.8 2.8l-.1-.1a1.7 1.7 0 0 0-1.8-.3 1.7 1.7 0 0 0-1 1.5V21a2 2 0 1 1-4 0v-.1a1.7 1.7 0 0 0-1.1-1.5 1.7 1.7 0 0 0-1.8.3l-.1.1a2 2 0 1 1-2.8-2.8l.1-.1a1.7 1.7 0 0 0 .3-1.8 1.7 1.7 0 0 0-1.5-1H3a2 2 0 1 1 0-4h.1a1.7 1.7 0 0 0 1.5-1.1 1.7 1.7 0 0 0-.3-1.8l-.1-.1a2 2 0 1 1 2.8-2.8l.1.1a1.7 1.7 0 0 0 1.8.3H9a1.7 1.7 0 0 0 1-1.5V3a2 2 0 1 1 4 0v.1a1.7 1.7 0 0 0 1 1.5 1.7 1.7 0 0 0 1.8-.3l.1-.1a2 2 0 1 1 2.8 2.8l-.1.1a1.7 1.7 0 0 0-.3 1.8V9a1.7 1.7 0 0 0 1.5 1H21a2 2 0 1 1 0 4h-.1a1.7 1.7 0 0 0-1.5 1z",
+            () => new EmptyPage()),
+    ];
+
+    static (string, string, Type, Func<Page>) Entry<T>(string title, string icon, Func<T> make) where T : Page => (title, icon, typeof(T), make);
+
+    readonly StackPanel _rail = new() { Spacing = 4, Margin = new Thickness(10, 14) };
+    readonly ContentControl _host = new();
+    readonly TextBlock _title = new() { FontSize = 20, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center };
+    readonly TextBox _search = new() { Width = 300, VerticalAlignment = VerticalAlignment.Center };
+    readonly StackPanel _toasts = new() { Spacing = 8, Margin = new Thickness(20), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
+    readonly Panel _dialogLayer = new() { IsVisible = false };
+    readonly Border _backdrop = new() { IsHitTestVisible = false };
+    readonly LayoutTransformControl _scaled = new();
+    public Page? CurrentPage { get; private set; }
+
+    public MainWindow()
+    {
+        Current = this;
+        Title = "ModLaunch";
+        Width = 1440; Height = 900; MinWidth = 960; MinHeight = 620;
+
+        var top = new DockPanel { Margin = new Thickness(28, 16, 28, 8) };
+        DockPanel.SetDock(_search, Dock.Right);
+        top.Children.Add(_search);
+        top.Children.Add(_title);
+        _search.TextChanged += (_, _) => CurrentPage?.Search(_search.Text ?? "");
+
+        var main = new DockPanel();
+        var rail = new Border { Background = UiHelpers.Res("Rail"), BorderBrush = UiHelpers.Res("Line"), BorderThickness = new Thickness(0, 0, 1, 0), Child = _rail, Width = 200 };
+        DockPanel.SetDock(rail, Dock.Left);
+        DockPanel.SetDock(top, Dock.Top);
+        main.Children.Add(rail);
+        main.Children.Add(top);
+        main.Children.Add(_host);
+        _scaled.Child = main;
+
+        Content = new Panel
+        {
+            Children =
+            {
+                new Border { Background = UiHelpers.Res("Bg") },
+                _backdrop,
+                _scaled,
+                _toasts,
+                _dialogLayer,
+                new ScreenFx(),
+            }
+        };
+        SmoothScroll.Attach(this);
+        KeyDown += (_, e) => { if (e.Key == Key.Escape && _dialogLayer.IsVisible) CloseDialog(); };
+        Look.Changed += OnLook;
+        Closed += (_, _) => Look.Changed -= OnLook;
+        OnLook();
+        Navigate(Rail[0].Make);
+    }
+
+    void OnLook()
+    {
+        FontFamily = Look.Display;
+        Foreground = UiHelpers.Res("Text");
+        _scaled.LayoutTransform = new ScaleTransform(Look.Scale, Look.Scale);
+        _backdrop.Background = Backdrop(Settings.Data.Str("backdrop"));
+        if (CurrentPage is not null)
+        {
+            CurrentPage.Build();
+            ShowChrome();
+        }
+    }
+
+    /// <summary>The layer over the background colour that the look's backdrop names.</summary>
+    static IBrush? Backdrop(string? name)
+    {
+        var accent = Color.Parse(Look.Accent);
+        return name switch
+        {
+            "soft" => new LinearGradientBrush
+            {
+                StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative),
+                GradientStops = { new GradientStop(Color.FromArgb(40, accent.R, accent.G, accent.B), 0), new GradientStop(Colors.Transparent, 0.6) }
+            },
+            "aurora" => new RadialGradientBrush
+            {
+                Center = new RelativePoint(0.8, 0, RelativeUnit.Relative), GradientOrigin = new RelativePoint(0.8, 0, RelativeUnit.Relative),
+                RadiusX = new RelativeScalar(0.9, RelativeUnit.Relative), RadiusY = new RelativeScalar(0.9, RelativeUnit.Relative),
+                GradientStops = { new GradientStop(Color.FromArgb(70, accent.R, accent.G, accent.B), 0), new GradientStop(Colors.Transparent, 1) }
+            },
+            "grid" => new DrawingBrush(new GeometryDrawing
+            {
+                Geometry = Geometry.Parse("M0,0 L32,0 M0,0 L0,32"),
+                Pen = new Pen(new SolidColorBrush(Color.FromArgb(28, accent.R, accent.G, accent.B)), 1)
+            })
+            {
+                TileMode = TileMode.Tile, DestinationRect = new RelativeRect(0, 0, 32, 32, RelativeUnit.Absolute),
+                SourceRect = new RelativeRect(0, 0, 32, 32, RelativeUnit.Absolute)
+            },
+            _ => null
+        };
+    }
+
+    /// <summary>Creates the page, builds it and shows it.</summary>
+    public void Navigate(Func<Page> make)
+    {
+        var page = make();
+        page.Build();
+        CurrentPage = page;
+        _host.Content = page;
+        _search.Text = "";
+        ShowChrome();
+    }
+
+    void ShowChrome()
+    {
+        var page = CurrentPage!;
+        _title.Text = page.Title;
+        _search.IsVisible = page.SearchHint is not null;
+        _search.Watermark = page.SearchHint;
+        _rail.Children.Clear();
+        _rail.Children.Add(new TextBlock { Text = "ModLaunch", FontSize = 18, FontWeight = FontWeight.Bold, Margin = new Thickness(8, 0, 0, 14), Foreground = UiHelpers.Res("Brand2") });
+        foreach (var (title, icon, type, make) in Rail)
+        {
+            var b = UiHelpers.Button(I18n.T(title), () => Navigate(make), "rail", icon);
+            if (type == page.GetType()) b.Classes.Add("active");
+            _rail.Children.Add(b);
+        }
+    }
+
+    public void Toast(string text, bool error = false)
+    {
+        var t = new Border
+        {
+            Background = UiHelpers.Res("Surface3"), BorderBrush = UiHelpers.Res(error ? "Bad" : "Line"), BorderThickness = new Thickness(1),
+            CornerRadius = Look.CornerRadius, Padding = new Thickness(14, 10), MaxWidth = 420,
+            Child = UiHelpers.Row(10, UiHelpers.Dot(UiHelpers.Res(error ? "Bad" : "Good"), 8), UiHelpers.Text(text, "", null, null, true))
+        };
+        _toasts.Children.Add(t);
+        DispatcherTimer.RunOnce(() => _toasts.Children.Remove(t), TimeSpan.FromSeconds(error ? 6 : 3.5));
+    }
+
+    public void Dialog(string title, Control body, params Control[] buttons) => Dialog(title, body, 480, buttons);
+
+    /// <summary>A modal card over a dimmed window; with no buttons of its own it gets a Close button.</summary>
+    public void Dialog(string title, Control body, double width, params Control[] buttons)
+    {
+        if (buttons.Length == 0) buttons = [UiHelpers.Button(I18n.T("common.close"), CloseDialog, "ghost")];
+        var row = UiHelpers.Row(8, buttons);
+        row.HorizontalAlignment = HorizontalAlignment.Right;
+        var card = UiHelpers.Card(UiHelpers.Col(16, UiHelpers.Text(title, "h2"), body, row), 22);
+        card.Width = width;
+        card.HorizontalAlignment = HorizontalAlignment.Center;
+        card.VerticalAlignment = VerticalAlignment.Center;
+        card.Background = UiHelpers.Res("Surface");
+        _dialogLayer.Children.Clear();
+        _dialogLayer.Children.Add(new Border { Background = new SolidColorBrush(Color.FromArgb(150, 0, 0, 0)) });
+        _dialogLayer.Children.Add(card);
+        _dialogLayer.IsVisible = true;
+    }
+
+    public void CloseDialog()
+    {
+        _dialogLayer.IsVisible = false;
+        _dialogLayer.Children.Clear();
+    }
+
+    public void Quit()
+    {
+        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) desktop.Shutdown();
+        else Close();
+    }
+
+    public async Task<string?> PickFolder(string title)
+    {
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = title, AllowMultiple = false });
+        return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
+    }
+
+    public async Task<string?> PickSaveFile(string title, string suggestedName)
+    {
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { Title = title, SuggestedFileName = suggestedName });
+        return file?.TryGetLocalPath();
+    }
+}
+
+sealed class EmptyPage : Page { public override void Build() { } }
