@@ -6,6 +6,7 @@ using ModLaunch.Core;
 
 namespace ModLaunch.Tests;
 
+[Collection("process")]
 public class CoreTests
 {
     [Fact]

@@ -1,0 +1,3 @@
+namespace ModLaunch.Core;
+
+public enum JobStatus { Queued, Running, Done, Failed }
