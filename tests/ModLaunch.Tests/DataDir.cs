@@ -8,4 +8,7 @@ static class DataDir
     [ModuleInitializer]
     internal static void Fresh() => Environment.SetEnvironmentVariable("MODLAUNCH_DATA",
         Directory.CreateTempSubdirectory("modlaunch-self-").FullName);
+
+    /// <summary>A fresh temp folder for one test.</summary>
+    internal static string Temp() => Directory.CreateTempSubdirectory("modlaunch-self-").FullName;
 }
