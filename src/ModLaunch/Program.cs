@@ -1,5 +1,6 @@
 using System.Reflection;
 using ModLaunch.Core;
+using ModLaunch.Games;
 
 namespace ModLaunch;
 
@@ -24,8 +25,10 @@ public static class Program
             case "--selfcheck":
                 try { return SelfCheck(); }
                 finally { try { Directory.Delete(self!, true); } catch (IOException) { } }
+            case "--gen-steam":
+                return SteamCatalog.Generate(args).GetAwaiter().GetResult();
             default:
-                Console.Error.WriteLine(mode is "" or "--demo" or "--gen-steam"
+                Console.Error.WriteLine(mode is "" or "--demo"
                     ? $"ModLaunch: {(mode == "" ? "the window" : mode)} is not in this build yet."
                     : $"ModLaunch: unknown argument {mode}. Use --selfcheck, --demo [outDir] or --gen-steam [output].");
                 return 2;

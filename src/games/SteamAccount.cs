@@ -39,7 +39,7 @@ public static class SteamAccount
     public static SteamGame? ById(int appId) => All.FirstOrDefault(g => g.AppId == appId);
 
     // For demos and screenshots: a believable library; installed entries take their names from disk.
-    private static readonly (int Id, string Name, long Size, int DaysAgo)[] DemoOwned =
+    private static readonly (int Id, string Name, long Minutes, int DaysAgo)[] DemoOwned =
     [
         (1245620, "", 9420, 0),
         (1086940, "", 7310, 2),
@@ -66,7 +66,7 @@ public static class SteamAccount
         return Sort(DemoOwned.Select(d =>
         {
             installed.TryGetValue(d.Id, out SteamApp? app);
-            return new SteamGame(d.Id, app?.Name ?? d.Name, app, now - d.DaysAgo * 86400L - 3600, d.Size);
+            return new SteamGame(d.Id, app?.Name ?? d.Name, app, now - d.DaysAgo * 86400L - 3600, d.Minutes);
         }));
     }
 

@@ -121,11 +121,11 @@ public static partial class SteamCatalog
 
     private static HttpClient Client()
     {
-        var http = new HttpClient(new SocketsHttpHandler
+        var http = new HttpClient(new Core.Http.Hosts(new SocketsHttpHandler
         {
             AutomaticDecompression = DecompressionMethods.All,
             ConnectTimeout = TimeSpan.FromSeconds(20),
-        })
+        }))
         {
             Timeout = TimeSpan.FromSeconds(60)
         };
