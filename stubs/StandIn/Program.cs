@@ -1,0 +1,13 @@
+// The stand-in: local answers for the outside services ModLaunch asks, one file per service, routed by path.
+//   dotnet run --project stubs/StandIn -- --urls http://127.0.0.1:8790 [--data DIR]
+// DIR holds each service's data (default: the data folder beside this file). ModLaunch is sent here with
+// MODLAUNCH_HOSTS=host=http://127.0.0.1:8790,... (see README.md).
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+var app = builder.Build();
+var data = app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data");
+
+Steam.Map(app, Path.Combine(data, "steam.json"));
+
+app.Run();

@@ -1,0 +1,96 @@
+using Xunit;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using ModLaunch.Core;
+using ModLaunch.Games;
+
+namespace ModLaunch.Tests;
+
+/// <summary>The Steam store and Web API stand-in (stubs/StandIn), started on a free loopback port, asked by the
+/// program's own classes.</summary>
+[Collection("process")]
+public class StandInTests
+{
+    /// <summary>Runs the stand-in on a free port with the given Steam apps until disposed.</summary>
+    sealed class StandIn : IDisposable
+    {
+        readonly Process process;
+        public readonly string Url;
+
+        public StandIn(JsonArray apps)
+        {
+            var data = Directory.CreateTempSubdirectory("modlaunch-self-standin-").FullName;
+            File.WriteAllText(Path.Combine(data, "steam.json"), new JsonObject { ["apps"] = apps }.ToJsonString());
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            var repo = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "stubs", "StandIn", "StandIn.csproj")))
+                repo = Path.GetDirectoryName(repo) ?? throw new DirectoryNotFoundException("stubs/StandIn");
+            process = Process.Start(new ProcessStartInfo("dotnet", ["run", "--project", Path.Combine(repo, "stubs", "StandIn"), "--", "--urls", Url, "--data", data])
+                { RedirectStandardOutput = true, RedirectStandardError = true })!;
+            process.OutputDataReceived += (_, _) => { };
+            process.ErrorDataReceived += (_, _) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            using var http = new HttpClient();
+            for (var t = Stopwatch.StartNew(); ; Thread.Sleep(250))
+            {
+                try { if (http.GetAsync(Url + "/ISteamApps/GetAppList/v2/").Result.IsSuccessStatusCode) break; }
+                catch (AggregateException) { }
+                if (process.HasExited || t.Elapsed > TimeSpan.FromMinutes(3)) throw new TimeoutException("the stand-in did not start");
+            }
+            Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", $"store.steampowered.com={Url},api.steampowered.com={Url}");
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", null);
+            try { process.Kill(true); process.WaitForExit(); } catch (InvalidOperationException) { }
+        }
+    }
+
+    static JsonObject App(int id, string name, string type = "game", int price = 0)
+    {
+        var app = new JsonObject { ["appid"] = id, ["name"] = name, ["type"] = type };
+        if (price > 0) app["price"] = new JsonObject { ["currency"] = "USD", ["initial"] = price, ["final"] = price };
+        return app;
+    }
+
+    /// <summary>--gen-steam against the stand-in writes the games it served (the keyed store list, two pages of
+    /// 50000), not its soundtrack, and the store search finds its apps with their prices.</summary>
+    [Fact]
+    public async Task GenSteamWritesTheListTheStandInServed()
+    {
+        var apps = new JsonArray(App(620, "Portal 2", price: 999), App(400, "Portal", price: 199), App(409700, "Portal 2 Soundtrack", "music"));
+        for (var i = 1; i <= 60_000; i++) apps.Add(App(1_000_000 + i, $"Sample Game {i}"));
+        var output = Path.Combine(Directory.CreateTempSubdirectory("modlaunch-self-gen-").FullName, "out.tsv.gz");
+        Environment.SetEnvironmentVariable("STEAM_API_KEY", "stand-in");
+        try
+        {
+            using var standIn = new StandIn(apps);
+
+            Assert.Equal(0, await SteamCatalog.Generate(["--gen-steam", output]));
+
+            using var gz = new StreamReader(new GZipStream(File.OpenRead(output), CompressionMode.Decompress));
+            var lines = gz.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            Assert.StartsWith("# ModLaunch: Steam games, 60002", lines[0]);
+            Assert.Equal(["400\tPortal", "620\tPortal 2", "1000001\tSample Game 1"], lines[1..4]);
+            Assert.Equal(60_002, lines.Length - 1);
+            Assert.DoesNotContain("409700\tPortal 2 Soundtrack", lines);
+
+            I18n.Set("en");
+            var hits = await SteamLibrary.Search("portal");
+            Assert.Equal([(400, "1.99 USD"), (620, "9.99 USD"), (409700, null)], hits.Select(h => (h.AppId, (string?)h.Price)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("STEAM_API_KEY", null);
+            I18n.Set("ru");
+        }
+    }
+}
