@@ -29,7 +29,7 @@ public static class Launcher
     }
 
     /// <summary>A session shorter than this was a start that fell over, not play: PlayTime does not count it.</summary>
-    public const long CountsFromMs = 10_000;
+    const long CountsFromMs = 10_000;
 
     static readonly Dictionary<string, Session> Running = [];
     static readonly Dictionary<string, ExitInfo> Exits = [];
