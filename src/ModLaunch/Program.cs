@@ -2,6 +2,7 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Headless;
 using ModLaunch.Core;
+using ModLaunch.Games;
 using ModLaunch.Views;
 
 namespace ModLaunch;
@@ -31,12 +32,12 @@ public static class Program
                 finally { try { Directory.Delete(self!, true); } catch (IOException) { } }
             case "--demo":
                 return DemoRun(args.ElementAtOrDefault(1) ?? "demo-shots");
+            case "--gen-steam":
+                return SteamCatalog.Generate(args).GetAwaiter().GetResult();
             case "":
                 return App().StartWithClassicDesktopLifetime(args);
             default:
-                Console.Error.WriteLine(mode == "--gen-steam"
-                    ? "ModLaunch: --gen-steam is not in this build yet."
-                    : $"ModLaunch: unknown argument {mode}. Use --selfcheck, --demo [outDir] or --gen-steam [output].");
+                Console.Error.WriteLine($"ModLaunch: unknown argument {mode}. Use --selfcheck, --demo [outDir] or --gen-steam [output].");
                 return 2;
         }
     }
