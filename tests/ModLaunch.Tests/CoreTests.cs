@@ -6,7 +6,6 @@ using ModLaunch.Core;
 
 namespace ModLaunch.Tests;
 
-[Collection("process")]
 public class CoreTests
 {
     [Fact]

@@ -1,4 +1,11 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(ModLaunch.Tests.DataDir))]
+// Settings is one object for the whole program: tests that change it run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ModLaunch.Tests;
 
@@ -11,4 +18,8 @@ static class DataDir
 
     /// <summary>A fresh temp folder for one test.</summary>
     internal static string Temp() => Directory.CreateTempSubdirectory("modlaunch-self-").FullName;
+
+    /// <summary>The app as the window runs it, on the headless platform with Skia.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).WithInterFont();
 }

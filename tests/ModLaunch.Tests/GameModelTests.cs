@@ -5,7 +5,6 @@ using ModLaunch.Games;
 namespace ModLaunch.Tests;
 
 /// <summary>The game model and Steam on disk, through the program's own classes.</summary>
-[Collection("process")]
 public class GameModelTests
 {
     static void Manifest(string lib, int id, string name, string dir, long played = 0, long size = 0, bool folder = true)

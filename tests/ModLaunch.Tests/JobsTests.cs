@@ -5,7 +5,6 @@ using ModLaunch.Features;
 namespace ModLaunch.Tests;
 
 /// <summary>Background jobs: their order, their end and the history they leave.</summary>
-[Collection("process")]
 public class JobsTests
 {
     [Fact]

@@ -5,7 +5,6 @@ using ModLaunch.Features;
 namespace ModLaunch.Tests;
 
 /// <summary>Starting a game's own executable and what its sessions leave behind.</summary>
-[Collection("process")]
 public class LauncherTests
 {
     /// <summary>A catalogue game whose folder holds a script as its executable.</summary>

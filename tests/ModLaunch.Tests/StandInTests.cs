@@ -11,7 +11,6 @@ namespace ModLaunch.Tests;
 
 /// <summary>The Steam store and Web API stand-in (stubs/StandIn), started on a free loopback port, asked by the
 /// program's own classes.</summary>
-[Collection("process")]
 public class StandInTests
 {
     /// <summary>Runs the stand-in on a free port with the given Steam apps until disposed.</summary>

@@ -22,7 +22,7 @@ public sealed class MainWindow : Window
     static readonly (string Title, string Icon, Type Page, Func<Page> Make)[] Rail =
     [
         Entry("settings.title", "M12 15a3 3 0 1 0 0-6 3 3 0 0 0 0 6z M19.4 15a1.7 1.7 0 0 0 .3 1.8l.1.1a2 2 0 1 1-2.8 2.8l-.1-.1a1.7 1.7 0 0 0-1.8-.3 1.7 1.7 0 0 0-1 1.5V21a2 2 0 1 1-4 0v-.1a1.7 1.7 0 0 0-1.1-1.5 1.7 1.7 0 0 0-1.8.3l-.1.1a2 2 0 1 1-2.8-2.8l.1-.1a1.7 1.7 0 0 0 .3-1.8 1.7 1.7 0 0 0-1.5-1H3a2 2 0 1 1 0-4h.1a1.7 1.7 0 0 0 1.5-1.1 1.7 1.7 0 0 0-.3-1.8l-.1-.1a2 2 0 1 1 2.8-2.8l.1.1a1.7 1.7 0 0 0 1.8.3H9a1.7 1.7 0 0 0 1-1.5V3a2 2 0 1 1 4 0v.1a1.7 1.7 0 0 0 1 1.5 1.7 1.7 0 0 0 1.8-.3l.1-.1a2 2 0 1 1 2.8 2.8l-.1.1a1.7 1.7 0 0 0-.3 1.8V9a1.7 1.7 0 0 0 1.5 1H21a2 2 0 1 1 0 4h-.1a1.7 1.7 0 0 0-1.5 1z",
-            () => new EmptyPage()),
+            () => new SettingsPage("look")),
     ];
 
     static (string, string, Type, Func<Page>) Entry<T>(string title, string icon, Func<T> make) where T : Page => (title, icon, typeof(T), make);
@@ -73,10 +73,14 @@ public sealed class MainWindow : Window
         SmoothScroll.Attach(this);
         KeyDown += (_, e) => { if (e.Key == Key.Escape && _dialogLayer.IsVisible) CloseDialog(); };
         Look.Changed += OnLook;
-        Closed += (_, _) => Look.Changed -= OnLook;
+        AppState.Changed += OnState;
+        Closed += (_, _) => { Look.Changed -= OnLook; AppState.Changed -= OnState; };
         OnLook();
         Navigate(Rail[0].Make);
     }
+
+    /// <summary>The games changed, maybe from a background job: recompose on the UI thread.</summary>
+    void OnState() => Dispatcher.UIThread.Post(OnLook);
 
     void OnLook()
     {
@@ -203,5 +207,3 @@ public sealed class MainWindow : Window
         return file?.TryGetLocalPath();
     }
 }
-
-sealed class EmptyPage : Page { public override void Build() { } }
