@@ -124,9 +124,9 @@ public sealed class SteamGamesPage : Page
         Control Dock(Control c) { DockPanel.SetDock(c, Avalonia.Controls.Dock.Top); return c; }
 
         var tags = UiHelpers.Row(6);
-        if (managed != null) tags.Children.Add(ModRow.Tag(I18n.T("v12g.badge.inLibrary"),
+        if (managed != null) tags.Children.Add(Tags2.Tag(I18n.T("v12g.badge.inLibrary"),
             UiHelpers.Soft("#13301F", "#3FCB7E"), UiHelpers.Ink("#3FCB7E")));
-        else if (gameDir != null) tags.Children.Add(ModRow.Tag(I18n.T("v12w.steam.hasMods"),
+        else if (gameDir != null) tags.Children.Add(Tags2.Tag(I18n.T("v12w.steam.hasMods"),
             UiHelpers.Soft("#1E1A3A", "#A99BFF"), UiHelpers.Ink("#A99BFF")));
         if (a.SizeOnDisk > 0) tags.Children.Add(UiHelpers.Text(SizeText(a.SizeOnDisk), "small muted"));
 
@@ -154,9 +154,9 @@ public sealed class SteamGamesPage : Page
         actions.VerticalAlignment = VerticalAlignment.Center;
 
         var tags = UiHelpers.Row(6);
-        if (installed) tags.Children.Add(ModRow.Tag(I18n.T("v12w.steam.installedTag"), UiHelpers.Soft("#13301F", "#3FCB7E"), UiHelpers.Ink("#3FCB7E")));
-        if (gameDir?.Community != null) tags.Children.Add(ModRow.Tag("Thunderstore", UiHelpers.Soft("#0E2A33", "#4FD1E8"), UiHelpers.Ink("#4FD1E8")));
-        if (gameDir?.NexusDomain != null) tags.Children.Add(ModRow.Tag("Nexus Mods", UiHelpers.Soft("#33240E", "#F0A23B"), UiHelpers.Ink("#F0A23B")));
+        if (installed) tags.Children.Add(Tags2.Tag(I18n.T("v12w.steam.installedTag"), UiHelpers.Soft("#13301F", "#3FCB7E"), UiHelpers.Ink("#3FCB7E")));
+        if (gameDir?.Community != null) tags.Children.Add(Tags2.Tag("Thunderstore", UiHelpers.Soft("#0E2A33", "#4FD1E8"), UiHelpers.Ink("#4FD1E8")));
+        if (gameDir?.NexusDomain != null) tags.Children.Add(Tags2.Tag("Nexus Mods", UiHelpers.Soft("#33240E", "#F0A23B"), UiHelpers.Ink("#F0A23B")));
         if (h.Price != null) tags.Children.Add(UiHelpers.Text(h.Price, "small muted"));
 
         var row = new DockPanel();

@@ -1,0 +1,59 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using ModLaunch.Core;
+using ModLaunch.Games;
+using ModLaunch.Views;
+using Xunit;
+
+namespace ModLaunch.Tests;
+
+public class PagesTests
+{
+    [AvaloniaFact]
+    public void AddingAFoundGameUsesItsFolderAndOpensItsPage()
+    {
+        var folder = DataDir.Temp();
+        AddGamePage.Demo([new FoundGame("Stardew Valley", folder, "", 413150, "steam", "", GameDirectory.BySteam(413150))]);
+        try
+        {
+            var w = new MainWindow();
+            w.Show();
+            w.Navigate(() => new AddGamePage());
+            w.UpdateLayout();
+            var add = w.CurrentPage!.GetVisualDescendants().OfType<Button>()
+                .First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == I18n.T("addgame.add")));
+            add.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(folder, AppState.Game("stardew-valley").Path);
+            Assert.Equal(Detect.Found, AppState.Game("stardew-valley").Status);
+            Assert.Equal("stardew-valley", Assert.IsType<GamePage>(w.CurrentPage).GameId);
+        }
+        finally
+        {
+            AddGamePage.Demo(null!);
+            AppState.Game("stardew-valley").SetPath(null);
+        }
+    }
+
+    [Fact]
+    public void SizesAndTimesReadAsPeopleReadThem()
+    {
+        try
+        {
+            I18n.Set("en");
+            Assert.Equal("512 B", GamePage.Size(512));
+            Assert.Equal("1.5 KB", GamePage.Size(1536));
+            Assert.Equal("700 MB", GamePage.Size(734003200));
+            Assert.Equal("1.5 GB", GamePage.Size(1610612736));
+            Assert.Equal("just now", UiHelpers.Ago(DateTime.UtcNow));
+            Assert.Equal("5 min ago", UiHelpers.Ago(DateTime.UtcNow.AddMinutes(-5.5)));
+            Assert.Equal("3 h ago", UiHelpers.Ago(DateTime.UtcNow.AddHours(-3.2)));
+            Assert.Equal("2 d ago", UiHelpers.Ago(DateTime.UtcNow.AddDays(-2.5)));
+            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            Assert.Equal("~/games/x", UiHelpers.ShortPath(home + "/games/x"));
+            Assert.Equal("/mnt/…/common/Some Really Long Game", UiHelpers.ShortPath("/mnt/library/steam/steamapps/common/Some Really Long Game"));
+        }
+        finally { I18n.Set("ru"); }
+    }
+}
