@@ -40,7 +40,7 @@ public class JobsTests
     public void ExplainSaysWhatWentWrongInOneLine()
     {
         Assert.Equal("disk full", Jobs.Explain(new AggregateException(new IOException("disk full\nat X.Y()"))));
-        Assert.Equal("Cancelled or timed out", Jobs.Explain(new TaskCanceledException()));
+        Assert.Equal(I18n.T("jobs.cancelled"), Jobs.Explain(new TaskCanceledException()));
         Assert.Equal(160, Jobs.Explain(new Exception(new string('x', 500))).Length);
     }
 }

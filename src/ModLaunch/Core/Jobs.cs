@@ -63,7 +63,7 @@ public static class Jobs
     {
         while (e is AggregateException or TargetInvocationException && e.InnerException is { } inner) e = inner;
         if (e is HttpRequestException { StatusCode: { } code }) return $"HTTP {(int)code} {code}";
-        if (e is OperationCanceledException) return "Cancelled or timed out";
+        if (e is OperationCanceledException) return I18n.T("jobs.cancelled");
         var line = e.Message.Split('\n', 2)[0].Trim();
         if (line == "") line = e.GetType().Name;
         return line.Length > 160 ? line[..159] + "…" : line;

@@ -39,7 +39,7 @@ public static class PlayTime
     /// <summary>"2 h 05 min", "40 min", "&lt; 1 min" (in Russian: ч, мин).</summary>
     public static string Format(long ms)
     {
-        var (h, min) = I18n.Lang == "ru" ? ("ч", "мин") : ("h", "min");
+        var (h, min) = (I18n.T("time.h"), I18n.T("time.min"));
         var total = ms / 60000;
         if (total < 1) return $"< 1 {min}";
         return total < 60 ? $"{total} {min}" : $"{total / 60} {h} {total % 60:00} {min}";
