@@ -81,13 +81,12 @@ public static class Look
 
     public static bool IsLight => Luma(Color.Parse(Current["Bg"])) > 0.5;
 
-    public static FontFamily Display => FontOf(Font);
-
-    public static FontFamily FontOf(string font) => new(font switch
+    /// <summary>The look's font, with Inter (shipped with the app) behind the ones a system may lack.</summary>
+    public static FontFamily Display => new(Font switch
     {
         "Consolas" => "Consolas, Cascadia Mono, DejaVu Sans Mono, monospace",
         "Inter" => "fonts:Inter#Inter",
-        _ => font + ", fonts:Inter#Inter"
+        var font => font + ", fonts:Inter#Inter"
     });
 
     public static Dictionary<string, string> Palette(string theme) =>
