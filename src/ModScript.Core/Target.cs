@@ -194,11 +194,22 @@ public abstract class Target
             .Select(s => s.Target).Distinct().ToList();
     }
 
+    /// <summary>Plain names the expressions read that the body does not declare (the {…} parts of texts too).</summary>
+    static IEnumerable<string> Reads(List<Stmt> body, IEnumerable<string> pars)
+    {
+        var own = new HashSet<string>(pars);
+        foreach (var s in body.Where(s => s.Kind is "let" or "for")) own.Add(s.Target);
+        var code = string.Join(" ", body.Select(s => Regex.Replace(s.Expr ?? "", @"""(?:\\.|[^""\\])*""",
+            m => string.Join(" ", Regex.Matches(m.Value, @"(?<!\{)\{([^{}]*)\}").Select(x => x.Groups[1].Value)))));
+        return Regex.Matches(code, @"(?<![\p{L}\w.])[\p{L}_][\p{L}\w]*(?![\p{L}\w]|\s*[(.])").Select(m => m.Value)
+            .Where(n => !own.Contains(n) && !ModxDoc.Builtins.Contains(n) && n is not ("true" or "false" or "null" or "and" or "or" or "not"));
+    }
+
     protected static List<string> GameVars(ModxDoc d)
     {
         var shared = d.Shared.Select(s => s.Item1).Concat(d.Functions.Select(f => f.Name)).ToHashSet();
-        return d.Hooks.SelectMany(h => Globals(h.Body, []))
-            .Concat(d.Functions.SelectMany(f => Globals(f.Body, f.Params)))
+        return d.Hooks.SelectMany(h => Globals(h.Body, []).Concat(Reads(h.Body, [])))
+            .Concat(d.Functions.SelectMany(f => Globals(f.Body, f.Params).Concat(Reads(f.Body, f.Params))))
             .Where(n => !shared.Contains(n) && Regex.IsMatch(n, @"^[\p{L}_][\p{L}\w]*$"))
             .Distinct().ToList();
     }

@@ -16,7 +16,12 @@ public static class Engines
 
     public static Target? Detect(string gameDir)
     {
-        try { if (Bridge.TargetOf(Bridge.Scan(gameDir)) is { } t) return t; }
+        try
+        {
+            var scan = Bridge.Scan(gameDir);
+            if (scan.AntiCheat is not null) return null;          // files only: no code target
+            if (Bridge.TargetOf(scan) is { } t) return t;
+        }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         return DetectOld(gameDir);
     }
