@@ -9,5 +9,7 @@ var app = builder.Build();
 var data = app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data");
 
 Steam.Map(app, Path.Combine(data, "steam.json"));
+Thunderstore.Map(app, Path.Combine(data, "thunderstore"));
+Anthropic.Map(app);
 
 app.Run();
