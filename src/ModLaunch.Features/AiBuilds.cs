@@ -68,7 +68,7 @@ public static class AiBuilds
     }.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
 
     /// <summary>A new build from the wish: Claude when a key is set, otherwise (or when Claude fails) the local picker.</summary>
-    public static async Task<AiBuild> Generate(GameState g, string prompt, string style, int size, bool noCheats, CancellationToken ct)
+    public static async Task<AiBuild> Generate(GameState g, string prompt, string style, int size, bool noCheats, CancellationToken ct = default)
     {
         prompt = prompt.Trim();
         if (prompt.Length > 600) prompt = prompt[..600];
@@ -113,7 +113,7 @@ public static class AiBuilds
         {
             try
             {
-                return (await AskClaude(g, prompt, b.Style, size, intent, pool, b, ct)) with { Id = b.Id, Likes = b.Likes };
+                return (await AskClaude(g, prompt, b.Style, size, intent, pool, b, ct)) with { Id = b.Id, Name = b.Name, Likes = b.Likes };
             }
             catch (Exception) when (!ct.IsCancellationRequested)
             {
@@ -185,7 +185,7 @@ public static class AiBuilds
                 try
                 {
                     foreach (var m in (await Catalog.Browse(g.Def, q, ct)).Mods.Where(m => !m.Adult && !m.Deprecated))
-                        found.TryAdd(m.Id, m);
+                        lock (found) found.TryAdd(m.Id, m);
                 }
                 catch (Exception) when (!ct.IsCancellationRequested)
                 {

@@ -26,6 +26,23 @@ public static class Http
         CancellationToken ct, int timeoutSeconds = 30) =>
         Send(new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) }, headers, ct, timeoutSeconds);
 
+    /// <summary>Saves what the address answers into a file, reporting bytes done and the total (0: unknown) as they come.</summary>
+    public static async Task Download(string url, string file, Action<long, long>? progress, CancellationToken ct)
+    {
+        using var res = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+        res.EnsureSuccessStatusCode();
+        var total = res.Content.Headers.ContentLength ?? 0;
+        await using var from = await res.Content.ReadAsStreamAsync(ct);
+        await using var to = File.Create(file);
+        var buffer = new byte[81920];
+        long done = 0;
+        for (int n; (n = await from.ReadAsync(buffer, ct)) > 0;)
+        {
+            await to.WriteAsync(buffer.AsMemory(0, n), ct);
+            progress?.Invoke(done += n, total);
+        }
+    }
+
     /// <summary>Sends, and reads the answer as JSON; a status other than 2xx throws HttpRequestException.</summary>
     static async Task<JsonNode?> Send(HttpRequestMessage req, Dictionary<string, string>? headers, CancellationToken ct, int timeoutSeconds)
     {

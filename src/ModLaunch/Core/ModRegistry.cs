@@ -25,6 +25,15 @@ public sealed class ModRegistry(string gameId, string modsDir)
 
     public bool Has(string id) => Get(id) != null;
 
+    /// <summary>Adds the entry, or puts it in place of the one with its id.</summary>
+    public void Put(JsonObject entry)
+    {
+        var at = Entries.IndexOf(Get(entry.Str("id") ?? ""));
+        if (at >= 0) Entries[at] = entry;
+        else Entries.Add(entry);
+        file.Save();
+    }
+
     /// <summary>Moves the mod's item into the mods folder (on) or out of it (off).</summary>
     public void SetEnabled(string rel, bool on)
     {
@@ -49,6 +58,13 @@ public sealed class ModRegistry(string gameId, string modsDir)
             if (Directory.Exists(item)) Directory.Delete(item, true);
             else if (File.Exists(item)) File.Delete(item);
         Entries.Remove(m);
+        file.Save();
+    }
+
+    /// <summary>Forgets the mod and leaves its item where it is.</summary>
+    public void Forget(string rel)
+    {
+        Entries.Remove(Get(rel) ?? throw new KeyNotFoundException($"{rel} is not a managed mod"));
         file.Save();
     }
 

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using ModLaunch.Core;
+using ModLaunch.Features;
 using ModLaunch.Games;
 
 namespace ModLaunch.Creator;
@@ -174,11 +175,8 @@ public static class Projects
                         catch (Exception e) when (e is IOException or System.Text.Json.JsonException) { }
                 }
         }
-        return [.. b.Needs.Where(n => !have.Contains(n) && !have.Contains(Bare(n)) && !have.Contains(Bare(n).Split('-')[^1]))];
+        return [.. b.Needs.Where(n => !have.Contains(n) && !have.Contains(Recommend.Bare(n)) && !have.Contains(Recommend.Bare(n).Split('-')[^1]))];
     }
-
-    /// <summary>A need without its version: "Owner-Name-1.2.3" → "Owner-Name".</summary>
-    static string Bare(string need) => Regex.Replace(need, @"-\d+(\.\d+)*$", "");
 
     static string CpFolder(ModBuild b) => "[CP] " + string.Join("_", b.Name.Trim().Split(Path.GetInvalidFileNameChars()));
 

@@ -1,25 +1,180 @@
 using System.Diagnostics;
+using System.Text.Json.Nodes;
+using Avalonia.Threading;
 using ModLaunch.Core;
 using ModLaunch.Features;
+using ModLaunch.Mods;
+using ModLaunch.Sources;
 
 namespace ModLaunch.Views;
 
 /// <summary>What the buttons of many pages do.</summary>
 public static class Actions
 {
-    /// <summary>Starts the game from its own folder; Launcher watches it until it exits. What goes wrong is a toast.
-    /// The vanilla, clean-boot and autopilot switches take effect with those features; quiet starts without a toast.</summary>
-    public static void Play(GameState g, bool vanilla = false, bool cleanBoot = false, bool skipPilot = false, bool quiet = false)
+    /// <summary>Stops the installs queued so far; StopQueue puts a fresh one in its place.</summary>
+    static CancellationTokenSource queue = new();
+
+    /// <summary>Starts the game from its own folder; Launcher watches it until it exits. A clean boot (asked, or the
+    /// setting "cleanBoot") tidies the setup first, Autopilot's own fixes run unless skipPilot, and vanilla parks the
+    /// loader for this session. What goes wrong is a toast; quiet starts without one.</summary>
+    public static async void Play(GameState g, bool vanilla = false, bool cleanBoot = false, bool skipPilot = false, bool quiet = false)
     {
         try
         {
-            Launcher.Start(g);
-            if (!quiet) MainWindow.Current?.Toast(I18n.T("games.started", ("game", g.Def.Name)));
+            if (cleanBoot || CleanBoot.On) CleanBoot.Run(g, quiet);
+            if (!skipPilot && Autopilot.BeforePlay) await Pilot(g);
+            if (vanilla && g.Path is { } path) Vanilla.Park(g.Def, path, "play");
+            try { Launcher.Start(g); }
+            catch when (vanilla && Vanilla.Mode(g.Def.Id) == "play") { Vanilla.Unpark(g.Def); throw; }
+            if (vanilla && Vanilla.Mode(g.Def.Id) == "play") UnparkOnExit(g);
+            if (!quiet) MainWindow.Current?.Toast(I18n.T(vanilla ? "games.startedVanilla" : "games.started", ("game", g.Def.Name)));
         }
-        catch (Exception e) when (e is InvalidOperationException or IOException or System.ComponentModel.Win32Exception)
+        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
             MainWindow.Current?.Toast(e.Message, true);
         }
+    }
+
+    /// <summary>The loader comes back when this session of the game ends.</summary>
+    static void UnparkOnExit(GameState g)
+    {
+        void Back(string id, bool counted, long ms)
+        {
+            if (id != g.Def.Id) return;
+            Launcher.Exited -= Back;
+            Vanilla.Unpark(g.Def);
+            g.Refresh();
+            AppState.Notify();
+        }
+        Launcher.Exited += Back;
+    }
+
+    /// <summary>Autopilot's own fixes before a start.</summary>
+    static async Task Pilot(GameState g)
+    {
+        var reg = g.Registry!;
+        foreach (var s in Autopilot.Plan(g, true).Steps.Where(s => s.Auto))
+            switch (s.Kind)
+            {
+                case "depsOff": foreach (var rel in s.Mods) reg.SetEnabled(rel, true); break;
+                case "unused": foreach (var rel in s.Mods) reg.SetEnabled(rel, false); break;
+                case "files": foreach (var rel in s.Mods) reg.Remove(rel); break;
+                case "unmanaged": AdoptAll(g, s.Mods); break;
+                case "loader": await Ended(LoaderJob(g)); break;
+                case "deps": await InstallMissing(g); break;
+            }
+    }
+
+    /// <summary>Installs the mods (at their pinned version, else the newest) and the dependencies they need that the
+    /// game lacks, a job each; returns when every job has ended.</summary>
+    public static async Task InstallQueue(GameState g, string title, List<(ModInfo Mod, Pin? Pin)> mods, bool deps = false)
+    {
+        var stop = queue.Token;
+        var wanted = mods.Select(m => (m.Mod, Version: m.Pin?.Version ?? m.Mod.Version, Dep: deps)).ToList();
+        for (int i = 0; i < wanted.Count; i++)
+            foreach (var need in wanted[i].Mod.Dependencies.Select(Recommend.Bare).ToList())
+            {
+                if (Installer.IsLoader(g.Def, need) || g.Registry?.Has(need) == true
+                    || wanted.Any(w => w.Mod.Id.Equals(need, StringComparison.OrdinalIgnoreCase))) continue;
+                try { if (await Catalog.Get(g.Def, need, stop) is { } dep) wanted.Add((dep, dep.Version, true)); }
+                catch (HttpRequestException) { }                       // Health names what is still missing
+            }
+        var jobs = wanted.Select(w => Jobs.Run(w.Mod.Name, g.Def.Name, async (_, progress, _) =>
+        {
+            stop.ThrowIfCancellationRequested();
+            await Installer.Install(g, w.Mod, w.Version, w.Dep, progress, stop);
+        })).ToList();
+        await Task.WhenAll(jobs.Select(Ended));
+        AppState.Notify();
+        var ok = jobs.Count(j => j.Status == JobStatus.Done);
+        Dispatcher.UIThread.Post(() => MainWindow.Current?.Toast(I18n.T("mods.queue.done", ("title", title), ("n", ok), ("of", jobs.Count)), ok < jobs.Count));
+    }
+
+    /// <summary>Queued installs end as cancelled, and the one running stops.</summary>
+    public static void StopQueue()
+    {
+        queue.Cancel();
+        queue = new();
+    }
+
+    public static void InstallLoader(GameState g) => LoaderJob(g);
+
+    static Job LoaderJob(GameState g) => Jobs.Run(I18n.T("loader.job", ("loader", g.Def.LoaderName)), g.Def.Name, async (_, progress, _) =>
+    {
+        await Loaders.Loader.Install(g.Def, g.Path ?? throw new InvalidOperationException(I18n.T("games.notFound")), progress, queue.Token);
+        g.Refresh();
+        AppState.Notify();
+    });
+
+    /// <summary>The dependencies that switched-on mods need and the game lacks, from the catalogue.</summary>
+    public static async Task InstallMissing(GameState g)
+    {
+        if (g.Registry is not { } reg) return;
+        var found = new List<(ModInfo, Pin?)>();
+        foreach (var id in DepGraph.Build(reg).Missing(g.Def))
+            if (await Catalog.Get(g.Def, id, default) is { } m) found.Add((m, null));
+        if (found.Count > 0) await InstallQueue(g, I18n.T("health.deps", ("n", found.Count), ("loader", g.Def.LoaderName)), found, true);
+    }
+
+    /// <summary>Files in the mods folder that no entry claims become managed mods, as they are.</summary>
+    public static void AdoptAll(GameState g, List<string> unmanaged)
+    {
+        foreach (var rel in unmanaged)
+            g.Registry?.Put(new JsonObject
+            {
+                ["id"] = rel, ["rel"] = rel, ["name"] = Path.GetFileNameWithoutExtension(rel), ["version"] = "", ["source"] = "local", ["enabled"] = true,
+            });
+        AppState.Notify();
+    }
+
+    /// <summary>Back to a snapshot: each mod switched as it was then, the ones added since removed (an adopted file is
+    /// only forgotten, as it was then), and the ones gone since installed again at the version they had.</summary>
+    public static void RestoreSnapshot(GameState g, Snapshot s)
+    {
+        if (g.Registry is not { } reg) return;
+        var then = s.Mods.Where(m => m.Str("id") is not null).ToDictionary(m => m.Str("id")!, StringComparer.OrdinalIgnoreCase);
+        foreach (var m in reg.List().Where(m => !then.ContainsKey(m.Str("id") ?? "")))
+            if (m.Str("source") == "local") reg.Forget(m.Str("rel")!);
+            else reg.Remove(m.Str("rel")!);
+        reg.Reconcile();
+        var gone = new List<(string Id, string Version)>();
+        foreach (var (id, old) in then)
+        {
+            var now = reg.Get(id);
+            if (now is null || now.Bool("missing"))
+            {
+                if (old.Str("source") is "thunderstore" or "demo") gone.Add((id, old.Str("version") ?? ""));
+                continue;
+            }
+            var on = old.Bool("enabled", true);
+            if (now.Bool("enabled", true) != on) reg.SetEnabled(now.Str("rel")!, on);
+        }
+        if (gone.Count > 0) _ = Reinstall(g, gone);
+        AppState.Notify();
+    }
+
+    static async Task Reinstall(GameState g, List<(string Id, string Version)> mods)
+    {
+        var found = new List<(ModInfo, Pin?)>();
+        foreach (var (id, version) in mods)
+            try { if (await Catalog.Get(g.Def, id, default) is { } m) found.Add((m, new Pin(0, version == "" ? m.Version : version, ""))); }
+            catch (HttpRequestException) { }
+        if (found.Count > 0) await InstallQueue(g, I18n.T("v10.ap.undo"), found);
+    }
+
+    /// <summary>Ends when the job has ended.</summary>
+    static Task Ended(Job job)
+    {
+        var done = new TaskCompletionSource();
+        void On(Job j)
+        {
+            if (j != job) return;
+            Jobs.Finished -= On;
+            done.TrySetResult();
+        }
+        Jobs.Finished += On;
+        if (!job.Active) On(job);
+        return done.Task;
     }
 
     /// <summary>Shows a folder in the system's file manager.</summary>

@@ -29,6 +29,7 @@ public sealed class HomePage : Page
             var tiles = new WrapPanel();
             foreach (var g in found) tiles.Children.Add(Tile(g));
             root.Children.Add(UiHelpers.Col(12, StoreKit.Header(I18n.T("home.games"), found.Count.ToString()), tiles));
+            root.Children.Add(new DownloadsTile { MaxWidth = 460, HorizontalAlignment = HorizontalAlignment.Left });
         }
         Content = new ScrollViewer { Content = root };
     }

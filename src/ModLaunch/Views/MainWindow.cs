@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ModLaunch.Core;
+using ModLaunch.Features;
 
 namespace ModLaunch.Views;
 
@@ -25,6 +26,8 @@ public sealed class MainWindow : Window
         Entry("library.title", Icons.Grid, () => new LibraryPage()),
         Entry("addgame.title", Icons.Plus, () => new AddGamePage()),
         Entry("v14.steam.title", Icons.Layers, () => new SteamLibraryPage()),
+        Entry("v10.ap.title", "M13 2L3 14h9l-1 8 10-12h-9l1-8z", () => new AutopilotPage()),
+        Entry("h95.dl", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3", () => new DownloadsPage()),
         Entry("v12w.steam.title", "M12 22a10 10 0 1 0 0-20 10 10 0 0 0 0 20z M2 12h20 M12 2a15 15 0 0 1 0 20 15 15 0 0 1 0-20z", () => new SteamGamesPage()),
         Entry("settings.title", "M12 15a3 3 0 1 0 0-6 3 3 0 0 0 0 6z M19.4 15a1.7 1.7 0 0 0 .3 1.8l.1.1a2 2 0 1 1-2.8 2.8l-.1-.1a1.7 1.7 0 0 0-1.8-.3 1.7 1.7 0 0 0-1 1.5V21a2 2 0 1 1-4 0v-.1a1.7 1.7 0 0 0-1.1-1.5 1.7 1.7 0 0 0-1.8.3l-.1.1a2 2 0 1 1-2.8-2.8l.1-.1a1.7 1.7 0 0 0 .3-1.8 1.7 1.7 0 0 0-1.5-1H3a2 2 0 1 1 0-4h.1a1.7 1.7 0 0 0 1.5-1.1 1.7 1.7 0 0 0-.3-1.8l-.1-.1a2 2 0 1 1 2.8-2.8l.1.1a1.7 1.7 0 0 0 1.8.3H9a1.7 1.7 0 0 0 1-1.5V3a2 2 0 1 1 4 0v.1a1.7 1.7 0 0 0 1 1.5 1.7 1.7 0 0 0 1.8-.3l.1-.1a2 2 0 1 1 2.8 2.8l-.1.1a1.7 1.7 0 0 0-.3 1.8V9a1.7 1.7 0 0 0 1.5 1H21a2 2 0 1 1 0 4h-.1a1.7 1.7 0 0 0-1.5 1z",
             () => new SettingsPage("look")),
@@ -156,6 +159,16 @@ public sealed class MainWindow : Window
             _rail.Children.Add(b);
         }
     }
+
+    /// <summary>The catalogue's games, found ones first, the last played first among them.</summary>
+    public static List<GameState> OrderedGames() =>
+    [
+        .. AppState.Games.OrderBy(g => g.Status != Detect.Found).ThenByDescending(g => PlayTime.Get(g.Def.Id).LastPlayed)
+            .ThenBy(g => g.Def.Name, StringComparer.CurrentCultureIgnoreCase),
+    ];
+
+    /// <summary>The downloads page: what is installing now and what was lately.</summary>
+    public void OpenDownloads() => Navigate(() => new DownloadsPage());
 
     public void Toast(string text, bool error = false)
     {
