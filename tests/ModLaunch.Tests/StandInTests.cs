@@ -1,8 +1,5 @@
 using Xunit;
-using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using ModLaunch.Core;
 using ModLaunch.Games;
@@ -13,46 +10,6 @@ namespace ModLaunch.Tests;
 /// program's own classes.</summary>
 public class StandInTests
 {
-    /// <summary>Runs the stand-in on a free port with the given Steam apps until disposed.</summary>
-    sealed class StandIn : IDisposable
-    {
-        readonly Process process;
-        public readonly string Url;
-
-        public StandIn(JsonArray apps)
-        {
-            var data = Directory.CreateTempSubdirectory("modlaunch-self-standin-").FullName;
-            File.WriteAllText(Path.Combine(data, "steam.json"), new JsonObject { ["apps"] = apps }.ToJsonString());
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            var repo = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(repo, "stubs", "StandIn", "StandIn.csproj")))
-                repo = Path.GetDirectoryName(repo) ?? throw new DirectoryNotFoundException("stubs/StandIn");
-            process = Process.Start(new ProcessStartInfo("dotnet", ["run", "--project", Path.Combine(repo, "stubs", "StandIn"), "--", "--urls", Url, "--data", data])
-                { RedirectStandardOutput = true, RedirectStandardError = true })!;
-            process.OutputDataReceived += (_, _) => { };
-            process.ErrorDataReceived += (_, _) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            using var http = new HttpClient();
-            for (var t = Stopwatch.StartNew(); ; Thread.Sleep(250))
-            {
-                try { if (http.GetAsync(Url + "/ISteamApps/GetAppList/v2/").Result.IsSuccessStatusCode) break; }
-                catch (AggregateException) { }
-                if (process.HasExited || t.Elapsed > TimeSpan.FromMinutes(3)) throw new TimeoutException("the stand-in did not start");
-            }
-            Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", $"store.steampowered.com={Url},api.steampowered.com={Url}");
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", null);
-            try { process.Kill(true); process.WaitForExit(); } catch (InvalidOperationException) { }
-        }
-    }
-
     static JsonObject App(int id, string name, string type = "game", int price = 0)
     {
         var app = new JsonObject { ["appid"] = id, ["name"] = name, ["type"] = type };
@@ -71,7 +28,8 @@ public class StandInTests
         Environment.SetEnvironmentVariable("STEAM_API_KEY", "stand-in");
         try
         {
-            using var standIn = new StandIn(apps);
+            using var standIn = new StandIn(data => File.WriteAllText(Path.Combine(data, "steam.json"), new JsonObject { ["apps"] = apps }.ToJsonString()),
+                "store.steampowered.com", "api.steampowered.com");
 
             Assert.Equal(0, await SteamCatalog.Generate(["--gen-steam", output]));
 
