@@ -10,6 +10,8 @@ var data = app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "
 
 Steam.Map(app, Path.Combine(data, "steam.json"));
 Thunderstore.Map(app, Path.Combine(data, "thunderstore"));
+Modrinth.Map(app, Path.Combine(data, "modrinth"));
+Mojang.Map(app, Path.Combine(data, "mojang"));
 Anthropic.Map(app);
 
 app.Run();
