@@ -43,12 +43,12 @@ public static class Launcher
 
     public static ExitInfo? LastExit(string gameId) { lock (Running) return Exits.GetValueOrDefault(gameId); }
 
-    /// <summary>Starts the game. Screenshot mode starts nothing.</summary>
-    public static void Start(GameState g)
+    /// <summary>Starts the game, or the program given for it (a launcher found on PATH). Screenshot mode starts nothing.</summary>
+    public static void Start(GameState g, string? program = null)
     {
         if (Program.Screenshot) return;
         var dir = g.Path ?? throw new InvalidOperationException($"{g.Def.Name} is not found on this computer");
-        var exe = g.Def.Exes
+        var exe = program ?? g.Def.Exes
             .Where(e => e.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) == OperatingSystem.IsWindows())
             .Select(e => Path.Combine(dir, e)).FirstOrDefault(File.Exists)
             ?? throw new FileNotFoundException($"{g.Def.Name}: nothing to start in {dir}");

@@ -19,6 +19,11 @@ public static class Actions
     /// loader for this session. What goes wrong is a toast; quiet starts without one.</summary>
     public static async void Play(GameState g, bool vanilla = false, bool cleanBoot = false, bool skipPilot = false, bool quiet = false)
     {
+        if (g.Def.IsMinecraft)
+        {
+            MinecraftPage.Play(Minecraft.Mc.Active);                 // a build, through the Minecraft Launcher
+            return;
+        }
         try
         {
             if (cleanBoot || CleanBoot.On) CleanBoot.Run(g, quiet);

@@ -26,6 +26,7 @@ public sealed class MainWindow : Window
         Entry("library.title", Icons.Grid, () => new LibraryPage()),
         Entry("addgame.title", Icons.Plus, () => new AddGamePage()),
         Entry("v14.steam.title", Icons.Layers, () => new SteamLibraryPage()),
+        Entry("mc.title", Icons.Bricks, () => new MinecraftPage("")),
         Entry("v10.ap.title", "M13 2L3 14h9l-1 8 10-12h-9l1-8z", () => new AutopilotPage()),
         Entry("h95.dl", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3", () => new DownloadsPage()),
         Entry("v12w.steam.title", "M12 22a10 10 0 1 0 0-20 10 10 0 0 0 0 20z M2 12h20 M12 2a15 15 0 0 1 0 20 15 15 0 0 1 0-20z", () => new SteamGamesPage()),
