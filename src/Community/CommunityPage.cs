@@ -1313,7 +1313,7 @@ public sealed partial class CommunityPage : Page
 
         // Свой хост с демонстрационным выводом консоли.
         var me = McHost.Create("Выживание с друзьями", "1.21.1", "fabric", 25565, 10, "Свои люди, без гриферов", "normal", true, 4096);
-        McHost.Create("Творческий для стройки", "1.20.4", "vanilla", 25566, 6, "", "peaceful", false, 2048);
+        var other = McHost.Create("Творческий для стройки", "1.20.4", "vanilla", 25566, 6, "", "peaceful", false, 2048);
         McHost.AcceptEula(me);
         var stream = new[]
         {
@@ -1353,7 +1353,8 @@ public sealed partial class CommunityPage : Page
         s.Pump(900);
         s.Save("community-7-signedout");
         McHost.Forget(run);
-        foreach (var h in McHost.List()) McHost.Delete(h);
+        McHost.Delete(me);
+        McHost.Delete(other);
         Friends.DemoView = null;
         Social.Servers.DemoList = null;
         _hostId = null;

@@ -26,6 +26,17 @@ public static class Http
         CancellationToken ct, int timeoutSeconds = 30) =>
         Send(new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) }, headers, ct, timeoutSeconds);
 
+    /// <summary>The answer as text; a status other than 2xx throws HttpRequestException.</summary>
+    public static async Task<string> Text(string url, CancellationToken ct = default)
+    {
+        using var res = await Client.GetAsync(url, ct);
+        res.EnsureSuccessStatusCode();
+        return await res.Content.ReadAsStringAsync(ct);
+    }
+
+    /// <summary>Sends a request made by the caller and reads the answer as JSON.</summary>
+    public static Task<JsonNode?> Send(HttpRequestMessage req, CancellationToken ct = default) => Send(req, null, ct, 30);
+
     /// <summary>Saves what the address answers into a file, reporting bytes done and the total (0: unknown) as they come.</summary>
     public static async Task Download(string url, string file, Action<long, long>? progress, CancellationToken ct)
     {

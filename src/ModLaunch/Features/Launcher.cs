@@ -87,7 +87,12 @@ public static class Launcher
         try { code = s.Process.ExitCode; } catch (InvalidOperationException) { }
         var counted = ms >= CountsFromMs;
         if (counted)
-            try { PlayTime.Add(gameId, s.Started, ms); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+            try
+            {
+                PlayTime.Add(gameId, s.Started, ms);
+                BuildTime.Add(AppState.Game(gameId), s.Started, ms);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         lock (Running)
         {
             Exits[gameId] = new ExitInfo { Started = s.Started, Ms = ms, ByUser = s.ByUser, Code = code };

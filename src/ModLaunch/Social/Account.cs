@@ -37,6 +37,35 @@ public static class Account
         return (a.Str("uid")!, token);
     }
 
+    /// <summary>A new account with this name; it is signed in after.</summary>
+    public static Task SignUp(string name, string email, string password) =>
+        Auth("accounts:signUp", new JsonObject { ["email"] = email.Trim(), ["password"] = password, ["displayName"] = CleanName(name), ["returnSecureToken"] = true });
+
+    public static Task SignIn(string email, string password) =>
+        Auth("accounts:signInWithPassword", new JsonObject { ["email"] = email.Trim(), ["password"] = password, ["returnSecureToken"] = true });
+
+    public static void SignOut()
+    {
+        Settings.Data.Remove("account");
+        Settings.Save();
+    }
+
+    /// <summary>Asks the identity service and keeps the session in the setting "account"; its error message
+    /// (EMAIL_EXISTS, INVALID_LOGIN_CREDENTIALS…) comes back as a ServiceError code.</summary>
+    static async Task Auth(string what, JsonObject body)
+    {
+        if (!Firebase.Configured) throw new ServiceError("NOT_CONFIGURED");
+        var r = await Firebase.Send($"https://identitytoolkit.googleapis.com/v1/{what}?key={Uri.EscapeDataString(Firebase.ApiKey)}", HttpMethod.Post, body, null, null);
+        if ((int)r.Status is < 200 or >= 300) throw new ServiceError(Firebase.Reason(r).Split(' ')[0], Firebase.Reason(r));
+        Settings.Data["account"] = new JsonObject
+        {
+            ["uid"] = r.Body.Str("localId"), ["name"] = r.Body.Str("displayName") is { Length: > 0 } n ? n : body.Str("displayName") ?? body.Str("email"),
+            ["email"] = r.Body.Str("email"), ["idToken"] = r.Body.Str("idToken"), ["refreshToken"] = r.Body.Str("refreshToken"),
+            ["expires"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + long.Parse(r.Body.Str("expiresIn") ?? "3600", System.Globalization.CultureInfo.InvariantCulture),
+        };
+        Settings.Save();
+    }
+
     /// <summary>A display name fit to show: no control characters, spaces collapsed, at most 32 characters.</summary>
     public static string CleanName(string name)
     {

@@ -167,6 +167,47 @@ public static class Actions
         if (found.Count > 0) await InstallQueue(g, I18n.T("v10.ap.undo"), found);
     }
 
+    /// <summary>Makes the game's mods the profile's: the ones missing or at another version installed at the profile's
+    /// version, its config files written when asked, and (others false) every other mod switched off. False without the
+    /// loader, or when an install failed.</summary>
+    public static async Task<bool> InstallCode(GameState g, CodeProfile profile, bool withConfig, bool others)
+    {
+        if (!g.LoaderInstalled || g.Registry is not { } reg || g.Path is null) return false;
+        var wanted = new List<(ModInfo, Pin?)>();
+        foreach (var m in profile.Mods.Where(m => m.Enabled && !Installer.IsLoader(g.Def, m.Id)))
+            if (reg.Get(m.Id) is not { } have || !Versions.Same(have.Str("version"), m.Version) || !have.Bool("enabled", true))
+                if (await Catalog.Get(g.Def, m.Id, default) is { } mod) wanted.Add((mod, new Pin(0, m.Version, "")));
+                else return false;
+        if (wanted.Count > 0) await InstallQueue(g, profile.Name, wanted);
+        if (profile.Mods.Where(m => m.Enabled && !Installer.IsLoader(g.Def, m.Id)).Any(m => reg.Get(m.Id) is not { } have || !Versions.Same(have.Str("version"), m.Version)))
+            return false;
+        if (withConfig)
+            foreach (var (rel, bytes) in profile.Configs)
+                if (Creator.ProjectImport.Target(g.Path, rel) is { } path)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                    File.WriteAllBytes(path, bytes);
+                }
+        if (!others)
+            foreach (var m in reg.List().Where(m => m.Bool("enabled", true) && !m.Bool("missing") && profile.Mods.All(p => !p.Id.Equals(m.Str("id"), StringComparison.OrdinalIgnoreCase))))
+                reg.SetEnabled(m.Str("rel")!, false);
+        AppState.Notify();
+        return true;
+    }
+
+    /// <summary>Installs the missing mods of a setup (at their versions) as one job.</summary>
+    public static void FixSetup(GameState g, string title, List<SetupMod> missing) => Jobs.Run(title, g.Def.Name, async (job, progress, _) =>
+    {
+        var stop = queue.Token;
+        foreach (var m in missing)
+        {
+            stop.ThrowIfCancellationRequested();
+            var mod = await Catalog.Get(g.Def, m.Id, stop) ?? throw new InvalidOperationException(I18n.T("mods.notFound", ("id", m.Id)));
+            await Installer.Install(g, mod, m.Version == "" ? mod.Version : m.Version, false, progress, stop);
+        }
+        AppState.Notify();
+    });
+
     /// <summary>Ends when the job has ended.</summary>
     static Task Ended(Job job)
     {

@@ -27,11 +27,13 @@ public sealed class MainWindow : Window
         Entry("addgame.title", Icons.Plus, () => new AddGamePage()),
         Entry("v14.steam.title", Icons.Layers, () => new SteamLibraryPage()),
         Entry("mc.title", Icons.Bricks, () => new MinecraftPage("")),
+        Entry("v11.cm.title", "M17 21v-2a4 4 0 0 0-4-4H5a4 4 0 0 0-4 4v2 M9 11a4 4 0 1 0 0-8 4 4 0 0 0 0 8z M23 21v-2a4 4 0 0 0-3-3.87 M16 3.13a4 4 0 0 1 0 7.75", () => new CommunityPage("friends")),
         Entry("v10.ap.title", "M13 2L3 14h9l-1 8 10-12h-9l1-8z", () => new AutopilotPage()),
         Entry("h95.dl", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3", () => new DownloadsPage()),
         Entry("v12w.steam.title", "M12 22a10 10 0 1 0 0-20 10 10 0 0 0 0 20z M2 12h20 M12 2a15 15 0 0 1 0 20 15 15 0 0 1 0-20z", () => new SteamGamesPage()),
         Entry("settings.title", "M12 15a3 3 0 1 0 0-6 3 3 0 0 0 0 6z M19.4 15a1.7 1.7 0 0 0 .3 1.8l.1.1a2 2 0 1 1-2.8 2.8l-.1-.1a1.7 1.7 0 0 0-1.8-.3 1.7 1.7 0 0 0-1 1.5V21a2 2 0 1 1-4 0v-.1a1.7 1.7 0 0 0-1.1-1.5 1.7 1.7 0 0 0-1.8.3l-.1.1a2 2 0 1 1-2.8-2.8l.1-.1a1.7 1.7 0 0 0 .3-1.8 1.7 1.7 0 0 0-1.5-1H3a2 2 0 1 1 0-4h.1a1.7 1.7 0 0 0 1.5-1.1 1.7 1.7 0 0 0-.3-1.8l-.1-.1a2 2 0 1 1 2.8-2.8l.1.1a1.7 1.7 0 0 0 1.8.3H9a1.7 1.7 0 0 0 1-1.5V3a2 2 0 1 1 4 0v.1a1.7 1.7 0 0 0 1 1.5 1.7 1.7 0 0 0 1.8-.3l.1-.1a2 2 0 1 1 2.8 2.8l-.1.1a1.7 1.7 0 0 0-.3 1.8V9a1.7 1.7 0 0 0 1.5 1H21a2 2 0 1 1 0 4h-.1a1.7 1.7 0 0 0-1.5 1z",
             () => new SettingsPage("look")),
+        Entry("account.title", "M20 21v-2a4 4 0 0 0-4-4H8a4 4 0 0 0-4 4v2 M12 11a4 4 0 1 0 0-8 4 4 0 0 0 0 8z", () => new AccountPage("profile")),
     ];
 
     static (string, string, Type, Func<Page>) Entry<T>(string title, string icon, Func<T> make) where T : Page => (title, icon, typeof(T), make);
@@ -83,10 +85,15 @@ public sealed class MainWindow : Window
         KeyDown += (_, e) => { if (e.Key == Key.Escape && _dialogLayer.IsVisible) CloseDialog(); };
         Look.Changed += OnLook;
         AppState.Changed += OnState;
-        Closed += (_, _) => { Look.Changed -= OnLook; AppState.Changed -= OnState; };
+        Jobs.Finished += OnJob;
+        Closed += (_, _) => { Look.Changed -= OnLook; AppState.Changed -= OnState; Jobs.Finished -= OnJob; Minecraft.McHost.StopAll(); };
+        if (Social.Account.SignedIn) CloudFlow.OnAccount();
         OnLook();
         Navigate(Rail[0].Make);
     }
+
+    /// <summary>A finished install may change the setup the cloud keeps.</summary>
+    static void OnJob(Job _) => CloudFlow.PushSoon();
 
     /// <summary>The games changed, maybe from a background job: recompose on the UI thread.</summary>
     void OnState() => Dispatcher.UIThread.Post(OnLook);
