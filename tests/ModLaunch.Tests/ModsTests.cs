@@ -17,7 +17,7 @@ namespace ModLaunch.Tests;
 /// library it needs, and an adult mod; each with its zip.</summary>
 public sealed class ValheimStandIn : IDisposable
 {
-    public readonly StandIn Server = new(Fill, "thunderstore.io", "api.anthropic.com");
+    public readonly StandIn Server = new(FillValheim, "thunderstore.io", "api.anthropic.com");
 
     static JsonObject Package(string owner, string name, string[] categories, long rating, string updated, bool adult, params (string Version, long Downloads, string[] Deps)[] versions) => new()
     {
@@ -42,7 +42,7 @@ public sealed class ValheimStandIn : IDisposable
         }
     }
 
-    static void Fill(string data)
+    internal static void FillValheim(string data)
     {
         var dir = Path.Combine(data, "thunderstore");
         Directory.CreateDirectory(dir);
