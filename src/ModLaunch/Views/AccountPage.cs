@@ -12,7 +12,7 @@ public sealed class AccountPage(string tab) : Page
     bool _signUp;
     string _error = "";
     bool _busy;
-    readonly string _tab = tab;
+    string _name = "", _email = "";
 
     public override string Title => I18n.T("account.title");
 
@@ -26,8 +26,10 @@ public sealed class AccountPage(string tab) : Page
 
     Control Form()
     {
-        var name = new TextBox { Watermark = I18n.T("account.name"), IsVisible = _signUp };
-        var email = new TextBox { Watermark = I18n.T("account.email") };
+        var name = new TextBox { Watermark = I18n.T("account.name"), IsVisible = _signUp, Text = _name };
+        var email = new TextBox { Watermark = I18n.T("account.email"), Text = _email };
+        name.TextChanged += (_, _) => _name = name.Text ?? "";
+        email.TextChanged += (_, _) => _email = email.Text ?? "";
         var password = new TextBox { Watermark = I18n.T("account.password"), PasswordChar = '•' };
         var go = UiHelpers.Button(I18n.T(_signUp ? "account.signUp" : "account.signIn"), async () =>
         {
