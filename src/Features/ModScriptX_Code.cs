@@ -70,6 +70,7 @@ public sealed class XBlock
             "say" or "log" => Kind + " " + (PlainText ? Quote(this["text"]) : Or(this["expr"], "\"\"")),
             "call" => CallLike(this["expr"]) ? this["expr"].Trim() : "call " + Or(this["expr"], "nothing()"),
             "return" => this["value"].Trim() == "" ? "return" : "return " + this["value"].Trim(),
+            "break" or "continue" => Kind,
             "if" or "while" => Kind + " " + Or(this["cond"], "true"),
             "for" => F.ContainsKey("from")
                 ? $"for {Name(this["var"], "i")} in {Or(this["from"], "1")}..{Or(this["to"], "3")}"

@@ -64,7 +64,7 @@ public static partial class Pieces
         {
             var doc = ModxDoc.Parse(b.Code);
             var values = b.Settings.Select(s => (s,
-                doc.Shared.FirstOrDefault(x => x.Name == s).Value?.ToJsonString() ?? "")).ToList();
+                doc.Shared.FirstOrDefault(x => x.key == s).value?.ToJsonString() ?? "")).ToList();
             list.Add(new Piece(b.Name, Title(b), I18n.T("v21.piece." + b.Key + ".text"),
                 b.Icon, b.Color, "ModLaunch", true, null, values,
                 doc.Hooks.Select(h => h.Event).Distinct().ToList()));
@@ -126,8 +126,8 @@ public static partial class Pieces
             var hook = doc.Hooks.Single(h => h.Event == "start").Body;
             if (hook.Count != 4 || hook[0].Line != 3 || hook[2].Line != 4 || hook[3].Kind != "say" || hook[3].Line != 7)
                 throw new Exception("merge: " + string.Join(", ", hook.Select(s => $"{s.Kind}@{s.Line}")));
-            if (doc.Shared.FirstOrDefault(s => s.Name == "gold_bonus").Value?.ToJsonString() != "3") throw new Exception("setting not applied");
-            if (doc.Shared.FirstOrDefault(s => s.Name == "text").Value?.GetValue<string>() != "Hey, it works") throw new Exception("text setting");
+            if (doc.Shared.FirstOrDefault(s => s.key == "gold_bonus").value?.ToJsonString() != "3") throw new Exception("setting not applied");
+            if (doc.Shared.FirstOrDefault(s => s.key == "text").value?.GetValue<string>() != "Hey, it works") throw new Exception("text setting");
             var r = Sandbox.Run(doc, Sandbox.ParseVars("gold = 100", new List<Diag>()));
             if (!r.Ok || !string.Join("\n", r.Output).Contains("Gold: 300")) throw new Exception("sandbox: " + string.Join(" | ", r.Output));
             var bad = ModxDoc.Parse("mod \"x\"\nuse \"No such piece\"\nhook start {\n    log \"a\"\n}\n");
@@ -149,6 +149,16 @@ public static partial class Pieces
     private static bool _watching;
 
     public static void Register() => ModxDoc.Pieces = Source;
+
+    /// <summary>The code of the piece known under this name: a sealed one by its title, else a built-in in any language.</summary>
+    public static string? Source(string name)
+    {
+        lock (Cache) if (Cache.TryGetValue(name, out var hit)) return hit;
+        var bought = Bought().FirstOrDefault(i => string.Equals(i.Title, name, StringComparison.OrdinalIgnoreCase));
+        var code = bought is not null ? Features.Inject.Code(bought) : Starter.FirstOrDefault(b => Named(b, name))?.Code;
+        lock (Cache) Cache[name] = code;
+        return code;
+    }
 
     private static IEnumerable<Features.InjectItem> Bought()
     {

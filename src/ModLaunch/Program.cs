@@ -2,6 +2,7 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Headless;
 using ModLaunch.Core;
+using ModLaunch.Creator;
 using ModLaunch.Games;
 using ModLaunch.Views;
 
@@ -25,6 +26,8 @@ public static class Program
         if (mode == "--demo" && Environment.GetEnvironmentVariable("MODLAUNCH_DATA") is not { Length: > 0 })
             Environment.SetEnvironmentVariable("MODLAUNCH_DATA", Directory.CreateTempSubdirectory("modlaunch-demo-").FullName);
         I18n.Set(Settings.Data.Str("lang") ?? "ru");
+        Pieces.Register();
+        UnityCompiler.Register();
         switch (mode)
         {
             case "--selfcheck":

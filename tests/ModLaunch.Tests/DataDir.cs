@@ -11,10 +11,15 @@ namespace ModLaunch.Tests;
 
 static class DataDir
 {
-    /// <summary>Every test run keeps its data in a fresh folder, as --selfcheck does.</summary>
+    /// <summary>Every test run keeps its data in a fresh folder, as --selfcheck does, and has the pieces and the
+    /// in-process compiler that Program.Main registers in every mode.</summary>
     [ModuleInitializer]
-    internal static void Fresh() => Environment.SetEnvironmentVariable("MODLAUNCH_DATA",
-        Directory.CreateTempSubdirectory("modlaunch-self-").FullName);
+    internal static void Fresh()
+    {
+        Environment.SetEnvironmentVariable("MODLAUNCH_DATA", Directory.CreateTempSubdirectory("modlaunch-self-").FullName);
+        Creator.Pieces.Register();
+        Creator.UnityCompiler.Register();
+    }
 
     /// <summary>A fresh temp folder for one test.</summary>
     internal static string Temp() => Directory.CreateTempSubdirectory("modlaunch-self-").FullName;

@@ -64,4 +64,21 @@ public static partial class Demo
             Deprecated = false, Adult = false,
         })];
     }
+
+    /// <summary>Made-up market listings: every kind, paid and free, from a few authors.</summary>
+    public static List<Creator.Listing> Listings()
+    {
+        (string Title, string Kind, string Game, long Price, string Author)[] items =
+        [
+            ("Arena Waves", "script", "valheim", 19900, "Mira"), ("Night Market", "script", "stardew-valley", 9900, "Nox"),
+            ("Viking Longhouse", "model", "valheim", 49900, "Bjorn"), ("Autumn Farm Textures", "texture", "stardew-valley", 0, "Leafy"),
+            ("Tavern Songs", "sound", "valheim", 14900, "Mira"), ("Island Map", "map", "", 29900, "Nox"),
+            ("Gold Boost", "script", "", 0, "Leafy"), ("Crystal Swords", "model", "", 9900, "Bjorn"),
+        ];
+        var day = new DateTime(2026, 11, 30, 0, 0, 0, DateTimeKind.Utc);
+        return [.. items.Select((x, i) => new Creator.Listing($"demo-{i}", "demo-" + x.Author.ToLowerInvariant(), x.Author, x.Title,
+            $"{x.Title}: a {x.Kind} by {x.Author}.", $"{x.Title}, made by {x.Author} for players who want more.", x.Kind, x.Game,
+            x.Price, i % 3 == 2 ? "open" : "personal", $"1.{i}.0", "", ["qol"], [], 40_000 + i * 91_000, "", 1,
+            x.Title.Replace(" ", "") + (x.Kind == "script" ? ".modx" : ".zip"), "active", 120 / (i + 1), day.AddDays(-i * 3), day.AddDays(-i)))];
+    }
 }

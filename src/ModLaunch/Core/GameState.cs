@@ -6,9 +6,10 @@ namespace ModLaunch.Core;
 /// <summary>One catalogue game as found on this computer: its folder, whether its loader is in, its mods.</summary>
 public sealed class GameState(GameDef def)
 {
-    public GameDef Def { get; } = def;
-    public string? Path { get; private set; }
-    public Detect Status { get; private set; } = Detect.NotFound;
+    public GameState() : this(null!) { }
+    public GameDef Def { get; init; } = def;
+    public string? Path { get; set; }
+    public Detect Status { get; set; } = Detect.NotFound;
     /// <summary>The mods ModLaunch manages for it; null while the game is not found.</summary>
     public ModRegistry? Registry { get; private set; }
     public bool LoaderInstalled { get; private set; }

@@ -11,6 +11,9 @@ namespace ModLaunch.Creator;
 /// </summary>
 public static class Hub
 {
+    /// <summary>The tags a creation or listing may carry (hub.tag.* names them).</summary>
+    public static readonly string[] Tags = ["qol", "gameplay", "graphics", "ui", "sound", "economy", "multiplayer", "fun"];
+
     public static async Task<(string Uid, string Token, string Name)> Member()
     {
         if (!Firebase.Configured) throw new ServiceError("NOT_CONFIGURED");

@@ -6,13 +6,14 @@ using ModLaunch.Social;
 namespace ModLaunch.Views;
 
 /// <summary>The account: sign up or in (name, e-mail, password) and the service's answer when it says no; signed in,
-/// who you are, signing out, and the cloud sync of your setups.</summary>
+/// who you are, signing out, and the cloud sync of your setups; the wallet, your sales and (the owner's) commission.</summary>
 public sealed class AccountPage(string tab) : Page
 {
     bool _signUp;
     string _error = "";
     bool _busy;
     string _name = "", _email = "";
+    string _tab = tab;
 
     public override string Title => I18n.T("account.title");
 
@@ -20,8 +21,26 @@ public sealed class AccountPage(string tab) : Page
     {
         var root = new StackPanel { Spacing = 16, Margin = new Thickness(28, 8, 28, 34) }.Fit(720);
         if (!Firebase.Configured) root.Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("account.off"), "muted", wrap: true), 22));
-        else root.Children.Add(Account.SignedIn ? Profile() : Form());
+        else if (!Account.SignedIn) root.Children.Add(Form());
+        else
+        {
+            root.Children.Add(UiHelpers.TabBar([.. new[] { "profile", "wallet", "earnings", "commission" }.Where(t => t != "commission" || Account.Owner).Select(Tab)]));
+            root.Children.Add(_tab switch
+            {
+                "wallet" => new WalletPanel(),
+                "earnings" => MarketPage.Earnings(),
+                "commission" => new CommissionPanel(),
+                _ => Profile(),
+            });
+        }
         Content = new ScrollViewer { Content = root };
+    }
+
+    Button Tab(string id)
+    {
+        var b = UiHelpers.Button(I18n.T("acc.tab." + id), () => { _tab = id; Build(); }, "tab");
+        if (_tab == id) b.Classes.Add("active");
+        return b;
     }
 
     Control Form()

@@ -29,6 +29,8 @@ public static class Actions
             if (cleanBoot || CleanBoot.On) CleanBoot.Run(g, quiet);
             if (!skipPilot && Autopilot.BeforePlay) await Pilot(g);
             if (vanilla && g.Path is { } path) Vanilla.Park(g.Def, path, "play");
+            if (Inject.InjectMode && !vanilla && Inject.Prepare(g).Notes is { Count: > 0 } notes)
+                MainWindow.Current?.Toast(string.Join("\n", notes), true);
             try { Launcher.Start(g); }
             catch when (vanilla && Vanilla.Mode(g.Def.Id) == "play") { Vanilla.Unpark(g.Def); throw; }
             if (vanilla && Vanilla.Mode(g.Def.Id) == "play") UnparkOnExit(g);

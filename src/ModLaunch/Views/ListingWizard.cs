@@ -291,7 +291,8 @@ namespace ModLaunch.Views
 						Kind = kind, License = license, Game = gameIds[Math.Max(0, game.SelectedIndex)],
 						Price = Market.ParseMoney(price.Text)!.Value, Version = (version.Text ?? "").Trim(),
 						Preview = preview.Text ?? "", Tags = chosen.ToList(), Hidden = hidden.IsChecked == true, File = file,
-						Images = (images.Text ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()
+						Images = (images.Text ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+							.Where(u => Ads.HttpsUrl(u) != null).Take(6).ToList()
 					};
 					if (file != null)
 					{

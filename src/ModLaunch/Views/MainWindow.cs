@@ -28,6 +28,7 @@ public sealed class MainWindow : Window
         Entry("v14.steam.title", Icons.Layers, () => new SteamLibraryPage()),
         Entry("mc.title", Icons.Bricks, () => new MinecraftPage("")),
         Entry("v11.cm.title", "M17 21v-2a4 4 0 0 0-4-4H5a4 4 0 0 0-4 4v2 M9 11a4 4 0 1 0 0-8 4 4 0 0 0 0 8z M23 21v-2a4 4 0 0 0-3-3.87 M16 3.13a4 4 0 0 1 0 7.75", () => new CommunityPage("friends")),
+        Entry("v20.hub.market", "M6 2L3 6v14a2 2 0 0 0 2 2h14a2 2 0 0 0 2-2V6l-3-4z M3 6h18 M16 10a4 4 0 0 1-8 0", () => new MarketPage("store")),
         Entry("v10.ap.title", "M13 2L3 14h9l-1 8 10-12h-9l1-8z", () => new AutopilotPage()),
         Entry("h95.dl", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3", () => new DownloadsPage()),
         Entry("v12w.steam.title", "M12 22a10 10 0 1 0 0-20 10 10 0 0 0 0 20z M2 12h20 M12 2a15 15 0 0 1 0 20 15 15 0 0 1 0-20z", () => new SteamGamesPage()),
@@ -86,7 +87,10 @@ public sealed class MainWindow : Window
         Look.Changed += OnLook;
         AppState.Changed += OnState;
         Jobs.Finished += OnJob;
-        Closed += (_, _) => { Look.Changed -= OnLook; AppState.Changed -= OnState; Jobs.Finished -= OnJob; Minecraft.McHost.StopAll(); };
+        Features.Launcher.Exited += OnExit;
+        Closed += (_, _) => { Look.Changed -= OnLook; AppState.Changed -= OnState; Jobs.Finished -= OnJob; Features.Launcher.Exited -= OnExit; Minecraft.McHost.StopAll(); };
+        Inject.Recover();
+        Inject.Harden();
         if (Social.Account.SignedIn) CloudFlow.OnAccount();
         OnLook();
         Navigate(Rail[0].Make);
@@ -94,6 +98,12 @@ public sealed class MainWindow : Window
 
     /// <summary>A finished install may change the setup the cloud keeps.</summary>
     static void OnJob(Job _) => CloudFlow.PushSoon();
+
+    /// <summary>A game closed: what this session injected comes out once it has really stopped.</summary>
+    static void OnExit(string id, bool counted, long ms)
+    {
+        if (GameCatalog.ById(id) is { } def) _ = Inject.AfterExit(def, TimeSpan.FromMilliseconds(ms));
+    }
 
     /// <summary>The games changed, maybe from a background job: recompose on the UI thread.</summary>
     void OnState() => Dispatcher.UIThread.Post(OnLook);
