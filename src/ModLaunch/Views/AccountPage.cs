@@ -36,6 +36,13 @@ public sealed class AccountPage(string tab) : Page
         Content = new ScrollViewer { Content = root };
     }
 
+    /// <summary>Another account: the wallet and commission loaded for the last one go.</summary>
+    static void Switched()
+    {
+        WalletPanel.Reset();
+        CommissionPanel.Reset();
+    }
+
     Button Tab(string id)
     {
         var b = UiHelpers.Button(I18n.T("acc.tab." + id), () => { _tab = id; Build(); }, "tab");
@@ -60,6 +67,7 @@ public sealed class AccountPage(string tab) : Page
                 else await Account.SignIn(email.Text ?? "", password.Text ?? "");
                 _error = "";
                 CloudFlow.OnAccount();
+                Switched();
                 MainWindow.Current?.Toast(I18n.T("account.welcome", ("name", Account.Get().Name ?? "")));
             }
             catch (ServiceError e) { _error = I18n.Has("account.err." + e.Code) ? I18n.T("account.err." + e.Code) : Firebase.Explain("account", e); }
@@ -83,7 +91,7 @@ public sealed class AccountPage(string tab) : Page
         return UiHelpers.Col(16,
             UiHelpers.Card(UiHelpers.Col(8,
                 UiHelpers.Text(me.Name ?? "", "h2"), UiHelpers.Text(me.Email ?? "", "muted"),
-                UiHelpers.Button(I18n.T("account.signOut"), () => { Account.SignOut(); Build(); }, "ghost")), 22),
+                UiHelpers.Button(I18n.T("account.signOut"), () => { Account.SignOut(); Switched(); Build(); }, "ghost")), 22),
             UiHelpers.Card(UiHelpers.Col(10,
                 UiHelpers.Row(10, sync, UiHelpers.Col(2, UiHelpers.Text(I18n.T("account.cloud"), "h3"), UiHelpers.Text(I18n.T("account.cloud.hint"), "small muted", wrap: true))),
                 UiHelpers.Text(last, "small muted"),
