@@ -595,6 +595,13 @@ public static class BackupPanel
                 return;
             }
         }
+        else if (Environment.ProcessPath is { } self)
+        {
+            // Elsewhere it starts straight away, with this one's arguments ("dotnet" needs the program's dll too).
+            var args = Environment.GetCommandLineArgs();
+            try { Process.Start(self, Path.GetFileNameWithoutExtension(self) == "dotnet" ? args : args.Skip(1)); }
+            catch (System.ComponentModel.Win32Exception) { MainWindow.Current?.Toast(I18n.T("v11.bk.restart.manual"), true); return; }
+        }
 
         MainWindow.Current?.Quit();
     }
@@ -664,6 +671,7 @@ public static class BackupPanel
             MakeTarget("cloud", "cloud", false),
         };
         Demo();
+        var lang = I18n.Lang;
 
         try
         {
@@ -728,6 +736,7 @@ public static class BackupPanel
         finally
         {
             OneClickBackup.DemoTargets = null;
+            I18n.Set(lang);
             _shown = null;
             Settings.Data.Remove("bkDest");
             Settings.Data.Remove("bkLast");
