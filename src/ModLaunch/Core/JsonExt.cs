@@ -15,6 +15,7 @@ public static class JsonExt
     public static long Long(this JsonNode? n, string key, long fallback = 0) =>
         n is JsonObject o && o[key] is JsonValue v
             ? v.TryGetValue<long>(out var l) ? l
+            : v.TryGetValue<int>(out var i) ? i
             : v.TryGetValue<double>(out var d) ? (long)d
             : v.TryGetValue<string>(out var s) && long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out l) ? l
             : fallback

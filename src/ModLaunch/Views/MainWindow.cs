@@ -30,6 +30,7 @@ public sealed class MainWindow : Window
         Entry("v11.cm.title", "M17 21v-2a4 4 0 0 0-4-4H5a4 4 0 0 0-4 4v2 M9 11a4 4 0 1 0 0-8 4 4 0 0 0 0 8z M23 21v-2a4 4 0 0 0-3-3.87 M16 3.13a4 4 0 0 1 0 7.75", () => new CommunityPage("friends")),
         Entry("v20.hub.market", "M6 2L3 6v14a2 2 0 0 0 2 2h14a2 2 0 0 0 2-2V6l-3-4z M3 6h18 M16 10a4 4 0 0 1-8 0", () => new MarketPage("store")),
         Entry("v10.ap.title", "M13 2L3 14h9l-1 8 10-12h-9l1-8z", () => new AutopilotPage()),
+        Entry("v98.nav.ai", "M12 3l1.9 5.8L20 11l-6.1 2.2L12 19l-1.9-5.8L4 11l6.1-2.2z", () => new AiBuildsPage("create")),
         Entry("h95.dl", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3", () => new DownloadsPage()),
         Entry("v12w.steam.title", "M12 22a10 10 0 1 0 0-20 10 10 0 0 0 0 20z M2 12h20 M12 2a15 15 0 0 1 0 20 15 15 0 0 1 0-20z", () => new SteamGamesPage()),
         Entry("settings.title", "M12 15a3 3 0 1 0 0-6 3 3 0 0 0 0 6z M19.4 15a1.7 1.7 0 0 0 .3 1.8l.1.1a2 2 0 1 1-2.8 2.8l-.1-.1a1.7 1.7 0 0 0-1.8-.3 1.7 1.7 0 0 0-1 1.5V21a2 2 0 1 1-4 0v-.1a1.7 1.7 0 0 0-1.1-1.5 1.7 1.7 0 0 0-1.8.3l-.1.1a2 2 0 1 1-2.8-2.8l.1-.1a1.7 1.7 0 0 0 .3-1.8 1.7 1.7 0 0 0-1.5-1H3a2 2 0 1 1 0-4h.1a1.7 1.7 0 0 0 1.5-1.1 1.7 1.7 0 0 0-.3-1.8l-.1-.1a2 2 0 1 1 2.8-2.8l.1.1a1.7 1.7 0 0 0 1.8.3H9a1.7 1.7 0 0 0 1-1.5V3a2 2 0 1 1 4 0v.1a1.7 1.7 0 0 0 1 1.5 1.7 1.7 0 0 0 1.8-.3l.1-.1a2 2 0 1 1 2.8 2.8l-.1.1a1.7 1.7 0 0 0-.3 1.8V9a1.7 1.7 0 0 0 1.5 1H21a2 2 0 1 1 0 4h-.1a1.7 1.7 0 0 0-1.5 1z",
@@ -40,6 +41,7 @@ public sealed class MainWindow : Window
     static (string, string, Type, Func<Page>) Entry<T>(string title, string icon, Func<T> make) where T : Page => (title, icon, typeof(T), make);
 
     readonly StackPanel _rail = new() { Spacing = 4, Margin = new Thickness(10, 14) };
+    readonly Border _foot = new() { Margin = new Thickness(10, 0, 10, 14) };
     readonly ContentControl _host = new();
     readonly TextBlock _title = new() { FontSize = 20, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center };
     readonly TextBox _search = new() { Width = 300, VerticalAlignment = VerticalAlignment.Center };
@@ -62,7 +64,8 @@ public sealed class MainWindow : Window
         _search.TextChanged += (_, _) => CurrentPage?.Search(_search.Text ?? "");
 
         var main = new DockPanel();
-        var rail = new Border { Background = UiHelpers.Res("Rail"), BorderBrush = UiHelpers.Res("Line"), BorderThickness = new Thickness(0, 0, 1, 0), Child = _rail, Width = 200 };
+        var rail = new Border { Background = UiHelpers.Res("Rail"), BorderBrush = UiHelpers.Res("Line"), BorderThickness = new Thickness(0, 0, 1, 0), Child = new DockPanel { Children = { _foot, _rail } }, Width = 200 };
+        DockPanel.SetDock(_foot, Dock.Bottom);
         DockPanel.SetDock(rail, Dock.Left);
         DockPanel.SetDock(top, Dock.Top);
         main.Children.Add(rail);
@@ -94,6 +97,7 @@ public sealed class MainWindow : Window
         if (Social.Account.SignedIn) CloudFlow.OnAccount();
         OnLook();
         Navigate(Rail[0].Make);
+        ProfilePage.AnnounceNew();
     }
 
     /// <summary>A finished install may change the setup the cloud keeps.</summary>
@@ -103,6 +107,7 @@ public sealed class MainWindow : Window
     static void OnExit(string id, bool counted, long ms)
     {
         if (GameCatalog.ById(id) is { } def) _ = Inject.AfterExit(def, TimeSpan.FromMilliseconds(ms));
+        Dispatcher.UIThread.Post(ProfilePage.AnnounceNew);
     }
 
     /// <summary>The games changed, maybe from a background job: recompose on the UI thread.</summary>
@@ -156,6 +161,7 @@ public sealed class MainWindow : Window
     {
         var page = make();
         page.Build();
+        page.Shown = true;
         CurrentPage = page;
         _host.Content = page;
         _search.Text = "";
@@ -176,6 +182,17 @@ public sealed class MainWindow : Window
             if (type == page.GetType()) b.Classes.Add("active");
             _rail.Children.Add(b);
         }
+        RefreshAccount();
+    }
+
+    /// <summary>The rail's foot: the avatar in the frame worn and the name, opening the profile.</summary>
+    public void RefreshAccount()
+    {
+        var name = ProfileKit.PlayerName();
+        var who = UiHelpers.Row(10, ProfileKit.Avatar(name, 34), UiHelpers.Text(name, "h3"));
+        who.Children[1].VerticalAlignment = VerticalAlignment.Center;
+        StoreKit.OnClick(who, () => Navigate(() => new ProfilePage("achievements")));
+        _foot.Child = who;
     }
 
     /// <summary>The catalogue's games, found ones first, the last played first among them.</summary>
@@ -194,7 +211,7 @@ public sealed class MainWindow : Window
         {
             Background = UiHelpers.Res("Surface3"), BorderBrush = UiHelpers.Res(error ? "Bad" : "Line"), BorderThickness = new Thickness(1),
             CornerRadius = Look.CornerRadius, Padding = new Thickness(14, 10), MaxWidth = 420,
-            Child = UiHelpers.Row(10, UiHelpers.Dot(UiHelpers.Res(error ? "Bad" : "Good"), 8), UiHelpers.Text(text, "", null, null, true))
+            Child = new DockPanel { Children = { new Border { Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center, Child = UiHelpers.Dot(UiHelpers.Res(error ? "Bad" : "Good"), 8) }, UiHelpers.Text(text, "", null, null, true) } }
         };
         _toasts.Children.Add(t);
         DispatcherTimer.RunOnce(() => _toasts.Children.Remove(t), TimeSpan.FromSeconds(error ? 6 : 3.5));

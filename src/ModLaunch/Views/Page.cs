@@ -15,5 +15,8 @@ public abstract class Page : UserControl
 
     public virtual void Search(string text) { }
 
+    /// <summary>Set once the window has shown the page's first Build; later Builds are redraws.</summary>
+    public bool Shown { get; set; }
+
     public abstract void Build();
 }

@@ -139,7 +139,7 @@ public static class ProfileKit
         var (fam, arg) = Cosmetics.Split(id);
         var (bg, fg) = fam switch
         {
-            "master" => (Grad("#FFE08A", "#E0A21B"), (IBrush)UiHelpers.Hex("#2A1A00")),
+            "master" => ((IBrush)Grad("#FFE08A", "#E0A21B"), (IBrush)UiHelpers.Hex("#2A1A00")),
             "game" => (Grad(GameAccent(arg), Lighter(GameAccent(arg))), Brushes.White),
             "newbie" => ((IBrush)new SolidColorBrush(Color.FromArgb(46, 255, 255, 255)), Brushes.White),
             "opener" => (Grad("#2A2140", "#7B5CFF"), Brushes.White),
