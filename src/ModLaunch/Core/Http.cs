@@ -78,11 +78,17 @@ public static class Http
                 .Where(p => p.Length == 2 && Uri.IsWellFormedUriString(p[1], UriKind.Absolute))
                 .ToDictionary(p => p[0], p => new Uri(p[1]), StringComparer.OrdinalIgnoreCase);
 
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             if (request.RequestUri is { } u && Parse(Environment.GetEnvironmentVariable("MODLAUNCH_HOSTS")).TryGetValue(u.Host, out var to))
                 request.RequestUri = new UriBuilder(u) { Scheme = to.Scheme, Host = to.Host, Port = to.Port }.Uri;
-            return base.SendAsync(request, ct);
+            try
+            {
+                var answer = await base.SendAsync(request, ct);
+                Offline.Set(false);
+                return answer;
+            }
+            catch (HttpRequestException) { Offline.Set(true); throw; }
         }
     }
 }

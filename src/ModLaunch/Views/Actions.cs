@@ -24,22 +24,43 @@ public static class Actions
             MinecraftPage.Play(Minecraft.Mc.Active);                 // a build, through the Minecraft Launcher
             return;
         }
+        var clean = cleanBoot || CleanBoot.On;
+        var pilot = !skipPilot && Autopilot.BeforePlay;
+        var screen = MainWindow.Current?.ShowLaunch(g, LaunchScreen.StepsFor(vanilla, clean, pilot));
+        var step = 0;
+        void Next() { screen?.SetStep(step, LaunchScreen.State.Done, null); screen?.SetStep(++step, LaunchScreen.State.Working, null); }
         try
         {
-            if (cleanBoot || CleanBoot.On) CleanBoot.Run(g, quiet);
-            if (!skipPilot && Autopilot.BeforePlay) await Pilot(g);
-            if (vanilla && g.Path is { } path) Vanilla.Park(g.Def, path, "play");
-            if (Inject.InjectMode && !vanilla && Inject.Prepare(g).Notes is { Count: > 0 } notes)
-                MainWindow.Current?.Toast(string.Join("\n", notes), true);
+            screen?.SetStep(0, LaunchScreen.State.Working, null);
+            if (g.Path is null) throw new InvalidOperationException(I18n.T("games.notFound"));
+            Next();
+            if (clean) { CleanBoot.Run(g, quiet); Next(); }
+            if (pilot) { await Pilot(g); Next(); }
+            if (vanilla) { if (g.Path is { } path) Vanilla.Park(g.Def, path, "play"); Next(); }
+            else if (Inject.InjectMode)
+            {
+                if (Inject.Prepare(g).Notes is { Count: > 0 } notes) MainWindow.Current?.Toast(string.Join("\n", notes), true);
+                Next();
+            }
             try { Launcher.Start(g); }
             catch when (vanilla && Vanilla.Mode(g.Def.Id) == "play") { Vanilla.Unpark(g.Def); throw; }
             if (vanilla && Vanilla.Mode(g.Def.Id) == "play") UnparkOnExit(g);
+            screen?.Running();
             if (!quiet) MainWindow.Current?.Toast(I18n.T(vanilla ? "games.startedVanilla" : "games.started", ("game", g.Def.Name)));
+            HideLaunchSoon(screen, 1.2);
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
+            screen?.SetStep(step, LaunchScreen.State.Failed, e.Message);
+            HideLaunchSoon(screen, 4);
             MainWindow.Current?.Toast(e.Message, true);
         }
+    }
+
+    /// <summary>The launch screen stays a moment so its last state can be read.</summary>
+    static void HideLaunchSoon(LaunchScreen? screen, double seconds)
+    {
+        if (screen is not null) DispatcherTimer.RunOnce(() => MainWindow.Current?.HideLaunch(screen), TimeSpan.FromSeconds(seconds));
     }
 
     /// <summary>The loader comes back when this session of the game ends.</summary>

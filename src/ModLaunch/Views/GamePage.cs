@@ -95,7 +95,18 @@ public sealed class GamePage : Page
             Add(UiHelpers.Button(I18n.T("games.openFolder"), () => Actions.OpenFolder(g.Path!), "ghost",
                 "M22 19a2 2 0 0 1-2 2H4a2 2 0 0 1-2-2V5a2 2 0 0 1 2-2h5l2 3h9a2 2 0 0 1 2 2z"));
         }
-        else Add(UiHelpers.Button(I18n.T("addgame.title"), () => MainWindow.Current?.Navigate(() => new AddGamePage(g.Def.Name)), "primary", Icons.Plus));
+        else if (GetGame.IsWatching(gameId))
+        {
+            Add(UiHelpers.Row(10, new ProgressBar { IsIndeterminate = true, Width = 120, VerticalAlignment = VerticalAlignment.Center },
+                UiHelpers.Text(I18n.T("getgame.waiting", ("game", g.Def.Name)), "muted")));
+            Add(UiHelpers.Button(I18n.T("getgame.stop"), () => { GetGame.StopWatching(gameId); Build(); }, "ghost"));
+        }
+        else
+        {
+            if (g.Def.SteamAppId > 0)
+                Add(UiHelpers.Button(I18n.T("getgame.get"), () => { GetGame.Watch(g); Build(); }, "primary", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3"));
+            Add(UiHelpers.Button(I18n.T("addgame.title"), () => MainWindow.Current?.Navigate(() => new AddGamePage(g.Def.Name)), g.Def.SteamAppId > 0 ? "" : "primary", Icons.Plus));
+        }
 
         var play = PlayTime.Get(gameId);
         var stats = UiHelpers.Row(34,

@@ -47,6 +47,9 @@ public sealed class MainWindow : Window
     readonly TextBox _search = new() { Width = 300, VerticalAlignment = VerticalAlignment.Center };
     readonly StackPanel _toasts = new() { Spacing = 8, Margin = new Thickness(20), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
     readonly Panel _dialogLayer = new() { IsVisible = false };
+    readonly Panel _launchLayer = new();
+    readonly Panel _accountLayer = new() { IsVisible = false };
+    readonly Border _aside = new() { Width = 260, IsVisible = false, BorderThickness = new Thickness(1, 0, 0, 0), Padding = new Thickness(16) };
     readonly Border _backdrop = new() { IsHitTestVisible = false };
     readonly LayoutTransformControl _scaled = new();
     public Page? CurrentPage { get; private set; }
@@ -68,7 +71,9 @@ public sealed class MainWindow : Window
         DockPanel.SetDock(_foot, Dock.Bottom);
         DockPanel.SetDock(rail, Dock.Left);
         DockPanel.SetDock(top, Dock.Top);
+        DockPanel.SetDock(_aside, Dock.Right);
         main.Children.Add(rail);
+        main.Children.Add(_aside);
         main.Children.Add(top);
         main.Children.Add(_host);
         _scaled.Child = main;
@@ -80,6 +85,8 @@ public sealed class MainWindow : Window
                 new Border { Background = UiHelpers.Res("Bg") },
                 _backdrop,
                 _scaled,
+                _launchLayer,
+                _accountLayer,
                 _toasts,
                 _dialogLayer,
                 new ScreenFx(),
@@ -98,6 +105,7 @@ public sealed class MainWindow : Window
         OnLook();
         Navigate(Rail[0].Make);
         ProfilePage.AnnounceNew();
+        WhatsNew.OnStart();
     }
 
     /// <summary>A finished install may change the setup the cloud keeps.</summary>
@@ -185,14 +193,79 @@ public sealed class MainWindow : Window
         RefreshAccount();
     }
 
-    /// <summary>The rail's foot: the avatar in the frame worn and the name, opening the profile.</summary>
+    /// <summary>The rail's foot: the avatar in the frame worn and the name, opening the profile; the account menu and the
+    /// side panel beside them.</summary>
     public void RefreshAccount()
     {
         var name = ProfileKit.PlayerName();
-        var who = UiHelpers.Row(10, ProfileKit.Avatar(name, 34), UiHelpers.Text(name, "h3"));
-        who.Children[1].VerticalAlignment = VerticalAlignment.Center;
+        var who = UiHelpers.Row(10, ProfileKit.Avatar(name, 34), new TextBlock { Text = name, FontWeight = FontWeight.SemiBold, MaxWidth = 90,
+            TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center });
         StoreKit.OnClick(who, () => Navigate(() => new ProfilePage("achievements")));
-        _foot.Child = who;
+        var menu = UiHelpers.Button("", OpenAccountPanel, "icon ghost", "M6 9l6 6 6-6", I18n.T("aside.account"));
+        var aside = UiHelpers.Button("", ToggleAside, "icon ghost", "M3 3h18v18H3z M15 3v18", I18n.T("aside.toggle"));
+        var foot = new DockPanel();
+        DockPanel.SetDock(aside, Dock.Right);
+        DockPanel.SetDock(menu, Dock.Right);
+        foot.Children.Add(aside);
+        foot.Children.Add(menu);
+        foot.Children.Add(who);
+        _foot.Child = foot;
+        if (_aside.IsVisible) _aside.Child = Aside();
+    }
+
+    /// <summary>The account menu over the rail's foot: the profile, the account, signing in or out.</summary>
+    public void OpenAccountPanel()
+    {
+        Button Item(string key, string icon, Action go) =>
+            UiHelpers.Button(I18n.T(key), () => { CloseAccountPanel(); go(); }, "rail", icon);
+        var signedIn = Social.Account.SignedIn;
+        var card = UiHelpers.Card(UiHelpers.Col(2,
+            Item("v99.profile", Icons.Trophy, () => Navigate(() => new ProfilePage("achievements"))),
+            Item("account.title", "M20 21v-2a4 4 0 0 0-4-4H8a4 4 0 0 0-4 4v2 M12 11a4 4 0 1 0 0-8 4 4 0 0 0 0 8z", () => Navigate(() => new AccountPage("profile"))),
+            signedIn
+                ? Item("account.signOut", "M9 21H5a2 2 0 0 1-2-2V5a2 2 0 0 1 2-2h4 M16 17l5-5-5-5 M21 12H9", () => { Social.Account.SignOut(); RefreshAccount(); CurrentPage?.Build(); })
+                : Item("aside.login", "M15 3h4a2 2 0 0 1 2 2v14a2 2 0 0 1-2 2h-4 M10 17l5-5-5-5 M15 12H3", () => Navigate(() => new AccountPage("profile")))), 8);
+        card.Width = 220;
+        card.Background = UiHelpers.Res("Surface");
+        card.HorizontalAlignment = HorizontalAlignment.Left;
+        card.VerticalAlignment = VerticalAlignment.Bottom;
+        card.Margin = new Thickness(12, 0, 0, 64);
+        var shade = new Border { Background = Brushes.Transparent };
+        shade.PointerPressed += (_, _) => CloseAccountPanel();
+        _accountLayer.Children.Clear();
+        _accountLayer.Children.Add(shade);
+        _accountLayer.Children.Add(card);
+        _accountLayer.IsVisible = true;
+    }
+
+    public void CloseAccountPanel()
+    {
+        _accountLayer.IsVisible = false;
+        _accountLayer.Children.Clear();
+    }
+
+    /// <summary>The side panel at the window's right edge: who is signed in (or signing in) and the friends online.</summary>
+    public void ToggleAside()
+    {
+        _aside.IsVisible = !_aside.IsVisible;
+        _aside.Background = UiHelpers.Res("Rail");
+        _aside.BorderBrush = UiHelpers.Res("Line");
+        _aside.Child = _aside.IsVisible ? Aside() : null;
+    }
+
+    static Control Aside()
+    {
+        var name = ProfileKit.PlayerName();
+        var col = UiHelpers.Col(12, UiHelpers.Row(10, ProfileKit.Avatar(name, 40), UiHelpers.Col(2, UiHelpers.Text(name, "h3"), ProfileKit.Title(null, 11))));
+        if (!Social.Account.SignedIn)
+            col.Children.Add(UiHelpers.Button(I18n.T("aside.login"), () => Current?.Navigate(() => new AccountPage("profile")), "primary"));
+        var online = Social.Friends.View().Friends.Where(f => f.State != "offline").ToList();
+        col.Children.Add(Tags2.Eyebrow(I18n.T("aside.online", ("n", online.Count)), UiHelpers.Res("Muted")));
+        if (online.Count == 0) col.Children.Add(UiHelpers.Text(I18n.T("aside.none"), "small muted", wrap: true));
+        foreach (var f in online)
+            col.Children.Add(UiHelpers.Row(8, UiHelpers.Dot(UiHelpers.Res(f.State == "playing" ? "Brand2" : "Good"), 8),
+                UiHelpers.Col(1, UiHelpers.Text(f.Name, ""), UiHelpers.Text(f.State == "playing" ? f.GameName : I18n.T("aside.onlineNow"), "small muted"))));
+        return col;
     }
 
     /// <summary>The catalogue's games, found ones first, the last played first among them.</summary>
@@ -240,6 +313,21 @@ public sealed class MainWindow : Window
     {
         _dialogLayer.IsVisible = false;
         _dialogLayer.Children.Clear();
+    }
+
+    /// <summary>The launch screen for this game over the window, with these steps (by default those of a plain Play).</summary>
+    public LaunchScreen ShowLaunch(GameState g, IEnumerable<string>? steps = null)
+    {
+        var screen = new LaunchScreen(g, steps ?? LaunchScreen.StepsFor(false, CleanBoot.On, Autopilot.BeforePlay));
+        _launchLayer.Children.Clear();
+        _launchLayer.Children.Add(screen);
+        return screen;
+    }
+
+    /// <summary>Takes the launch screen away; given one, only if it is still that one.</summary>
+    public void HideLaunch(LaunchScreen? screen = null)
+    {
+        if (screen is null || _launchLayer.Children.Contains(screen)) _launchLayer.Children.Clear();
     }
 
     public void Quit()
