@@ -52,6 +52,7 @@ public static class Program
     {
         Demo = Screenshot = true;
         Directory.CreateDirectory(outDir);
+        if (!AppState.Games.Any(g => g.Status == Detect.Found)) Core.Demo.Games();   // a data folder of its own: the demo's games
         AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .WithInterFont().SetupWithoutStarting();
         var window = new MainWindow();

@@ -81,4 +81,31 @@ public static partial class Demo
             x.Price, i % 3 == 2 ? "open" : "personal", $"1.{i}.0", "", ["qol"], [], 40_000 + i * 91_000, "", 1,
             x.Title.Replace(" ", "") + (x.Kind == "script" ? ".modx" : ".zip"), "active", 120 / (i + 1), day.AddDays(-i * 3), day.AddDays(-i)))];
     }
+
+    /// <summary>Four catalogue games in folders of the data folder, each with its loader, six mods and play sessions: the
+    /// found games the shots show.</summary>
+    public static void Games()
+    {
+        var today = DateTime.UtcNow.Date;
+        foreach (var (id, hours) in new[] { ("subnautica", 46), ("valheim", 31), ("stardew-valley", 120), ("lethal-company", 9) })
+        {
+            var g = AppState.Game(id);
+            var dir = Path.Combine(Paths.DataDir, "demo-games", id);
+            var loader = Path.Combine(dir, g.Def.LoaderFile.Replace("*", ""));
+            Directory.CreateDirectory(Path.GetDirectoryName(loader)!);
+            File.WriteAllText(loader, "");
+            g.SetPath(dir);
+            foreach (var m in All(g.Def).Take(6))
+            {
+                Directory.CreateDirectory(Path.Combine(g.Registry!.ModsDir, m.Id));
+                g.Registry.Put(new System.Text.Json.Nodes.JsonObject
+                {
+                    ["id"] = m.Id, ["rel"] = m.Id, ["name"] = m.Name, ["version"] = m.Version, ["source"] = "demo", ["enabled"] = true,
+                });
+            }
+            for (int i = 0; i < 5; i++) Features.PlayTime.Add(id, today.AddDays(-i * 3 - hours % 5).AddHours(18), hours * 3_600_000L / 5);
+            g.Refresh();
+        }
+        AppState.Notify();
+    }
 }
