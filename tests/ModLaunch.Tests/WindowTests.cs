@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using ModLaunch.Core;
+using ModLaunch.Features;
 using ModLaunch.Views;
 using Xunit;
 
@@ -19,7 +20,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public void PlayShowsItsStepsThenTheRunningGameOrWhereItFailed()
+    public async Task PlayShowsItsStepsThenTheRunningGameOrWhereItFailed()
     {
         if (OperatingSystem.IsWindows()) return;
         var g = AppState.Game("stardew-valley");
@@ -47,7 +48,13 @@ public class WindowTests
             Assert.Contains(I18n.T("games.notFound"), Texts(screen));
             Assert.DoesNotContain(I18n.T("launch.running", ("game", g.Def.Name)), Texts(screen));
         }
-        finally { g.SetPath(null); w.Close(); }
+        finally
+        {
+            Launcher.Stop(g.Def.Id);
+            for (var i = 0; i < 50 && Launcher.IsRunning(g.Def.Id); i++) await Task.Delay(100);
+            g.SetPath(null);
+            w.Close();
+        }
     }
 
     [AvaloniaFact]

@@ -98,7 +98,7 @@ public sealed class MainWindow : Window
         AppState.Changed += OnState;
         Jobs.Finished += OnJob;
         Features.Launcher.Exited += OnExit;
-        Closed += (_, _) => { Look.Changed -= OnLook; AppState.Changed -= OnState; Jobs.Finished -= OnJob; Features.Launcher.Exited -= OnExit; Minecraft.McHost.StopAll(); };
+        Closed += (_, _) => { if (Current == this) Current = null; Look.Changed -= OnLook; AppState.Changed -= OnState; Jobs.Finished -= OnJob; Features.Launcher.Exited -= OnExit; Minecraft.McHost.StopAll(); };
         Inject.Recover();
         Inject.Harden();
         if (Social.Account.SignedIn) CloudFlow.OnAccount();
