@@ -5,7 +5,7 @@ using ModLaunch.Core;
 namespace ModLaunch.Features;
 
 /// <summary>Play sessions, recorded from the Launcher's exits, per game in DataDir/playtime.json:
-/// {"game": {"ms", "sessions", "last"}}.</summary>
+/// {"game": {"ms", "sessions", "last", "days"}}.</summary>
 public static class PlayTime
 {
     static readonly JsonFile File = new(Path.Combine(Paths.DataDir, "playtime.json"), () => []);
@@ -32,8 +32,25 @@ public static class PlayTime
             o["ms"] = o.Long("ms") + ms;
             o["sessions"] = o.Long("sessions") + 1;
             o["last"] = started.AddMilliseconds(ms).ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
+            var days = o.Arr("days");
+            if (days.All(d => d?.ToString() != Day(started))) days.Add(Day(started));
+            while (days.Count > 60) days.RemoveAt(0);
             File.Save();
         }
+    }
+
+    static string Day(DateTime at) => at.ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+    /// <summary>Days in a row with a game played, up to today (or yesterday while today has none yet).</summary>
+    public static int Streak()
+    {
+        HashSet<string> days;
+        lock (File) days = [.. File.Data.Select(kv => (kv.Value as JsonObject)?["days"]).OfType<JsonArray>().SelectMany(a => a).Select(d => d?.ToString() ?? "")];
+        var at = DateTime.Now;
+        if (!days.Contains(Day(at))) at = at.AddDays(-1);
+        var n = 0;
+        while (days.Contains(Day(at.AddDays(-n)))) n++;
+        return n;
     }
 
     /// <summary>"2 h 05 min", "40 min", "&lt; 1 min" (in Russian: ч, мин).</summary>
