@@ -27,9 +27,6 @@ public sealed partial class HomePage
     /// <summary>Kinds whose picture fills the card: the caption sits on the art.</summary>
     static readonly string[] ArtKinds = ["continue", "game", "random"];
 
-    /// <summary>The level road's kinds (level, rewards) wait for RoadKit; the rest always show.</summary>
-    static bool Shows(string kind) => kind is not ("level" or "rewards");
-
     static string KindName(string kind) => I18n.T("v12w.kind." + kind);
 
     static string IconOf(string kind) => typeof(Icons).GetField(Widgets.Find(kind)?.Icon ?? "")?.GetValue(null) as string ?? Icons.Grid;
@@ -62,6 +59,8 @@ public sealed partial class HomePage
             "library" => Library(e, h),
             "attention" => Attention(big),
             "streak" => Streak(tint),
+            "level" => Level(tint),
+            "rewards" => Road(w),
             _ => Empty(KindName(e.Id)),
         };
         var panel = new DockPanel();
@@ -360,5 +359,35 @@ public sealed partial class HomePage
             UiHelpers.Text(n == 0 ? I18n.T("v12w.streak.none") : I18n.T("v12w.streak." + I18n.Plural(n, "one", "few", "many")), "small muted", wrap: true));
         col.VerticalAlignment = VerticalAlignment.Center;
         return col;
+    }
+
+    /// <summary>The level and what is left to the next one.</summary>
+    static Control Level(Color tint)
+    {
+        var (level, _, next) = Achievements.Level(Achievements.All());
+        var col = UiHelpers.Col(6, Tags2.Stat(level.ToString(), I18n.T("v12w.level"), new SolidColorBrush(tint), 34),
+            UiHelpers.Text(I18n.T("v98.level.next", ("n", next)), "tiny muted", wrap: true));
+        StoreKit.OnClick(col, () => Go(() => new ProfilePage("achievements")));
+        return col;
+    }
+
+    /// <summary>The level road: the level, Claim while the road gave rewards not seen yet, else the next ones ahead.</summary>
+    static Control Road(int w)
+    {
+        var (level, seen) = RoadKit.Now();
+        var side = UiHelpers.Col(8, Tags2.Stat(level.ToString(), I18n.T("v12w.level"), UiHelpers.Res("Brand2"), 30));
+        if (seen < level)
+            side.Children.Add(UiHelpers.Button(I18n.T("v12w.rewards.claim", ("n", LevelRoad.Fresh(level).Count)), () => { RoadKit.Claim(); Widgets.Notify(); }, "primary", Icons.Star));
+        var ahead = UiHelpers.Row(10);
+        foreach (var (at, r) in LevelRoad.Road.Where(x => x.Level > level).Take(Math.Max(1, w - 1) * 2))
+            ahead.Children.Add(UiHelpers.Col(4, new Viewbox { Height = 44, Child = ProfileKit.Preview(r, ProfileKit.PlayerName()) },
+                UiHelpers.Text(I18n.T("v16.road.locked", ("n", at)), "tiny muted")));
+        var row = new DockPanel();
+        side.Margin = new Thickness(0, 0, 16, 0);
+        DockPanel.SetDock(side, Dock.Left);
+        row.Children.Add(side);
+        row.Children.Add(ahead);
+        StoreKit.OnClick(ahead, () => Go(() => new ProfilePage("rewards")));
+        return row;
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class HomePage
     {
         var entries = Widgets.Entries();
         if (MainWindow.Current is not { } w || index >= entries.Count) return;
-        var e = index >= 0 ? entries[index] : Fresh(Widgets.Find(kind ?? "") ?? Widgets.Catalog.First(k => Shows(k.Id)));
+        var e = index >= 0 ? entries[index] : Fresh(Widgets.Find(kind ?? "") ?? Widgets.Catalog[0]);
         var opts = new Dictionary<string, string>(e.Opts);
         var preview = new Border { Width = 300, Height = 260 };
         var left = new StackPanel { Spacing = 14 };
@@ -85,7 +85,7 @@ public sealed partial class HomePage
     static Control Gallery(string picked, Action<Widgets.Kind> pick)
     {
         var tiles = new WrapPanel();
-        foreach (var k in Widgets.Catalog.Where(k => Shows(k.Id)))
+        foreach (var k in Widgets.Catalog)
         {
             var text = UiHelpers.Col(2, UiHelpers.Text(KindName(k.Id), "strong"), UiHelpers.Text(I18n.T("v12w.kind." + k.Id + ".d"), "tiny muted", wrap: true));
             var icon = UiHelpers.Icon(IconOf(k.Id), 20, UiHelpers.Res("Brand2"));

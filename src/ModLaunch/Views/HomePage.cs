@@ -21,8 +21,6 @@ public sealed partial class HomePage : Page
     Panel slide = new();
     StackPanel dots = new();
     StackPanel widgets = new();
-    /// <summary>The entry each card of the grid shows.</summary>
-    List<int> shown = [];
 
     public HomePage()
     {
@@ -177,11 +175,8 @@ public sealed partial class HomePage : Page
         widgets.Children.Clear();
         var entries = Widgets.Entries();
         var grid = new WidgetGrid { MinCell = Widgets.CellSize, Gap = Widgets.GapSize };
-        shown = [];
         for (var i = 0; i < entries.Count; i++)
         {
-            if (!Shows(entries[i].Id)) continue;
-            shown.Add(i);
             grid.Children.Add(editing ? Editable(grid, i, entries[i]) : Card(entries[i]));
             grid.Sizes.Add(entries[i].Size);
         }
@@ -242,7 +237,7 @@ public sealed partial class HomePage : Page
         {
             box.Opacity = 1;
             var to = grid.IndexAt(ev.GetPosition(grid));
-            if (to >= 0 && to < shown.Count && shown[to] != index) Widgets.MoveTo(index, shown[to]);
+            if (to >= 0 && to != index) Widgets.MoveTo(index, to);
         };
         return box;
     }
