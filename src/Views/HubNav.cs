@@ -333,7 +333,10 @@ public static class HubNav
             foreach (var (id, key) in ShopTabs)
             {
                 var tab = id;
-                var b = UiHelpers.Button(I18n.T(key), () => Open(tab, inPage), "hub-tab");
+                var label = I18n.T(key);
+                if (id == "wishlist" && MarketLocal.WishCount > 0)
+                    label += $"  {MarketLocal.WishCount}";
+                var b = UiHelpers.Button(label, () => Open(tab, inPage), "hub-tab");
                 if (current == id) b.Classes.Add("active");
                 children.Children.Add(b);
             }
@@ -343,8 +346,6 @@ public static class HubNav
             string moreLabel = here.Id is null
                 ? I18n.T("v13.hub.more")
                 : I18n.T(here.Key);
-            if (current == "wishlist" && MarketLocal.WishCount > 0)
-                moreLabel += $"  {MarketLocal.WishCount}";
             var more = UiHelpers.Button(moreLabel + "  ▾", () => { }, "hub-tab");
             if (here.Id is not null) more.Classes.Add("active");
             var menu = new Avalonia.Controls.MenuFlyout { Placement = Avalonia.Controls.PlacementMode.BottomEdgeAlignedLeft };

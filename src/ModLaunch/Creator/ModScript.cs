@@ -54,7 +54,7 @@ public static class ModScript
     }
 
     /// <summary>A note's text in the current language ("key|argument" fills {arg}).</summary>
-    static string Say(string note)
+    internal static string Say(string note)
     {
         var bar = note.IndexOf('|');
         return bar < 0 ? I18n.T(note) : I18n.T(note[..bar], ("arg", note[(bar + 1)..]));

@@ -33,6 +33,7 @@ public sealed class MainWindow : Window
         Entry("v98.nav.ai", "M12 3l1.9 5.8L20 11l-6.1 2.2L12 19l-1.9-5.8L4 11l6.1-2.2z", () => new AiBuildsPage("create")),
         Entry("h95.dl", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3", () => new DownloadsPage()),
         Entry("v12w.steam.title", "M12 22a10 10 0 1 0 0-20 10 10 0 0 0 0 20z M2 12h20 M12 2a15 15 0 0 1 0 20 15 15 0 0 1 0-20z", () => new SteamGamesPage()),
+        Entry("creator.title", "M12 2L2 7l10 5 10-5-10-5z M2 17l10 5 10-5 M2 12l10 5 10-5", () => new CreatorPage("home")),
         Entry("settings.title", "M12 15a3 3 0 1 0 0-6 3 3 0 0 0 0 6z M19.4 15a1.7 1.7 0 0 0 .3 1.8l.1.1a2 2 0 1 1-2.8 2.8l-.1-.1a1.7 1.7 0 0 0-1.8-.3 1.7 1.7 0 0 0-1 1.5V21a2 2 0 1 1-4 0v-.1a1.7 1.7 0 0 0-1.1-1.5 1.7 1.7 0 0 0-1.8.3l-.1.1a2 2 0 1 1-2.8-2.8l.1-.1a1.7 1.7 0 0 0 .3-1.8 1.7 1.7 0 0 0-1.5-1H3a2 2 0 1 1 0-4h.1a1.7 1.7 0 0 0 1.5-1.1 1.7 1.7 0 0 0-.3-1.8l-.1-.1a2 2 0 1 1 2.8-2.8l.1.1a1.7 1.7 0 0 0 1.8.3H9a1.7 1.7 0 0 0 1-1.5V3a2 2 0 1 1 4 0v.1a1.7 1.7 0 0 0 1 1.5 1.7 1.7 0 0 0 1.8-.3l.1-.1a2 2 0 1 1 2.8 2.8l-.1.1a1.7 1.7 0 0 0-.3 1.8V9a1.7 1.7 0 0 0 1.5 1H21a2 2 0 1 1 0 4h-.1a1.7 1.7 0 0 0-1.5 1z",
             () => new SettingsPage("look")),
         Entry("account.title", "M20 21v-2a4 4 0 0 0-4-4H8a4 4 0 0 0-4 4v2 M12 11a4 4 0 1 0 0-8 4 4 0 0 0 0 8z", () => new AccountPage("profile")),
@@ -86,7 +87,11 @@ public sealed class MainWindow : Window
             }
         };
         SmoothScroll.Attach(this);
-        KeyDown += (_, e) => { if (e.Key == Key.Escape && _dialogLayer.IsVisible) CloseDialog(); };
+        KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape && _dialogLayer.IsVisible) CloseDialog();
+            else if (e.Key == Key.K && e.KeyModifiers.HasFlag(KeyModifiers.Control)) { CommandPalette(); e.Handled = true; }
+        };
         Look.Changed += OnLook;
         AppState.Changed += OnState;
         Jobs.Finished += OnJob;
@@ -234,6 +239,46 @@ public sealed class MainWindow : Window
         _dialogLayer.Children.Add(new Border { Background = new SolidColorBrush(Color.FromArgb(150, 0, 0, 0)) });
         _dialogLayer.Children.Add(card);
         _dialogLayer.IsVisible = true;
+    }
+
+    /// <summary>Ctrl+K: one box that finds a page, a Creator Hub tab, a project or the quick backup by what it says.</summary>
+    public void CommandPalette()
+    {
+        var commands = new List<(string Text, string Icon, Action Run)>();
+        foreach (var (title, icon, _, make) in Rail) commands.Add((I18n.T(title), icon, () => Navigate(make)));
+        foreach (var (id, key, icon) in HubNav.Tabs) commands.Add(("Creator Hub · " + I18n.T(key), icon, () => HubNav.Open(id)));
+        foreach (var p in Creator.Projects.List())
+            commands.Add((I18n.T("cmd.project", ("name", p.Name)), Icons.Bricks, () => Navigate(() => new CreatorPage("mine", p.Id))));
+        foreach (var p in Creator.XProjects.List())
+            commands.Add((I18n.T("cmd.project", ("name", p.Name)), Icons.Bricks, () => Navigate(() => new XStudio(p.Id, "files", "problems"))));
+        commands.Add((I18n.T("cmd.backup"), "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12", BackupPanel.Quick));
+
+        var box = new TextBox { Watermark = I18n.T("cmd.hint") };
+        var list = UiHelpers.Col(2);
+        List<(string Text, string Icon, Action Run)> shown = [];
+        void Run((string Text, string Icon, Action Run) c) { CloseDialog(); c.Run(); }
+        void Fill()
+        {
+            var words = (box.Text ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            shown = [.. commands.Where(c => words.All(w => c.Text.Contains(w, StringComparison.CurrentCultureIgnoreCase))).Take(12)];
+            list.Children.Clear();
+            foreach (var c in shown)
+            {
+                var row = new Button
+                {
+                    Classes = { "ghost" }, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left,
+                    Content = UiHelpers.Row(10, UiHelpers.Icon(c.Icon, 15), new TextBlock { Text = c.Text }),
+                };
+                row.Click += (_, _) => Run(c);
+                list.Children.Add(row);
+            }
+            if (shown.Count == 0) list.Children.Add(UiHelpers.Text(I18n.T("cmd.none"), "muted"));
+        }
+        box.TextChanged += (_, _) => Fill();
+        box.KeyDown += (_, e) => { if (e.Key == Key.Enter && shown.Count > 0) Run(shown[0]); };
+        Fill();
+        Dialog(I18n.T("cmd.title"), UiHelpers.Col(10, box, new ScrollViewer { Content = list, MaxHeight = 420 }), 560);
+        Dispatcher.UIThread.Post(() => box.Focus());
     }
 
     public void CloseDialog()

@@ -585,8 +585,7 @@ public sealed partial class BlockCanvas : UserControl
             // Nowhere newer to go — the first hook, else a fresh start hook.
             if (at is null)
             {
-                var hook = _doc.Items.FirstOrDefault(x => x.Kind == "hook")
-                           ?? _doc.AddHook(_events().Contains("start") ? "start" : _events().FirstOrDefault() ?? "ready");
+                var hook = _doc.Items.FirstOrDefault(x => x.Kind == "hook") ?? _doc.AddHook(FirstEvent);
                 at = (hook.Body, hook.Body.Count);
             }
             var (list, i) = at.Value;
