@@ -254,9 +254,11 @@ public sealed class XStudio(string projectId, string section, string panel) : Pa
             targets.Children.Add(UiHelpers.Col(2, UiHelpers.Row(8, UiHelpers.Text(t.Title, "strong"), HubLook.MonoText("engine " + t.Id, 11)),
                 UiHelpers.Text(I18n.T("xs.docs.target", ("lang", Lang(t.Language)), ("events", string.Join(", ", t.Events))), "small muted", wrap: true)));
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 16 };
+        var left = UiHelpers.Card(fns, 16);
         var right = UiHelpers.Card(targets, 16);
+        left.VerticalAlignment = right.VerticalAlignment = VerticalAlignment.Top;
         Grid.SetColumn(right, 1);
-        grid.Children.Add(UiHelpers.Card(fns, 16));
+        grid.Children.Add(left);
         grid.Children.Add(right);
         return grid;
     }
