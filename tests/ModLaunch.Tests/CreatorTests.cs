@@ -138,6 +138,16 @@ public sealed class CreatorTests : IDisposable
         Assert.Contains(I18n.T("cr.line", ("n", line)), shown);
     }
 
+    [Fact]
+    public void TwoSavesInOneMillisecondKeepBothSnapshots()
+    {
+        var file = Path.Combine(DataDir.Temp(), "main.modx");
+        var at = new DateTime(2025, 5, 1, 12, 0, 0, 619, DateTimeKind.Utc);
+        XHistory.Snap(file, "a", at);
+        XHistory.Snap(file, "b", at.AddTicks(4000));                          // the same millisecond, a later tick
+        Assert.Equal(["b", "a"], XHistory.List(file).Select(XHistory.Read));
+    }
+
     [AvaloniaFact]
     public void PaletteSayAddsASayLine()
     {

@@ -51,6 +51,7 @@ public static class XHistory
             if (all.Count > 0 && File.ReadAllText(all[0].Path) == text) return;                       // newest already holds it
             var dir = Directory.CreateDirectory(Dir(file)).FullName;
             var when = (at ?? DateTime.UtcNow).ToUniversalTime();
+            when = when.AddTicks(-(when.Ticks % TimeSpan.TicksPerMillisecond));                   // as precise as its name
             if (all.Count > 0 && when <= all[0].At) when = all[0].At.AddMilliseconds(1);             // two quick saves, one name
             File.WriteAllText(Path.Combine(dir, when.ToString(Stamp, CultureInfo.InvariantCulture) + Path.GetExtension(file)), text);
             foreach (var old in List(file).Skip(Keep)) File.Delete(old.Path);                         // only the oldest go
