@@ -80,7 +80,25 @@ public partial class CreatorPage
             620, UiHelpers.Button(I18n.T("common.cancel"), w.CloseDialog, "ghost"), create);
     }
 
-    static Control Field(string label, Control input) => UiHelpers.Col(6, UiHelpers.Text(label, "small strong"), input);
+    internal static Control Field(string label, Control input) => UiHelpers.Col(6, UiHelpers.Text(label, "small strong"), input);
+
+    /// <summary>The project colours as swatches; a click picks one.</summary>
+    internal static Control ColorPick(string color, Action<string> picked)
+    {
+        var row = UiHelpers.Row(8);
+        void Fill()
+        {
+            row.Children.Clear();
+            foreach (var (c, hex) in XProjects.Colors)
+            {
+                var b = UiHelpers.Button("", () => { color = c; picked(c); Fill(); }, color == c ? "chip active" : "chip", null, c);
+                b.Content = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Background = UiHelpers.Hex(hex) };
+                row.Children.Add(b);
+            }
+        }
+        Fill();
+        return row;
+    }
 
     /// <summary>The templates made for the game, one of them picked.</summary>
     static Control TemplatePick(NewProjectState state, List<string> templates, Action changed)
@@ -185,18 +203,7 @@ public partial class CreatorPage
 
         var events = ModxDoc.Events.Select(e => new CheckBox { Content = I18n.T("v21.ev." + e), IsChecked = e == "start", Tag = e }).ToList();
         var color = XProjects.Colors[0].Name;
-        var colors = UiHelpers.Row(8);
-        void Colors()
-        {
-            colors.Children.Clear();
-            foreach (var (c, hex) in XProjects.Colors)
-            {
-                var b = UiHelpers.Button("", () => { color = c; Colors(); }, color == c ? "chip active" : "chip", null, c);
-                b.Content = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Background = UiHelpers.Hex(hex) };
-                colors.Children.Add(b);
-            }
-        }
-        Colors();
+        var colors = ColorPick(color, c => color = c);
 
         var error = UiHelpers.Text("", "small", null, UiHelpers.Res("Bad"), true);
         var create = UiHelpers.Button(I18n.T("xs.form.create"), () =>

@@ -25,8 +25,8 @@ public sealed class XStudio(string projectId, string section, string panel) : Pa
     string _panel = Panels.Contains(panel) ? panel : "problems";
     string? _text;
     string _vars = "gold = 100\nhealth = 80\nwave = 3\nstreak = 4";
-    List<string> _output = [];
-    List<Diag> _runErrors = [];
+    readonly List<string> _output = [];
+    readonly List<Diag> _errors = [];
     BridgeReport? _report;
     InjectResult? _injected;
     Border _panelBody = new();
@@ -108,11 +108,7 @@ public sealed class XStudio(string projectId, string section, string panel) : Pa
     /// <summary>main.modx to edit, and its history: each snapshot against the text now, and a way back to it.</summary>
     Control Files(XProject p)
     {
-        var box = new TextBox
-        {
-            Text = _text, AcceptsReturn = true, AcceptsTab = true, FontFamily = HubLook.Mono, FontSize = 13, MinHeight = 440,
-            TextWrapping = TextWrapping.NoWrap,
-        };
+        var box = CreatorPage.CodeBox(_text!, 440);
         box.TextChanged += (_, _) =>
         {
             _text = box.Text ?? "";
@@ -271,18 +267,7 @@ public sealed class XStudio(string projectId, string section, string panel) : Pa
         var author = new TextBox { Text = p.Author };
         var version = new TextBox { Text = p.Version, Width = 140, HorizontalAlignment = HorizontalAlignment.Left };
         var color = p.Color;
-        var colors = UiHelpers.Row(8);
-        void Colors()
-        {
-            colors.Children.Clear();
-            foreach (var (c, hex) in XProjects.Colors)
-            {
-                var b = UiHelpers.Button("", () => { color = c; Colors(); }, color == c ? "chip active" : "chip", null, c);
-                b.Content = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Background = UiHelpers.Hex(hex) };
-                colors.Children.Add(b);
-            }
-        }
-        Colors();
+        var colors = CreatorPage.ColorPick(color, c => color = c);
         var save = UiHelpers.Button(I18n.T("common.save"), () =>
         {
             p.Name = name.Text?.Trim() is { Length: > 0 } n ? n : p.Name;
@@ -301,11 +286,10 @@ public sealed class XStudio(string projectId, string section, string panel) : Pa
                 UiHelpers.Button(I18n.T("common.cancel"), w.CloseDialog, "ghost"),
                 UiHelpers.Button(I18n.T("cr.delete"), () => { w.CloseDialog(); XProjects.Delete(p); w.Navigate(() => new CreatorPage("home")); }, "primary"));
         }, "ghost", "M3 6h18 M19 6l-1 14a2 2 0 0 1-2 2H8a2 2 0 0 1-2-2L5 6 M10 11v6 M14 11v6");
-        static Control Field(string label, Control input) => UiHelpers.Col(6, UiHelpers.Text(label, "small strong"), input);
         return UiHelpers.Card(UiHelpers.Col(16,
-            Field(I18n.T("xs.form.name"), name), Field(I18n.T("xs.form.about"), about),
-            Field(I18n.T("xs.form.author"), author), Field(I18n.T("xs.form.version"), version),
-            Field(I18n.T("xs.form.color"), colors),
+            CreatorPage.Field(I18n.T("xs.form.name"), name), CreatorPage.Field(I18n.T("xs.form.about"), about),
+            CreatorPage.Field(I18n.T("xs.form.author"), author), CreatorPage.Field(I18n.T("xs.form.version"), version),
+            CreatorPage.Field(I18n.T("xs.form.color"), colors),
             HubLook.MonoText(Path.Combine(p.Dir, XProject.FileName), 11),
             UiHelpers.Row(8, save, delete)), 22).Fit(760);
     }
@@ -321,7 +305,7 @@ public sealed class XStudio(string projectId, string section, string panel) : Pa
         var doc = ModxDoc.Parse(_text!);
         _panelBody.Child = _panel switch
         {
-            "output" => Output(doc),
+            "output" => Output(),
             "code" => Code(p, doc),
             "inject" => InjectPanel(p, doc),
             _ => Problems(doc),
@@ -341,30 +325,12 @@ public sealed class XStudio(string projectId, string section, string panel) : Pa
     }
 
     /// <summary>The mod run on test values: what it said, the errors, and the game values after it.</summary>
-    Control Output(ModxDoc doc)
+    Control Output()
     {
-        var vars = new TextBox { Text = _vars, AcceptsReturn = true, FontFamily = HubLook.Mono, FontSize = 12, MinHeight = 90, Width = 260, VerticalAlignment = VerticalAlignment.Top };
+        var vars = CreatorPage.CodeBox(_vars, 90);
+        vars.Width = 260;
         vars.TextChanged += (_, _) => _vars = vars.Text ?? "";
-        var shown = UiHelpers.Col(3);
-        var run = UiHelpers.Button(I18n.T("cr.run"), () =>
-        {
-            var now = ModxDoc.Parse(_text!);
-            _runErrors = [.. now.Diags.Where(d => !d.Warning)];
-            var game = Sandbox.ParseVars(_vars, _runErrors);
-            var result = now.Ok ? Sandbox.Run(now, game) : null;
-            _output = result is null ? [] : [.. result.Output, .. game.Keys.Select(k => $"{k} = {Sandbox.Show(result.Vars.GetValueOrDefault(k))}")];
-            if (result is not null) _runErrors.AddRange(result.Errors);
-            Show();
-        }, "primary", "M6 3l14 9-14 9z");
-        void Show()
-        {
-            shown.Children.Clear();
-            if (_output.Count == 0 && _runErrors.Count == 0) shown.Children.Add(UiHelpers.Text(I18n.T("cr.console.hint"), "small muted", wrap: true));
-            foreach (var line in _output) shown.Children.Add(new SelectableTextBlock { Text = line, FontFamily = HubLook.Mono, FontSize = 12, TextWrapping = TextWrapping.Wrap });
-            foreach (var d in _runErrors)
-                shown.Children.Add(UiHelpers.Text(I18n.T("cr.line", ("n", d.Line)) + "  " + CreatorPage.LxMsg(d), "small", null, UiHelpers.Res(d.Warning ? "Warn" : "Bad"), true));
-        }
-        Show();
+        var (run, shown) = CreatorPage.TryOut(() => _text!, () => _vars, _output, _errors);
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 16 };
         Grid.SetColumn(shown, 1);
         grid.Children.Add(UiHelpers.Col(8, UiHelpers.Text(I18n.T("cr.console.vars"), "small strong"), vars, run));
