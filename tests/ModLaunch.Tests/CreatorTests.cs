@@ -16,23 +16,33 @@ namespace ModLaunch.Tests;
 
 /// <summary>The Creator Hub: the new-project dialog, the studio's history, problems, palette and inject, a test in the
 /// game to its verdict, the compiler's notes, the empty canvas, the command palette and the shop's wishlist tab.
-/// ModScript X projects live in the user's Documents, so every test here has a home of its own.</summary>
+/// ModScript X projects live in the user's Documents, so every test here has a home of its own; and every test runs
+/// signed out, so no window it opens asks a service for the account.</summary>
 public sealed class CreatorTests : IDisposable
 {
     readonly string? _home = Environment.GetEnvironmentVariable("HOME");
+    readonly System.Text.Json.Nodes.JsonNode? _account = Settings.Data["account"]?.DeepClone();
+    readonly List<Window> _windows = [];
 
     public CreatorTests()
     {
         var home = DataDir.Temp();
         Environment.SetEnvironmentVariable("HOME", home);
         Assert.StartsWith(home, XProjects.Root);
+        Settings.Data.Remove("account");
     }
 
-    public void Dispose() => Environment.SetEnvironmentVariable("HOME", _home);
+    public void Dispose()
+    {
+        foreach (var w in _windows) w.Close();                                  // a closed window stops following the launcher and jobs
+        Environment.SetEnvironmentVariable("HOME", _home);
+        if (_account is not null) Settings.Data["account"] = _account;
+    }
 
-    static MainWindow Window(Func<Page> page)
+    MainWindow Window(Func<Page> page)
     {
         var w = new MainWindow();
+        _windows.Add(w);
         w.Show();
         w.Navigate(page);
         w.UpdateLayout();
@@ -279,8 +289,6 @@ public sealed class CreatorTests : IDisposable
     [AvaloniaFact]
     public void WishlistCountSitsOnTheWishlistTab()
     {
-        var account = Settings.Data["account"]?.DeepClone();                  // signed out: the shop asks nobody
-        Settings.Data.Remove("account");
         MarketLocal.ToggleWish("probe-listing");
         try
         {
@@ -290,10 +298,6 @@ public sealed class CreatorTests : IDisposable
             Assert.Contains(I18n.T("v93.mk.tab.wishlist") + "  " + MarketLocal.WishCount, labels);
             Assert.Contains(I18n.T("v13.hub.more") + "  ▾", labels);
         }
-        finally
-        {
-            MarketLocal.ToggleWish("probe-listing");
-            if (account is not null) Settings.Data["account"] = account;
-        }
+        finally { MarketLocal.ToggleWish("probe-listing"); }
     }
 }
