@@ -4,6 +4,8 @@ using Avalonia.Headless;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(ModLaunch.Tests.DataDir))]
+// One app for the run, as the program has: its UI thread is the session's (see Fresh).
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 // Settings is one object for the whole program: tests that change it run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -19,6 +21,9 @@ static class DataDir
         Environment.SetEnvironmentVariable("MODLAUNCH_DATA", Directory.CreateTempSubdirectory("modlaunch-self-").FullName);
         Creator.Pieces.Register();
         Creator.UnityCompiler.Register();
+        // The app starts on the session's thread as soon as this returns, before a plain test or a background task
+        // can read Dispatcher.UIThread first and become Avalonia's UI thread.
+        Task.Run(() => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DataDir).Assembly).Dispatch(() => { }, default));
     }
 
     /// <summary>A fresh temp folder for one test.</summary>

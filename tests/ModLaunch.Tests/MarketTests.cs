@@ -155,6 +155,7 @@ public class MarketTests(SocialStandIn standIn) : IClassFixture<SocialStandIn>
         File.WriteAllText(script, Script);
         g.SetPath(dir);
         var w = new MainWindow();
+        w.Show();
         var (item, _) = Inject.AddLocal(script, g.Def.Id);
         string[] Injected() => Directory.GetFiles(Path.Combine(dir, "game"), "modscript_*");
         try

@@ -213,7 +213,7 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
         g.SetPath(null);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task VanillaPlayParksTheLoaderForOneSession()
     {
         if (OperatingSystem.IsWindows()) return;

@@ -53,5 +53,6 @@ public class SettingsPageTests
         Assert.Equal("#0B0A06", Look.Current["Bg"]);
         Configs.Delete(imported);
         Assert.DoesNotContain(Configs.All(), c => c.Id == imported.Id);
+        w.Close();
     }
 }

@@ -26,7 +26,7 @@ public static class Actions
         }
         var clean = cleanBoot || CleanBoot.On;
         var pilot = !skipPilot && Autopilot.BeforePlay;
-        var screen = Dispatcher.UIThread.CheckAccess() ? MainWindow.Current?.ShowLaunch(g, LaunchScreen.StepsFor(vanilla, clean, pilot)) : null;
+        var screen = MainWindow.Current?.ShowLaunch(g, LaunchScreen.StepsFor(vanilla, clean, pilot));
         var step = 0;
         void Next() { screen?.SetStep(step, LaunchScreen.State.Done, null); screen?.SetStep(++step, LaunchScreen.State.Working, null); }
         try
