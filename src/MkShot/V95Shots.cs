@@ -22,7 +22,7 @@ namespace ModLaunch.Views
         static void SeedFriends()
         {
             Friends.DemoView = new FriendsView(
-                Connected: true, Registered: true, Code: "ML-4K2Q-9", MyStatus: "online",
+                Configured: true, SignedIn: true, Code: "ML-4K2Q-9", Mode: "online",
                 Friends: new List<Friend>
                 {
                     new("u1", "Lena", "playing", "lethal-company", "Lethal Company", DateTime.UtcNow.AddMinutes(-40), DateTime.UtcNow),

@@ -12,13 +12,29 @@ namespace ModLaunch.Tests;
 public class PagesTests
 {
     [AvaloniaFact]
+    public void TheLibrarySearchesAfterItsPageIsBuiltAgain()
+    {
+        var page = new LibraryPage();
+        var w = new Window { Content = page };
+        w.Show();
+        page.Build();
+        page.Build();
+        page.Search("hollow");
+        w.UpdateLayout();
+        var names = page.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Contains("Hollow Knight", names);
+        Assert.DoesNotContain("Valheim", names);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void AddingAFoundGameUsesItsFolderAndOpensItsPage()
     {
         var folder = DataDir.Temp();
         AddGamePage.Demo([new FoundGame("Stardew Valley", folder, "", 413150, "steam", "", GameDirectory.BySteam(413150))]);
+        var w = new MainWindow();
         try
         {
-            var w = new MainWindow();
             w.Show();
             w.Navigate(() => new AddGamePage());
             w.UpdateLayout();
@@ -33,6 +49,7 @@ public class PagesTests
         {
             AddGamePage.Demo(null!);
             AppState.Game("stardew-valley").SetPath(null);
+            w.Close();
         }
     }
 

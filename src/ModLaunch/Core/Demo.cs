@@ -76,11 +76,18 @@ public static partial class Demo
             ("Gold Boost", "script", "", 0, "Leafy"), ("Crystal Swords", "model", "", 9900, "Bjorn"),
         ];
         var day = new DateTime(2026, 11, 30, 0, 0, 0, DateTimeKind.Utc);
-        return [.. items.Select((x, i) => new Creator.Listing($"demo-{i}", "demo-" + x.Author.ToLowerInvariant(), x.Author, x.Title,
+        return [.. items.Select((x, i) => new Creator.Listing($"demo-{i}", "demo" + x.Author, x.Author, x.Title,
             $"{x.Title}: a {x.Kind} by {x.Author}.", $"{x.Title}, made by {x.Author} for players who want more.", x.Kind, x.Game,
             x.Price, i % 3 == 2 ? "open" : "personal", $"1.{i}.0", "", ["qol"], [], 40_000 + i * 91_000, "", 1,
             x.Title.Replace(" ", "") + (x.Kind == "script" ? ".modx" : ".zip"), "active", 120 / (i + 1), day.AddDays(-i * 3), day.AddDays(-i)))];
     }
+
+    /// <summary>The hub member the market shots are signed in as (the setting "account"): Mira, who sells some of the listings.</summary>
+    public static System.Text.Json.Nodes.JsonObject Hub() => new()
+    {
+        ["uid"] = "demoMira", ["name"] = "Mira", ["email"] = "mira@example.com", ["idToken"] = "demo", ["refreshToken"] = "demo",
+        ["expires"] = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds(),
+    };
 
     /// <summary>Four catalogue games in folders of the data folder, each with its loader, six mods and play sessions: the
     /// found games the shots show.</summary>

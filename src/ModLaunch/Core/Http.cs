@@ -88,7 +88,7 @@ public static class Http
                 Offline.Set(false);
                 return answer;
             }
-            catch (HttpRequestException) { Offline.Set(true); throw; }
+            catch (HttpRequestException) { if (!Program.Demo) Offline.Set(true); throw; }   // the demo's state is Offline.Demo's
         }
     }
 }

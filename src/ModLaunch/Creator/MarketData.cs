@@ -1,4 +1,6 @@
+using System.Text.Json.Nodes;
 using Avalonia.Threading;
+using ModLaunch.Core;
 
 namespace ModLaunch.Creator;
 
@@ -23,5 +25,14 @@ public static class MarketData
             Loading = false;
             Dispatcher.UIThread.Post(() => Changed?.Invoke());
         });
+    }
+
+    /// <summary>For the shots: these listings as loaded (or this error), shown to this hub member signed in (Demo.Hub).</summary>
+    public static void Demo(List<Listing> listings, JsonObject member, string? error)
+    {
+        All = listings;
+        Error = error;
+        Settings.Data["account"] = member;
+        Changed?.Invoke();
     }
 }

@@ -374,10 +374,11 @@ public sealed partial class HomePage
     /// <summary>The level road: the level, Claim while the road gave rewards not seen yet, else the next ones ahead.</summary>
     static Control Road(int w)
     {
-        var (level, seen) = RoadKit.Now();
+        var level = RoadKit.Now().Item1;
+        var fresh = LevelRoad.Fresh(level).Count;
         var side = UiHelpers.Col(8, Tags2.Stat(level.ToString(), I18n.T("v12w.level"), UiHelpers.Res("Brand2"), 30));
-        if (seen < level)
-            side.Children.Add(UiHelpers.Button(I18n.T("v12w.rewards.claim", ("n", LevelRoad.Fresh(level).Count)), () => { RoadKit.Claim(); Widgets.Notify(); }, "primary", Icons.Star));
+        if (fresh > 0)
+            side.Children.Add(UiHelpers.Button(I18n.T("v12w.rewards.claim", ("n", fresh)), () => { RoadKit.Claim(); Widgets.Notify(); }, "primary", Icons.Star));
         var ahead = UiHelpers.Row(10);
         foreach (var (at, r) in LevelRoad.Road.Where(x => x.Level > level).Take(Math.Max(1, w - 1) * 2))
             ahead.Children.Add(UiHelpers.Col(4, new Viewbox { Height = 44, Child = ProfileKit.Preview(r, ProfileKit.PlayerName()) },

@@ -24,11 +24,12 @@ public sealed partial class HomePage : Page
 
     public HomePage()
     {
-        AttachedToVisualTree += (_, _) => Widgets.Changed += OnWidgets;
-        DetachedFromVisualTree += (_, _) => Widgets.Changed -= OnWidgets;
+        AttachedToVisualTree += (_, _) => { Widgets.Changed += OnWidgets; Offline.Changed += OnOffline; };
+        DetachedFromVisualTree += (_, _) => { Widgets.Changed -= OnWidgets; Offline.Changed -= OnOffline; };
     }
 
     void OnWidgets() => Dispatcher.UIThread.Post(FillWidgets);
+    void OnOffline() => Dispatcher.UIThread.Post(Build);
 
     public override string Title => I18n.T("home.title");
 
@@ -41,6 +42,9 @@ public sealed partial class HomePage : Page
         found = AppState.Games.Where(g => g.Status == Detect.Found && !GameCollections.IsHidden(g.Def.Id))
             .OrderByDescending(NewGames.Recent).ToList();
         stage = found.Count == 0 ? 0 : Math.Min(stage, found.Count - 1);
+        if (Offline.Now)
+            root.Children.Add(UiHelpers.Card(UiHelpers.Row(10, UiHelpers.Icon("M1 1l22 22 M5 12.55a11 11 0 0 1 14.08 0 M8.53 16.11a6 6 0 0 1 6.95 0 M12 20h.01", 18),
+                UiHelpers.Text(I18n.T("home.offline"), wrap: true)), 14));
         if (found.Count == 0)
             root.Children.Add(UiHelpers.Card(UiHelpers.Col(12,
                 UiHelpers.Text(I18n.T("home.none"), "h2"),

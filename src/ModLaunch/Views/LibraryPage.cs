@@ -10,7 +10,7 @@ namespace ModLaunch.Views;
 public sealed class LibraryPage : Page
 {
     string _query = "";
-    readonly StackPanel _list = new() { Spacing = 8 };
+    StackPanel _list = new();
 
     public override string Title => I18n.T("library.title");
     public override string? SearchHint => I18n.T("library.search");
@@ -19,6 +19,7 @@ public sealed class LibraryPage : Page
 
     public override void Build()
     {
+        _list = new StackPanel { Spacing = 8 };
         Fill();
         Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(28, 8, 28, 34), Children = { _list } }.Fit(1100) };
     }

@@ -325,6 +325,7 @@ public sealed class MainWindow : Window
         foreach (var p in Creator.XProjects.List())
             commands.Add((I18n.T("cmd.project", ("name", p.Name)), Icons.Bricks, () => Navigate(() => new XStudio(p.Id, "files", "problems"))));
         commands.Add((I18n.T("cmd.backup"), "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12", BackupPanel.Quick));
+        commands.Add((I18n.T("whatsnew.title", ("version", Http.Version)), "M12 2l3 7h7l-5.5 4.5 2 7.5-6.5-4.5-6.5 4.5 2-7.5L2 9h7z", WhatsNew.Show));
 
         var box = new TextBox { Watermark = I18n.T("cmd.hint") };
         var list = UiHelpers.Col(2);

@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using ModLaunch.Core;
 using ModLaunch.Features;
 using ModLaunch.Minecraft;
@@ -195,7 +197,10 @@ public sealed class MinecraftPage : Page
             var row = new DockPanel();
             DockPanel.SetDock(buttons, Dock.Right);
             row.Children.Add(buttons);
-            row.Children.Add(UiHelpers.Row(12, LoaderBadge(b.Loader, 32), UiHelpers.Col(2, UiHelpers.Text(b.Name, "h3"),
+            var picture = new Button { Classes = { "ghost" }, Padding = new Thickness(0), Content = Picture(McIcons.Effective(b), 40) };
+            ToolTip.SetTip(picture, I18n.T("mc.icon"));
+            picture.Click += (_, _) => ShotIconDialog(b);
+            row.Children.Add(UiHelpers.Row(12, picture, LoaderBadge(b.Loader, 32), UiHelpers.Col(2, UiHelpers.Text(b.Name, "h3"),
                 UiHelpers.Text(b.Label + (b.Linked ? " · " + I18n.T("mc.linked") : "") + " · " + I18n.T("games.mods", ("n", McContent.Count(b, "mod"))), "small muted"))));
             col.Children.Add(UiHelpers.Card(row, 10));
         }
@@ -235,6 +240,44 @@ public sealed class MinecraftPage : Page
             Jobs.Run(Path.GetFileNameWithoutExtension(file), "Minecraft", async (_, p, ct) => Mc.Active = await McModrinth.Import(file, p, ct));
         }, "ghost", Icons.Download);
         return UiHelpers.Card(UiHelpers.Col(10, UiHelpers.Text(I18n.T("mc.newTitle"), "h3"), UiHelpers.Row(8, name, version, loader, create), UiHelpers.Row(8, import, link)), 14);
+    }
+
+    /// <summary>A build's picture (McIcons.Effective), its pixels kept sharp.</summary>
+    static Control Picture(string key, double size)
+    {
+        Bitmap? bmp = null;
+        try
+        {
+            if (key.StartsWith("builtin:", StringComparison.Ordinal)) bmp = new Bitmap(AssetLoader.Open(new Uri("avares://ModLaunch/Assets/" + McIcons.AssetName(key[8..]))));
+            else if (File.Exists(key)) bmp = new Bitmap(key);
+        }
+        catch (Exception e) when (e is IOException or ArgumentException) { }
+        var image = new Image { Source = bmp, Width = size, Height = size, Stretch = Stretch.Uniform };
+        RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.None);
+        return new Border { CornerRadius = new CornerRadius(8), ClipToBounds = true, Background = UiHelpers.Res("Surface3"), Child = image };
+    }
+
+    /// <summary>The picture dialog: one of the shipped pictures, one of the player's own, or back to the default.</summary>
+    public static void ShotIconDialog(McInstance i)
+    {
+        var w = MainWindow.Current;
+        if (w is null) return;
+        var grid = new WrapPanel();
+        foreach (var name in McIcons.Builtin)
+        {
+            var pick = new Button { Classes = { "ghost" }, Padding = new Thickness(4), Margin = new Thickness(0, 0, 6, 6), Content = Picture("builtin:" + name, 44) };
+            if (McIcons.Effective(i) == "builtin:" + name) pick.Classes.Add("active");
+            pick.Click += (_, _) => { w.CloseDialog(); McIcons.SetBuiltin(i, name); };
+            grid.Children.Add(pick);
+        }
+        var own = UiHelpers.Button(I18n.T("mc.icon.own"), async () =>
+        {
+            if (await Pickers.AnyFile(w, I18n.T("mc.icon.own")) is not { } file) return;
+            w.CloseDialog();
+            Guarded(() => McIcons.SetCustom(i, file));
+        }, "primary", Icons.Plus);
+        w.Dialog(I18n.T("mc.icon") + " · " + i.Name, grid, own, UiHelpers.Button(I18n.T("mc.icon.reset"), () => { w.CloseDialog(); McIcons.Reset(i); }, "ghost"),
+            UiHelpers.Button(I18n.T("common.close"), w.CloseDialog, "ghost"));
     }
 
     /// <summary>The export dialog: name, version and what goes in; the pack is written as a job, its result a toast.</summary>
