@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using ModLaunch.Core;
 using ModLaunch.Features;
 using ModLaunch.Minecraft;
@@ -245,14 +244,12 @@ public sealed class MinecraftPage : Page
     /// <summary>A build's picture (McIcons.Effective), its pixels kept sharp.</summary>
     static Control Picture(string key, double size)
     {
-        Bitmap? bmp = null;
-        try
-        {
-            if (key.StartsWith("builtin:", StringComparison.Ordinal)) bmp = new Bitmap(AssetLoader.Open(new Uri("avares://ModLaunch/Assets/" + McIcons.AssetName(key[8..]))));
-            else if (File.Exists(key)) bmp = new Bitmap(key);
-        }
-        catch (Exception e) when (e is IOException or ArgumentException) { }
-        var image = new Image { Source = bmp, Width = size, Height = size, Stretch = Stretch.Uniform };
+        IImage? source = null;
+        if (key.StartsWith("builtin:", StringComparison.Ordinal)) source = Images.Asset(McIcons.AssetName(key[8..]), 16);   // 16-pixel art
+        else if (File.Exists(key))
+            try { source = new Bitmap(key); }
+            catch (Exception e) when (e is IOException or ArgumentException) { }
+        var image = new Image { Source = source, Width = size, Height = size, Stretch = Stretch.Uniform };
         RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.None);
         return new Border { CornerRadius = new CornerRadius(8), ClipToBounds = true, Background = UiHelpers.Res("Surface3"), Child = image };
     }
