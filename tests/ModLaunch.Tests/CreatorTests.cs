@@ -55,7 +55,7 @@ public sealed class CreatorTests : IDisposable
         return root.GetVisualDescendants().OfType<Button>().First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
     }
 
-    static void Click(Visual root, string text) => Find(root, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static void Click(Visual root, string text) => Find(root, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>A real click with the mouse, for what takes clicks on the pointer rather than as a button.</summary>
     static void Press(Window w, Control c)
@@ -66,14 +66,14 @@ public sealed class CreatorTests : IDisposable
         w.MouseUp(at, MouseButton.Left);
     }
 
-    static void Until(Func<bool> done, int seconds = 30)
+    internal static void Until(Func<bool> done, int seconds = 30)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < end; Thread.Sleep(20))
             Dispatcher.UIThread.RunJobs();
     }
 
     /// <summary>Text put in a box as typing puts it: TextChanged comes after, from the dispatcher.</summary>
-    static void Type(TextBox box, string text)
+    internal static void Type(TextBox box, string text)
     {
         box.Text = text;
         Dispatcher.UIThread.RunJobs();
