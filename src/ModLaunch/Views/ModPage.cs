@@ -39,6 +39,7 @@ public sealed class ModPage(string gameId, ModInfo mod, string tab) : Page
         var root = new StackPanel { Spacing = 18, Margin = new Thickness(28, 8, 28, 34) }.Fit(1000);
         root.Children.Add(UiHelpers.Button("‹ " + g.Def.Name, () => MainWindow.Current?.Navigate(() => new GamePage(gameId, "catalog")), "ghost"));
         root.Children.Add(UiHelpers.Card(UiHelpers.Col(12, head, tags, UiHelpers.Text(mod.Description, "", wrap: true)), 22));
+        (_about.Parent as Panel)?.Children.Remove(_about);          // the last Build's root still holds it
         root.Children.Add(_about);
         _ = Load(g);
         Content = new ScrollViewer { Content = root };
