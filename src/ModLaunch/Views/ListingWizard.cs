@@ -256,6 +256,7 @@ namespace ModLaunch.Views
 			void Go(int s)
 			{
 				step = s;
+				if (stepsHost.Content is ScrollViewer was) was.Content = null; // let go of its step, which may come back
 				stepsHost.Content = new ScrollViewer { Content = steps[s], Height = 440, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Padding = new Thickness(0, 0, 12, 0) };
 				dots.Children.Clear();
 				for (int i = 0; i < 3; i++)
