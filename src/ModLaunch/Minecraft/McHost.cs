@@ -180,7 +180,10 @@ public static class McIcons
     public static void SetCustom(McInstance i, string file)
     {
         using var s = File.OpenRead(file);
-        using var img = Bitmap.DecodeToWidth(s, 256, BitmapInterpolationMode.HighQuality);
+        Bitmap img;
+        try { img = Bitmap.DecodeToWidth(s, 256, BitmapInterpolationMode.HighQuality); }
+        catch (NullReferenceException e) { throw new InvalidDataException(I18n.T("mc.icon.bad", ("name", Path.GetFileName(file))), e); }   // Skia's answer to a file that is no picture
+        using var own = img;
         var dir = i.Linked ? Path.Combine(Paths.DataDir, "minecraft", "icons") : i.Dir;
         var path = Path.Combine(dir, i.Linked ? i.Id + ".png" : "icon.png");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

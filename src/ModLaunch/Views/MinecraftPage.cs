@@ -356,7 +356,7 @@ public sealed class MinecraftPage : Page
     static void Guarded(Action a)
     {
         try { a(); }
-        catch (Exception e) when (e is InvalidOperationException or IOException or System.Text.Json.JsonException) { MainWindow.Current?.Toast(e.Message, true); }
+        catch (Exception e) when (e is InvalidOperationException or IOException or System.Text.Json.JsonException or InvalidDataException) { MainWindow.Current?.Toast(e.Message, true); }
     }
 
     Control Log(McInstance i)
