@@ -230,6 +230,17 @@ public sealed class CreatorTests : IDisposable
         }
     }
 
+    /// <summary>Test in game builds the script as Build does, from its file, so its imports are found.</summary>
+    [AvaloniaFact]
+    public void TestInGameBuildsAScriptThatImports()
+    {
+        var p = Projects.Create("Calm import", Templates.ById("sdv-fish").Code);
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(p.Script)!, "more.mls"), "");
+        Playtest.Start(p, File.ReadAllText(p.Script) + "\nimport \"more.mls\"\n");
+        Until(() => Playtest.For(p.Id) is { Active: false });
+        Assert.Equal(I18n.T("cr.install.noGame"), Playtest.For(p.Id)!.Error);              // past Build, at the game
+    }
+
     [Fact]
     public void CompilerNotesReadInTheUsersLanguage()
     {

@@ -70,7 +70,7 @@ public sealed class Playtest
         {
             MainWindow.Current?.Toast(Core.I18n.T("v12.pj.busy"), false); return;
         }
-        Current = new Playtest(p, ModScript.Compile(code));
+        Current = new Playtest(p, ModScript.Compile(code, p.Script));
         _ = Current.Run(previous);
     }
 
