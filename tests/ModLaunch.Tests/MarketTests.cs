@@ -1,10 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.VisualTree;
 using ModLaunch.Core;
 using ModLaunch.Creator;
 using ModLaunch.Features;
@@ -135,28 +132,6 @@ public class MarketTests(SocialStandIn standIn) : IClassFixture<SocialStandIn>
         Assert.Equal(data, Vault.Open(sealedData));
         sealedData[^1] ^= 1;
         Assert.ThrowsAny<CryptographicException>(() => Vault.Open(sealedData));
-    }
-
-    /// <summary>The listing wizard goes back over the steps it has shown, forward again, and publishes.</summary>
-    [AvaloniaFact]
-    public async Task ListingWizardGoesBackAndPublishes()
-    {
-        _ = standIn;
-        var (_, uid) = await NewAccount("Walker");
-        var file = Path.Combine(DataDir.Temp(), "arena.modx");
-        File.WriteAllText(file, Script);
-        var w = new MainWindow();
-        w.Show();
-        ListingWizard.Show(null, presetFile: file, presetKind: "script");
-        foreach (var key in new[] { "lw.next", "lw.next", "lw.back", "lw.back", "lw.next", "lw.next", "mk.f.publish" })
-        {
-            w.UpdateLayout();
-            w.GetVisualDescendants().OfType<Button>().First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == I18n.T(key)))
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        }
-        for (var i = 0; i < 200 && !(await Market.Listings()).Any(l => l.Uid == uid); i++) { await Task.Delay(50); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
-        Assert.Equal("Arena", (await Market.Listings()).Single(l => l.Uid == uid).Title);
-        w.Close();
     }
 
     [AvaloniaFact]

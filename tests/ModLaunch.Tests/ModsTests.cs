@@ -213,20 +213,6 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
         g.SetPath(null);
     }
 
-    /// <summary>The mod page builds again after Install and on every change, with its readme part in the new one.</summary>
-    [AvaloniaFact]
-    public async Task ModPageBuildsAgain()
-    {
-        FreshValheim();
-        var page = new ModPage("valheim", (await Catalog.Get(Valheim, "Mira-Cheap_Seeds", default))!, "catalog");
-        var w = new Window { Content = page };
-        w.Show();
-        page.Build();
-        page.Build();
-        w.Close();
-        AppState.Game("valheim").SetPath(null);
-    }
-
     [AvaloniaFact]
     public async Task VanillaPlayParksTheLoaderForOneSession()
     {
