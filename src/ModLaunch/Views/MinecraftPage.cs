@@ -223,15 +223,15 @@ public sealed class MinecraftPage : Page
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { version.PlaceholderText = I18n.T("mc.noVersions"); }
         }
         string Loader() => Mc.Loaders[Math.Max(0, loader.SelectedIndex)];
-        var create = UiHelpers.Button(I18n.T("mc.new"), () =>
+        var create = UiHelpers.Button(I18n.T("mc.new"), async () =>
         {
             if (version.SelectedItem is not string v) return;
-            Mc.Active = Mc.Create(name.Text ?? "", v, Loader());
+            Mc.Active = Mc.Create(name.Text ?? "", v, Loader(), await McMeta.LoaderVersion(v, Loader()));
             Build();
         }, "primary", Icons.Plus);
         var link = UiHelpers.Button(I18n.T("mc.link"), async () =>
         {
-            if (version.SelectedItem is string v && await MainWindow.Current!.PickFolder(I18n.T("mc.link")) is { } dir) { Mc.Link(dir, v, Loader()); Build(); }
+            if (version.SelectedItem is string v && await MainWindow.Current!.PickFolder(I18n.T("mc.link")) is { } dir) { Mc.Link(dir, v, Loader(), await McMeta.LoaderVersion(v, Loader())); Build(); }
         }, "ghost");
         var import = UiHelpers.Button(I18n.T("mc.import"), async () =>
         {
