@@ -162,8 +162,9 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
     {
         var g = FreshValheim();
         var progress = new Progress<InstallStep>();
-        await Loaders.Loader.Install(Valheim, g.Path!, progress, default);
+        await Actions.InstallQueue(g, "loader", [((await Catalog.Get(Valheim, "denikson-BepInExPack_Valheim", default))!, null)]);   // as a list or its mod page queues it
         Assert.True(File.Exists(Path.Combine(g.Path!, "BepInEx", "core", "BepInEx.dll")));
+        Assert.False(Directory.Exists(Path.Combine(g.Registry!.ModsDir, "denikson-BepInExPack_Valheim")));
         Assert.True(File.Exists(Path.Combine(g.Path!, "winhttp.dll")));
         Assert.False(File.Exists(Path.Combine(g.Path!, "manifest.json")));
         g.Refresh();

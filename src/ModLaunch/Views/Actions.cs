@@ -94,7 +94,7 @@ public static class Actions
     }
 
     /// <summary>Installs the mods (at their pinned version, else the newest) and the dependencies they need that the
-    /// game lacks, a job each; returns when every job has ended.</summary>
+    /// game lacks, a job each (the loader's pack through the loader's own install); returns when every job has ended.</summary>
     public static async Task InstallQueue(GameState g, string title, List<(ModInfo Mod, Pin? Pin)> mods, bool deps = false)
     {
         var stop = queue.Token;
@@ -107,7 +107,7 @@ public static class Actions
                 try { if (await Catalog.Get(g.Def, need, stop) is { } dep) wanted.Add((dep, dep.Version, true)); }
                 catch (HttpRequestException) { }                       // Health names what is still missing
             }
-        var jobs = wanted.Select(w => Jobs.Run(w.Mod.Name, g.Def.Name, async (_, progress, _) =>
+        var jobs = wanted.Select(w => Installer.IsLoader(g.Def, w.Mod.Id) ? LoaderJob(g) : Jobs.Run(w.Mod.Name, g.Def.Name, async (_, progress, _) =>
         {
             stop.ThrowIfCancellationRequested();
             await Installer.Install(g, w.Mod, w.Version, w.Dep, progress, stop);
