@@ -41,7 +41,7 @@ public static class Moderation
     public static Verdict CheckModx(string text)
     {
         var doc = ModxDoc.Parse(text);
-        var findings = doc.Diags.Select(d => new Finding(d.Warning ? "warn" : "block", I18n.T("mk.mod.line", ("n", d.Line), ("text", d.Message)))).ToList();
+        var findings = doc.Diags.Select(d => new Finding(d.Warning ? "warn" : "block", I18n.T("mk.mod.line", ("n", d.Line), ("text", Views.CreatorPage.LxMsg(d))))).ToList();
         var hooks = string.Join(", ", doc.Hooks.Select(h => h.Event).Distinct());
         return new Verdict(doc.Ok, findings, I18n.T("mk.mod.modx", ("hooks", hooks == "" ? "—" : hooks), ("fns", doc.Functions.Count)));
     }

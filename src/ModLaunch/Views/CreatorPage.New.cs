@@ -142,7 +142,7 @@ public partial class CreatorPage
                 UiHelpers.Text(I18n.T("cr.new.files", ("n", m.Files.Count), ("size", GamePage.Size(m.Bytes))), "small muted"));
             if (m.About != "") facts.Children.Add(UiHelpers.Text(m.About, "small", wrap: true));
             if (m.Needs.Count > 0) facts.Children.Add(UiHelpers.Text(I18n.T("cr.new.needs", ("mods", string.Join(", ", m.Needs))), "small muted", wrap: true));
-            foreach (var warning in m.Warnings) facts.Children.Add(UiHelpers.Text(warning, "small", null, UiHelpers.Res("Warn"), true));
+            foreach (var warning in m.Warnings) facts.Children.Add(UiHelpers.Text(I18n.T(warning), "small", null, UiHelpers.Res("Warn"), true));
             col.Children.Add(UiHelpers.Card(facts, 12));
         }
         catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
