@@ -165,7 +165,7 @@ public static class Friends
         {
             ["update"] = new JsonObject { ["name"] = Firebase.Doc("users/" + uid), ["fields"] = Firebase.ToFields(fields) },
             ["updateMask"] = new JsonObject { ["fieldPaths"] = new JsonArray([.. fields.Keys.Select(k => (JsonNode?)k)]) },
-            ["updateTransforms"] = new JsonArray(Hub.ServerTime("seen")),
+            ["updateTransforms"] = Mode == "hidden" ? new JsonArray() : new JsonArray(Hub.ServerTime("seen")),   // hidden: no "last online"
         };
     }
 
