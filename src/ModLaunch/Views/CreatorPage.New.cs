@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.Media;
 using ModLaunch.Core;
 using ModLaunch.Creator;
 using ModScriptX;
@@ -82,17 +83,17 @@ public partial class CreatorPage
 
     internal static Control Field(string label, Control input) => UiHelpers.Col(6, UiHelpers.Text(label, "small strong"), input);
 
-    /// <summary>The project colours as swatches; a click picks one.</summary>
-    internal static Control ColorPick(string color, Action<string> picked)
+    /// <summary>The project colours (or the palette given) as swatches; a click picks one.</summary>
+    internal static Control ColorPick(string color, Action<string> picked, IEnumerable<(string Name, IBrush Brush)>? palette = null)
     {
         var row = UiHelpers.Row(8);
         void Fill()
         {
             row.Children.Clear();
-            foreach (var (c, hex) in XProjects.Colors)
+            foreach (var (c, brush) in palette ?? XProjects.Colors.Select(x => (x.Name, UiHelpers.Hex(x.Hex))))
             {
                 var b = UiHelpers.Button("", () => { color = c; picked(c); Fill(); }, color == c ? "chip active" : "chip", null, c);
-                b.Content = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Background = UiHelpers.Hex(hex) };
+                b.Content = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Background = brush };
                 row.Children.Add(b);
             }
         }
