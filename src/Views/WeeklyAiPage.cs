@@ -389,7 +389,7 @@ public sealed class AiBuildsPage : Page
         try
         {
             ModLaunch.Features.Snapshots.Take(g, "import");
-            var ids = picks.Where(p => !g.Registry.Has(p.Mod.Id)).Select(p => p.Mod.Id).ToList();
+            var ids = picks.Where(p => !g.Registry.Has(p.Mod.Id) && !(g.LoaderInstalled && ModLaunch.Mods.Installer.IsLoader(g.Def, p.Mod.Id))).Select(p => p.Mod.Id).ToList();
             if (ids.Count == 0) { w.Toast(I18n.T("v98.allHave"), false); return; }
 
             var mods = Program.Demo

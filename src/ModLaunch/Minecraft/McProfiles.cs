@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using ModLaunch.Core;
 
 namespace ModLaunch.Minecraft;
@@ -30,7 +31,7 @@ public static class McProfiles
         File.WriteAllText(file, root.ToJsonString(new() { WriteIndented = true }));
     }
 
-    /// <summary>The version the launcher starts: the loader's installed one for this game version
+    /// <summary>The version the launcher starts: the loader's newest installed one for this game version
     /// (versions/fabric-loader-0.16.10-1.21.1), the one its loader version names, else the game version.</summary>
     public static string VersionId(McInstance i, string minecraftDir)
     {
@@ -50,7 +51,8 @@ public static class McProfiles
         };
         var versions = Path.Combine(minecraftDir, "versions");
         return pattern is not null && Directory.Exists(versions)
-            && Directory.EnumerateDirectories(versions, pattern).Select(Path.GetFileName).Order(StringComparer.Ordinal).LastOrDefault() is { } found
+            && Directory.EnumerateDirectories(versions, pattern).Select(Path.GetFileName)       // 0.16.10 after 0.16.9
+                .OrderBy(n => Regex.Replace(n!, @"\d+", d => d.Value.PadLeft(10, '0')), StringComparer.Ordinal).LastOrDefault() is { } found
             ? found : i.GameVersion;
     }
 

@@ -20,7 +20,8 @@ public sealed class ModPage(string gameId, ModInfo mod, string tab) : Page
     {
         var g = AppState.Game(gameId);
         var installed = g.Registry?.Get(mod.Id);
-        Control action = installed is null
+        Control action = Installer.IsLoader(g.Def, mod.Id) && g.LoaderInstalled ? StoreKit.Pill(I18n.T("mods.installed"), UiHelpers.Res("Good"))
+            : installed is null
             ? UiHelpers.Button(I18n.T("mods.install"), async () => { await Actions.InstallQueue(g, mod.Name, [(mod, null)]); Build(); }, "primary", Icons.Download)
             : Versions.Same(installed.Str("version"), mod.Version)
                 ? StoreKit.Pill(I18n.T("mods.installed"), UiHelpers.Res("Good"))

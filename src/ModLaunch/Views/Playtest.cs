@@ -62,16 +62,17 @@ public sealed class Playtest
                           && !Core.Paths.DataDir.Contains("modlaunch-self", StringComparison.OrdinalIgnoreCase);
     bool _cancel;
 
-    /// The only way in. A run that has not reached its running game yet is left to finish.
-    public static void Start(Project p, string code)
+    /// The only way in. A run that has not reached its running game yet is left to finish (null then).
+    public static ModBuild? Start(Project p, string code)
     {
         var previous = Current;
         if (previous is { Active: true } && previous.Step is not Stage.Running)
         {
-            MainWindow.Current?.Toast(Core.I18n.T("v12.pj.busy"), false); return;
+            MainWindow.Current?.Toast(Core.I18n.T("v12.pj.busy"), false); return null;
         }
         Current = new Playtest(p, ModScript.Compile(code, p.Script));
         _ = Current.Run(previous);
+        return Current._build;
     }
 
     void Set(Stage s) { Step = s; Changed?.Invoke(); }
