@@ -114,7 +114,7 @@ public sealed partial class ModxDoc
                 if (doc.Shared.All(x => x.key != name))
                     doc.Shared.Add((name, use.Settings.FirstOrDefault(s => s.name == name) is var o && o.value != null
                         ? o.value.StartsWith('"') && o.value.EndsWith('"') && o.value.Length >= 2
-                            ? JsonValue.Create(Regex.Unescape(o.value[1..^1]))     // quoted: a string
+                            ? JsonValue.Create(Unquote(o.value[1..^1], use, doc.Diags))     // quoted: a string
                             : ToJson(o.value) : def));
             // settings you pass must exist in the piece: catches typos at compile time instead of silently using the default
             foreach (var s in use.Settings.Where(s => piece.Shared.All(x => x.key != s.name)))
@@ -230,9 +230,17 @@ public sealed partial class ModxDoc
     {
         if (v == "true" || v == "false") return JsonValue.Create(v == "true");
         if (v == "null") return null;
-        if (Regex.IsMatch(v, @"^-?\d+(\.\d+)?$")) return v.Contains('.') ? JsonValue.Create(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture))! : JsonValue.Create(long.Parse(v));
+        if (Regex.IsMatch(v, @"^-?\d+(\.\d+)?$")) return !v.Contains('.') && long.TryParse(v, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long n)
+            ? JsonValue.Create(n) : JsonValue.Create(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture))!;   // too big for a long: a double
         if ((v.StartsWith('[') || v.StartsWith('{')) && TryJson(v) is { } j) return j;
         return JsonValue.Create(v);
     }
     private static JsonNode? TryJson(string v) { try { return JsonNode.Parse(v); } catch { return null; } }
+
+    /// A quoted setting's text; a \ that starts no escape is reported at the use line and the text kept as written.
+    private static string Unquote(string v, Use use, List<Diag> diags)
+    {
+        try { return Regex.Unescape(v); }
+        catch (ArgumentException) { diags.Add(new Diag(use.Line, $"piece \"{use.Name}\": a \\ in a setting's text starts no escape (write \\\\)")); return v; }
+    }
 }

@@ -147,6 +147,7 @@ public sealed partial class XBlockDoc
                 {
                     if ((m = Regex.Match(closer2, @"^\}\s*else\s+if\s+(.+?)\s*\{$")).Success)
                     {
+                        if (b.Else != null) return Stop(list, first + k - 1, "else if after else");
                         var branch = new XBranch { Cond = m.Groups[1].Value, Line = first + k - 1 };
                         branch.Body = Seq(lines, ref k, first, out closer2);
                         b.Elifs.Add(branch);
@@ -432,6 +433,7 @@ public sealed partial class XBlockDoc
         if (ReferenceEquals(probe.At(probe.Hook("tick")!.Body[0].Line), moved) == false) throw new Exception("line map");
 
         if (Parse("hook start {\n    if x {\n        say \"a\"\n}\n").Error == null) throw new Exception("open brace not caught");
+        if (Parse("hook start {\n    if x {\n    } else {\n    } else if y {\n    }\n}\n").Error != "else if after else") throw new Exception("else if after else not caught");
 
         return $"{files.Count} files round-trip through blocks, edits, moves and new hooks stay valid";
     }

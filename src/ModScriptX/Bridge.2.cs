@@ -55,7 +55,7 @@ public static class Bridge
                     foreach (var d in Directory.EnumerateDirectories(dir))
                     {
                         Dirs.Add(Rel(root, d));
-                        if (depth < 3) q.Enqueue((d, depth + 1));
+                        if (depth < 4) q.Enqueue((d, depth + 1));   // deep enough for <Project>/Binaries/Win64/ue4ss
                     }
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

@@ -314,25 +314,31 @@ public sealed class Sandbox
         }
         if (locals.ContainsKey(target)) locals[target] = value;
         else if (!_globals.ContainsKey(target) && target.LastIndexOf('.') is > 0 and var dot
-                 && Get(target[..dot], locals) is Dictionary<string, object?> record)
+                 && Get(target[..dot], locals, probe: true) is Dictionary<string, object?> record)
             record[target[(dot + 1)..]] = value; // a record the mod made is changed by what the mod puts into it
         else _globals[target] = value;
     }
 
-    private object? Get(string name, Dictionary<string, object?> locals)
+    /// <summary>With <c>probe</c>, a name that is not set reads as null, with no warning and no global made for it.</summary>
+    private object? Get(string name, Dictionary<string, object?> locals, bool probe = false)
     {
         if (locals.TryGetValue(name, out object? v)) return v;
         if (_globals.TryGetValue(name, out v)) return v;
+        bool field = false; // a record's missing field reads 0 but stays out of the globals, so setting it fills the record
         // A dotted name reads a field of the record named before the last dot, however deep it goes.
         if (name.LastIndexOf('.') is > 0 and var dot)
         {
             if (!RuntimeHelpers.TryEnsureSufficientExecutionStack())
                 throw new RunError("name is too long: " + name[..Math.Min(name.Length, 40)] + "…");
-            if (Get(name[..dot], locals) is Dictionary<string, object?> inner
-                && inner.TryGetValue(name[(dot + 1)..], out v)) return v;
+            if (Get(name[..dot], locals, probe) is Dictionary<string, object?> inner)
+            {
+                if (inner.TryGetValue(name[(dot + 1)..], out v)) return v;
+                field = true;
+            }
         }
+        if (probe) return null;
         if (_guessed.Add(name)) _errors.Add(new Diag(_line, "'" + name + "' is not set: using 0 (add it to the game variables)", true));
-        _globals[name] = 0.0;
+        if (!field) _globals[name] = 0.0;
         return 0.0;
     }
 
@@ -363,9 +369,11 @@ public sealed class Sandbox
             try
             {
                 _returned = null;
-                return Exec(Tree(f.Body), mine) == Flow.Return ? _returned : null;
+                object? result = Exec(Tree(f.Body), mine) == Flow.Return ? _returned : null;
+                _line = was; // back at the call; an error keeps the line in the function that failed
+                return result;
             }
-            finally { _depth--; _line = was; _calls.RemoveAt(_calls.Count - 1); }
+            finally { _depth--; _calls.RemoveAt(_calls.Count - 1); }
         }
         switch (name)
         {
@@ -440,9 +448,10 @@ public sealed class Sandbox
                 return list3.Sum(Num);
             case "join":
                 if (ArgAt(0) is not List<object?> list4) throw new RunError("join() of " + TypeName(ArgAt(0)));
-                string joined = string.Join(Text(ArgAt(1)), list4.Select(Text));
-                Cost(joined.Length); // the same work as adding two texts, so it is kept to what that allows too
-                return joined.Length <= MaxSize ? joined : throw new RunError("join(): the text is too long");
+                List<string> parts = list4.Select(Text).ToList();
+                long size = parts.Sum(p => (long)p.Length) + (long)Text(ArgAt(1)).Length * Math.Max(0, parts.Count - 1);
+                Cost(size); // the same work as adding two texts, so it is kept to what that allows too
+                return size <= MaxSize ? string.Join(Text(ArgAt(1)), parts) : throw new RunError("join(): the text is too long");
             case "split":
             {
                 string s = Text(ArgAt(0)), sep = Text(ArgAt(1));

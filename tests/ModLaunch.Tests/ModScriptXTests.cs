@@ -67,6 +67,10 @@ public class ModScriptXTests
         Assert.Contains((3, "'break' outside of a loop"), errors);
         Assert.Contains(errors, e => e.Line == 5 && e.Message.StartsWith("unknown hook 'dance'"));
         Assert.Contains((7, "err.openBrace"), errors);
+
+        // a piece's setting: a \ that starts no escape is an error at its line, a number too big for a long a double
+        Assert.Contains(ModxDoc.Parse("mod \"W\"\nuse \"Welcome\" (text = \"C:\\q\")\n").Diags, d => d.Line == 2 && !d.Warning);
+        Assert.Equal(1e20, ModxDoc.Parse("mod \"N\"\nuse \"Double gold\" (gold_bonus = 100000000000000000000)\n").Shared.Single().value.GetValue<double>());
     }
 
     [Fact]
@@ -81,6 +85,10 @@ public class ModScriptXTests
         var endless = Sandbox.Run(ModxDoc.Parse("mod \"Loop\"\nhook start {\n    while true {\n        add n 1\n    }\n}\n"));
         Assert.False(endless.Ok);
         Assert.StartsWith("too many steps", endless.Errors.Single(e => !e.Warning).Message);
+
+        var record = Sandbox.Run(ModxDoc.Parse("mod \"R\"\nlet p = {\"a\": 1}\nhook start {\n    log p.hp\n    set p.hp = 5\n    log p.hp\n}\n"));
+        Assert.Equal(["[start] 0", "[start] 5"], record.Output);                               // a field read before it is set goes into the record
+        Assert.Equal(["p"], record.Vars.Keys);
     }
 
     [Fact]
@@ -223,6 +231,8 @@ public class ModScriptXTests
     {
         Assert.Equal("unity-mono", Bridge.Scan(Game("Game_Data/Managed/Assembly-CSharp.dll", "UnityPlayer.dll")).Engine);
         Assert.Equal("renpy", Bridge.Scan(Game("game/script.rpy", "renpy/")).Engine);
+        var unreal = Bridge.Scan(Game("Proj/Content/Paks/Proj.pak", "Proj/Binaries/Win64/Proj-Win64-Shipping.exe", "Proj/Binaries/Win64/ue4ss/UE4SS.dll"));
+        Assert.Equal(("unreal", true), (unreal.Engine, unreal.LoaderReady));
         var empty = Bridge.Scan(Game());
         Assert.Equal("generic", empty.Engine);
         Assert.Null(Engines.Detect(Game()));
