@@ -92,6 +92,7 @@ public class ModScriptTests
         Assert.Empty(b.Writes);
         Assert.False(b.Ok);
         Assert.Equal(["err.noName", "err.noGame"], ModScript.Compile("print 1").Diags.Select(d => d.Message));
+        Assert.Contains(ModScript.Compile("mod \"x\"\ngame stardew-valley\nif 1 > 0\n{\n  print \"a\"\n}\n").Diags, d => d.Line == 4 && !d.Warning);   // '{' on its own line
     }
 
     [Fact]

@@ -234,6 +234,7 @@ public static class ModScript
                 return i;
             }
             var w = Words(l.Text);
+            if (w.Count == 0) throw new Fault("err.unknown|{");   // a '{' on a line of its own
             var cmd = w[0].Quoted ? "" : w[0].Text;
             var a = w.Skip(1).ToList();
             var rest = l.Text[w[0].End..].Trim();
@@ -374,7 +375,7 @@ public static class ModScript
                     foreach (var c in body)
                     {
                         var cw = Words(c.Text);
-                        if (c.Body is null || cw[0].Text is not ("case" or "default")) throw new Fault("err.switch");
+                        if (c.Body is null || cw.Count == 0 || cw[0].Text is not ("case" or "default")) throw new Fault("err.switch");
                         if (cw[0].Text == "default") fallback ??= c.Body;
                         else if (pick is null && cw.Skip(1).Any(x => Same(v, Val(x)))) pick = c.Body;
                     }

@@ -170,8 +170,13 @@ public static class ProjectImport
                 {
                     break;
                 }
+                var rel = Path.GetRelativePath(root, file).Replace('\\', '/');
+                if (IsJunk(rel))
+                {
+                    continue;
+                }
                 var info = new FileInfo(file);
-                all.Add(new(Path.GetRelativePath(root, file).Replace('\\', '/'), info.Length, () => File.OpenRead(file)));
+                all.Add(new(rel, info.Length, () => File.OpenRead(file)));
             }
             Use(all, m, copyTo);
             return;
@@ -186,9 +191,14 @@ public static class ProjectImport
         throw new InvalidOperationException(I18n.T("v12h2.imp.err.notFound"));
     }
 
+    private static bool IsJunk(string rel) =>
+        Junk.Any(j => j.EndsWith('/') ? rel.StartsWith(j, StringComparison.OrdinalIgnoreCase) || rel.Contains("/" + j, StringComparison.OrdinalIgnoreCase)
+                                      : rel.EndsWith(j, StringComparison.OrdinalIgnoreCase));
+
     private static void Use(List<Entry> all, ImportedMod m, string? copyTo)
     {
-        if (all.Count > MaxFiles)
+        // Служебные файлы (.git и т. п.) не копируются, поэтому и в предел не входят.
+        if (all.Count(static e => !IsJunk(e.Rel)) > MaxFiles)
         {
             throw new InvalidOperationException(I18n.T("v12h2.imp.err.tooMany", ("n", MaxFiles)));
         }
@@ -196,8 +206,7 @@ public static class ProjectImport
         var kept = new List<Entry>();
         foreach (var e in all)
         {
-            if (Junk.Any(j => j.EndsWith('/') ? e.Rel.StartsWith(j, StringComparison.OrdinalIgnoreCase) || e.Rel.Contains("/" + j, StringComparison.OrdinalIgnoreCase)
-                                              : e.Rel.EndsWith(j, StringComparison.OrdinalIgnoreCase)))
+            if (IsJunk(e.Rel))
             {
                 continue;
             }
@@ -395,6 +404,12 @@ public static class ProjectImport
             Directory.CreateDirectory(Path.Combine(ts, "plugins"));
             File.WriteAllText(Path.Combine(ts, "plugins", "MoreSlots.dll"), "dll");
             File.WriteAllText(Path.Combine(ts, "config.cfg"), "a=1");
+            // Служебная папка .git с тысячами файлов не копируется и в предел файлов не входит.
+            var git = Directory.CreateDirectory(Path.Combine(ts, ".git", "objects")).FullName;
+            for (var i = 0; i <= MaxFiles; i++)
+            {
+                File.WriteAllText(Path.Combine(git, i.ToString()), "");
+            }
             var project = Create(ts, "", "valheim", "Mira");
             var built = ModScript.Compile(File.ReadAllText(project.Script), null);
             if (!built.Ok)
