@@ -418,7 +418,7 @@ public static partial class ModxInsight
         string pre = raw[..Math.Min(col, raw.Length)];
         List<Item> items = [];
         if (pre.TrimStart().StartsWith('#')) return items;   // в комментарии подсказывать нечего
-        int quotes = Code(pre).Count(c => c == '"');         // внутри строки ли курсор
+        int quotes = Regex.Replace(Code(pre), @"\\.", "").Count(c => c == '"');   // внутри строки ли курсор (\" — не кавычка)
         bool inStr = Code(pre).Length < pre.Length || quotes % 2 == 1;
         string scope = line >= 1 && line <= m.Scope.Length ? m.Scope[line - 1] : "";
         // native-блоки редактором не разбираются: тут никакие подсказки не нужны

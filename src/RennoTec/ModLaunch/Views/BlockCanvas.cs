@@ -300,7 +300,7 @@ public sealed partial class BlockCanvas : UserControl
             acts.Children.Add(Act("M12 19V5 M5 12l7-7 7 7", "v21.b.up", () => Move(b, -1)));
             acts.Children.Add(Act("M6 9l6 6 6-6", "v21.b.down", () => Move(b, +1)));
         }
-        if (b.Kind != "hook") acts.Children.Add(Act("M9 9h13v13H9z M5 15H4a2 2 0 0 1-2-2V4a2 2 0 0 1 2-2h9a2 2 0 0 1 2 2v1", "v21.b.copy", () => Duplicate(b)));
+        if (b.Kind is not ("hook" or "use")) acts.Children.Add(Act("M9 9h13v13H9z M5 15H4a2 2 0 0 1-2-2V4a2 2 0 0 1 2-2h9a2 2 0 0 1 2 2v1", "v21.b.copy", () => Duplicate(b)));
         acts.Children.Add(Act("M3 6h18 M19 6l-1 14a2 2 0 0 1-2 2H8a2 2 0 0 1-2-2L5 6 M10 11v6 M14 11v6 M9 6V4a1 1 0 0 1 1-1h4a1 1 0 0 1 1 1v2", "v21.b.delete", () => Delete(b)));
 
         var strip = new DockPanel { LastChildFill = true };
@@ -672,7 +672,7 @@ public sealed partial class BlockCanvas : UserControl
 
     private void Duplicate(XBlock b)
     {
-        var list = _doc.Owner(b); if (list is null) return;
+        var list = _doc.Owner(b); if (list is null || b.Kind is "hook" or "use") return;   // one hook per event, one use per piece
         var copy = b.Clone(); copy.Dirty = true;
         if (copy.Kind == "fn") copy["name"] = b["name"] + "_2";
         list.Insert(list.IndexOf(b) + 1, copy);
@@ -695,7 +695,7 @@ public sealed partial class BlockCanvas : UserControl
         var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
         if (_selected is { } b)
         {
-            if (e.Key is Key.Delete or Key.Back) { Delete(b); e.Handled = true; return; }
+            if (e.Key is Key.Delete or Key.Back && !InField(e.Source)) { Delete(b); e.Handled = true; return; }   // a picker keeps its keys
             if (ctrl && e.Key == Key.D) { Duplicate(b); e.Handled = true; return; }
             if (e.KeyModifiers.HasFlag(KeyModifiers.Alt) && e.Key is Key.Up or Key.Down)
             { Move(b, e.Key == Key.Up ? -1 : 1); e.Handled = true; return; }
