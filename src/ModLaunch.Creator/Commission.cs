@@ -22,17 +22,23 @@ public static class Commission
                 ["limit"] = 1000,
             },
         };
-        var body = await Hub.Call(Social.Firebase.Url(":runQuery"), HttpMethod.Post, query, t);
         var sales = new List<FeeSale>();
-        foreach (var row in (body as JsonArray) ?? [])
+        // A query answers at most its limit: the next page starts where the last one ended.
+        for (var page = 0; ; page += 1000)
         {
-            if (row?["document"] is not JsonObject doc) continue;
-            var name = (doc.Str("name") ?? "").Split('/');
-            if (name.Length < 4 || name[^4] != "market") continue;
-            var d = Social.Firebase.FromFields(doc["fields"] as JsonObject);
-            sales.Add(new FeeSale(name[^3], name[^1], Social.Firebase.S(d, "seller"), Social.Firebase.S(d, "title"),
-                Social.Firebase.L(d, "price"), Social.Firebase.L(d, "fee"), Social.Firebase.B(d, "feeTaken"),
-                Social.Firebase.Time(Social.Firebase.S(d, "created"))));
+            query["structuredQuery"]!["offset"] = page;
+            var body = await Hub.Call(Social.Firebase.Url(":runQuery"), HttpMethod.Post, query, t);
+            foreach (var row in (body as JsonArray) ?? [])
+            {
+                if (row?["document"] is not JsonObject doc) continue;
+                var name = (doc.Str("name") ?? "").Split('/');
+                if (name.Length < 4 || name[^4] != "market") continue;
+                var d = Social.Firebase.FromFields(doc["fields"] as JsonObject);
+                sales.Add(new FeeSale(name[^3], name[^1], Social.Firebase.S(d, "seller"), Social.Firebase.S(d, "title"),
+                    Social.Firebase.L(d, "price"), Social.Firebase.L(d, "fee"), Social.Firebase.B(d, "feeTaken"),
+                    Social.Firebase.Time(Social.Firebase.S(d, "created"))));
+            }
+            if (((body as JsonArray) ?? []).Count(r => r?["document"] is JsonObject) < 1000) break;
         }
         return sales.OrderByDescending(s => s.Created).ToList();
     }

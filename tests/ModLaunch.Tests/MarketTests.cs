@@ -94,6 +94,22 @@ public class MarketTests(SocialStandIn standIn) : IClassFixture<SocialStandIn>
     }
 
     [Fact]
+    public async Task CommissionReadsEverySalePastAThousand()
+    {
+        await NewAccount("Counter");
+        var id = "many" + Guid.NewGuid().ToString("N")[..8];
+        await Hub.Commit(new JsonArray([.. Enumerable.Range(0, 1001).Select(n => (JsonNode?)new JsonObject
+        {
+            ["update"] = new JsonObject
+            {
+                ["name"] = Firebase.Doc($"market/{id}/sales/b{n}"),
+                ["fields"] = Firebase.ToFields(new Dictionary<string, object?> { ["price"] = 100L, ["fee"] = 10L }),
+            },
+        })]), (await Account.Token()).Token);
+        Assert.Equal(1001, (await Commission.AllSales()).Count(s => s.ListingId == id));
+    }
+
+    [Fact]
     public void MoneyIsReadAndWrittenInKopecks()
     {
         Assert.Equal([19900L, 199L, 199L, 0L], new[] { "199", "1.99", "1,99", "0" }.Select(t => Market.ParseMoney(t)!.Value));
