@@ -43,5 +43,7 @@ public class FormatTests
         Assert.Equal(["Дом", "Lan"], servers.Select(s => Str(s, "name")));
         Assert.Equal("127.0.0.1:25565", Str(servers[0], "ip"));
         Assert.Throws<InvalidDataException>(() => Read([TString, 0, 0]));
+        var big = new Tag(TCompound, new List<(string, Tag)> { ("name", new(TString, new string('ж', 40000))) });
+        Assert.Throws<InvalidDataException>(() => Write(big));                                  // 80000 bytes do not fit a 16-bit length
     }
 }

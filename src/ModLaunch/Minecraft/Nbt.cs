@@ -264,7 +264,7 @@ public static class Nbt
                 bytes.Add((byte)(0x80 | (ch & 0x3F)));
             }
         }
-        int n = Math.Min(bytes.Count, 0xFFFF); // NBT lengths are 16-bit
+        int n = bytes.Count <= 0xFFFF ? bytes.Count : throw new InvalidDataException("NBT string too long"); // NBT lengths are 16-bit
         o.WriteByte((byte)(n >> 8));
         o.WriteByte((byte)n);
         o.Write(bytes.ToArray(), 0, n);

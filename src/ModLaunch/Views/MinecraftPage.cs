@@ -313,7 +313,7 @@ public sealed class MinecraftPage : Page
         col.Children.Add(UiHelpers.Card(UiHelpers.Row(8, name, address, UiHelpers.Button(I18n.T("mc.srv.add"), () =>
         {
             if ((address.Text ?? "").Trim() is not { Length: > 0 } a) return;
-            McServers.Add(i, (name.Text ?? "").Trim() is { Length: > 0 } n ? n : a, a);
+            Guarded(() => McServers.Add(i, (name.Text ?? "").Trim() is { Length: > 0 } n ? n : a, a));
             Build();
         }, "primary", Icons.Plus)), 12));
         var list = McServers.List(i);
