@@ -44,10 +44,11 @@ public static class McProfiles
             _ => null,
         };
         if (named is not null) return named;
+        var neo = i.GameVersion.StartsWith("1.", StringComparison.Ordinal) ? i.GameVersion[2..] : i.GameVersion;   // 1.21.1 is NeoForge 21.1.x, 1.21 is 21.0.x
         var pattern = i.Loader switch
         {
             "fabric" => $"fabric-loader-*-{i.GameVersion}", "quilt" => $"quilt-loader-*-{i.GameVersion}",
-            "neoforge" => "neoforge-*", "forge" => $"{i.GameVersion}-forge-*", _ => null,
+            "neoforge" => $"neoforge-{(neo.Contains('.') ? neo : neo + ".0")}.*", "forge" => $"{i.GameVersion}-forge-*", _ => null,
         };
         var versions = Path.Combine(minecraftDir, "versions");
         return pattern is not null && Directory.Exists(versions)
