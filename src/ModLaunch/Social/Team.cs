@@ -20,7 +20,7 @@ public sealed record Team(
     DateTime? Updated = null)
 {
     // A member's display name; a blank/unknown entry falls back to the app name.
-    public string NameOf(string uid) => Names!.TryGetValue(uid, out var name) && name != ""
+    public string NameOf(string uid) => Names?.TryGetValue(uid, out var name) == true && name != ""
         ? name
         : "ModLaunch";
 }
