@@ -109,6 +109,7 @@ public static class McExport
         // ----- zip -----
         progress?.Report(new InstallStep("install.extract", o.Name));
         var temp = target + ".tmp";
+        var packed = 0;
         await using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write))
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
         {
@@ -126,6 +127,7 @@ public static class McExport
                     var e = zip.CreateEntry("overrides/" + rel.Replace('\\', '/'), CompressionLevel.Optimal);
                     await using var output = e.Open();
                     await input.CopyToAsync(output, ct);
+                    packed++;
                 }
                 catch (IOException) { } // a file vanished mid pack; better a partial export than none
                 if (++n % 20 == 0)
@@ -133,7 +135,7 @@ public static class McExport
             }
         }
         File.Move(temp, target, true);
-        return new Result(list.Count, bundled.Count, new FileInfo(target).Length);
+        return new Result(list.Count, packed, new FileInfo(target).Length);
     }
 
     static IEnumerable<(string Rel, bool IsMod)> Files(McInstance i, Options o)

@@ -71,8 +71,11 @@ public sealed class McHostRun
 
     private void Ended()
     {
-        if (State == "stopped") return;
-        State = "stopped";
+        lock (_watch)
+        {
+            if (State == "stopped") return;
+            State = "stopped";
+        }
         try { ExitCode = _process?.ExitCode; }
         catch (InvalidOperationException) { }
         _watch.Cancel();

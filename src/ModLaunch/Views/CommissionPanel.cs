@@ -204,6 +204,7 @@ public sealed class CommissionPanel : UserControl
     async Task Save(int percent)
     {
         _busy = true;
+        Dispatcher.UIThread.Post(Render);
         try
         {
             await Commission.SetPercent(percent);

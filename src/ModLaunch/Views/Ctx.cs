@@ -30,7 +30,7 @@ public static class Ctx
     }
 
     /// 条目里的 "-" 是分隔线；不连续加分隔线，收尾多余的分隔线剥掉。嵌套的条目列表展开填入。
-    static void Fill(ItemCollection target, object[] items)
+    static void Fill(ItemCollection target, object[] items, bool trim = true)
     {
         foreach (var it in items)
             if (it is null) continue;
@@ -39,9 +39,9 @@ public static class Ctx
                 if (target.Count > 0 && target[^1] is not Separator) target.Add(new Separator());
             }
             else if (it is IEnumerable<object> list)
-                Fill(target, list.ToArray());
+                Fill(target, list.ToArray(), false);
             else target.Add(it);
-        while (target.Count > 0 && target[^1] is Separator) target.RemoveAt(target.Count - 1);
+        while (trim && target.Count > 0 && target[^1] is Separator) target.RemoveAt(target.Count - 1);
     }
 
     /// 挂到控件上：每次右键前先算菜单，菜单为空时不弹。

@@ -55,13 +55,13 @@ public static class HoverActions
 
     public static void Attach(Control host, Control layer, Control lift)
     {
-        layer.Opacity = 0; layer.IsHitTestVisible = false; bool shown = false;
+        layer.Opacity = 0; layer.IsHitTestVisible = false; bool shown = false, keys = false;
         void Set(bool on) { if (on == shown) return; shown = on; layer.IsHitTestVisible = on; Run(layer, lift, on); }
         host.PointerEntered += (_, _) => Set(true);
-        host.PointerExited += (_, _) => Set(host.IsKeyboardFocusWithin); // keep the actions for keyboard
+        host.PointerExited += (_, _) => Set(keys && host.IsKeyboardFocusWithin); // keep the actions for keyboard
         // focus from a pointer click doesn't show the actions
-        host.GotFocus += (_, e) => { if (e.NavigationMethod != NavigationMethod.Pointer) Set(true); };
-        host.LostFocus += (_, _) => Set(host.IsPointerOver || host.IsKeyboardFocusWithin);
+        host.GotFocus += (_, e) => { keys = e.NavigationMethod != NavigationMethod.Pointer; if (keys) Set(true); };
+        host.LostFocus += (_, _) => Set(host.IsPointerOver || keys && host.IsKeyboardFocusWithin);
     }
 
     public static void Show(Control layer) { layer.Opacity = 1; layer.IsHitTestVisible = true; }
