@@ -97,6 +97,31 @@ public class BackupTests
     });
 
     [AvaloniaFact]
+    public Task RestoringSavesWithTheSavesSettingOffKeepsTheCurrentOnesInTheSafetyCopy() => InFolder(async folder =>
+    {
+        var g = AppState.Game("subnautica");
+        g.SetPath(DataDir.Temp());
+        var save = Path.Combine(g.Path!, "SNAppData", "SavedGames", "slot0000", "gameinfo.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(save)!);
+        File.WriteAllText(save, "old");
+        try
+        {
+            OneClickBackup.WithSaves = true;
+            var backup = await OneClickBackup.Run(null, null);
+            OneClickBackup.WithSaves = false;
+            File.WriteAllText(save, "new");
+            var r = await OneClickBackup.Restore(OneClickBackup.ListFolder("custom", folder).Single(e => e.Name == backup.Name), null);
+            Assert.Equal("old", File.ReadAllText(save));
+            using var z = ZipFile.OpenRead(OneClickBackup.ListFolder("custom", folder).Single(e => e.Name == r.Safety).File!);
+            var kept = z.GetEntry("saves/subnautica/slot0000/gameinfo.json");
+            Assert.NotNull(kept);                                                                    // the saves of now, in the safety copy
+            using var text = new StreamReader(kept.Open());
+            Assert.Equal("new", text.ReadToEnd());
+        }
+        finally { g.SetPath(null); }
+    });
+
+    [AvaloniaFact]
     public Task ADamagedBackupChangesNothing() => InFolder(async folder =>
     {
         File.WriteAllText(Path.Combine(folder, "ModLaunch-20260101-120000.zip"), "not a zip");

@@ -130,15 +130,15 @@ public static class OneClickBackup
     }
 
     /// <summary>Backs up to the chosen place (reason: "manual" when null, "safety" before a restore), keeps the
-    /// newest Keep there and remembers the result as Last.</summary>
-    public static async Task<BackupResult> Run(string? reason, IProgress<double>? progress)
+    /// newest Keep there and remembers the result as Last. The saves go in when the setting says so, or when asked.</summary>
+    public static async Task<BackupResult> Run(string? reason, IProgress<double>? progress, bool saves = false)
     {
         if (Running) return new BackupResult { Target = CurrentId, At = DateTime.UtcNow, Error = I18n.T("v11.bk.err.running") };
         var t = Targets().FirstOrDefault(x => x.Id == CurrentId) ?? Targets()[0];
         Running = true;
         Changed?.Invoke();
         BackupResult r;
-        try { r = await To(t, reason ?? "manual", progress); }
+        try { r = await To(t, reason ?? "manual", progress, saves); }
         catch (Exception e) { r = new BackupResult { Target = t.Id, At = DateTime.UtcNow, Error = Explain(e) }; }
         Settings.Data["bkLast"] = new JsonObject
         {
@@ -150,7 +150,7 @@ public static class OneClickBackup
         return r;
     }
 
-    static async Task<BackupResult> To(BackupTarget t, string reason, IProgress<double>? progress)
+    static async Task<BackupResult> To(BackupTarget t, string reason, IProgress<double>? progress, bool withSaves)
     {
         if (!t.Available) return new BackupResult { Target = t.Id, At = DateTime.UtcNow, Error = I18n.T("v11.bk.err.unavailable", ("name", t.Title)) };
 
@@ -166,7 +166,7 @@ public static class OneClickBackup
                     lists[g.Def.Id] = new JsonObject { ["name"] = g.Def.Name, ["loader"] = g.LoaderInstalled, ["mods"] = ModSetup.ToJson(mods) };
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-            if (WithSaves && SavesOf(g) is { } dir && Directory.Exists(dir)) saves.Add((g.Def.Id, dir));
+            if ((WithSaves || withSaves) && SavesOf(g) is { } dir && Directory.Exists(dir)) saves.Add((g.Def.Id, dir));
         }
 
         var at = DateTime.Now;
@@ -293,7 +293,8 @@ public static class OneClickBackup
         if (Running) throw new InvalidOperationException(I18n.T("v11.bk.err.running"));
         var data = e.File != null ? await File.ReadAllBytesAsync(e.File) : await CloudGet(e.Name);
         using var zip = new ZipArchive(new MemoryStream(data));
-        var safety = await Run("safety", null);
+        // saves the backup puts back are kept in the safety copy too, whatever the saves setting says
+        var safety = await Run("safety", null, zip.Entries.Any(x => x.FullName.StartsWith("saves/", StringComparison.Ordinal)));
         if (!safety.Ok) throw new InvalidOperationException(safety.Error);
 
         Running = true;
