@@ -250,6 +250,20 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
         g.SetPath(null);
     }
 
+    [AvaloniaFact]
+    public void AVanillaStartThatCannotParkEveryFilePutsTheOthersBack()
+    {
+        var g = FreshValheim(loader: true);
+        File.WriteAllText(Path.Combine(g.Path!, "doorstop_config.ini"), "[General]");
+        Directory.CreateDirectory(Path.Combine(g.Path!, ".modlaunch-vanilla", "doorstop_config.ini"));     // in the way aside
+        Actions.Play(g, vanilla: true, quiet: true);
+        Assert.False(Launcher.IsRunning("valheim"));
+        Assert.True(File.Exists(Path.Combine(g.Path!, "winhttp.dll")));
+        Assert.True(File.Exists(Path.Combine(g.Path!, "doorstop_config.ini")));
+        Assert.False(Vanilla.IsParked("valheim"));
+        g.SetPath(null);
+    }
+
     [Fact]
     public void SetupRulesReadVersionsDependenciesAndSharedFiles()
     {

@@ -37,16 +37,25 @@ public static class Vanilla
         {
             if (File.Data[def.Id] is JsonObject) return;
             var moved = new JsonArray();
-            foreach (var rel in LoaderFiles(def, path))
+            try
             {
-                var to = Path.Combine(path, Aside, rel);
-                Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-                Move(Path.Combine(path, rel), to);
-                moved.Add(rel);
+                foreach (var rel in LoaderFiles(def, path))
+                {
+                    var to = Path.Combine(path, Aside, rel);
+                    Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+                    Move(Path.Combine(path, rel), to);
+                    moved.Add(rel);
+                }
             }
-            if (moved.Count == 0) return;
-            File.Data[def.Id] = new JsonObject { ["mode"] = mode, ["path"] = path, ["files"] = moved };
-            File.Save();
+            finally
+            {
+                // what did move is kept even when a later file cannot, so that Unpark puts it back
+                if (moved.Count > 0)
+                {
+                    File.Data[def.Id] = new JsonObject { ["mode"] = mode, ["path"] = path, ["files"] = moved };
+                    File.Save();
+                }
+            }
         }
     }
 

@@ -36,7 +36,7 @@ public static class Actions
             Next();
             if (clean) { CleanBoot.Run(g, quiet); Next(); }
             if (pilot) { await Pilot(g); Next(); }
-            if (vanilla) { if (g.Path is { } path) Vanilla.Park(g.Def, path, "play"); Next(); }
+            if (vanilla) { if (g.Path is { } path) try { Vanilla.Park(g.Def, path, "play"); } catch { Vanilla.Unpark(g.Def); throw; } Next(); }
             else if (Inject.InjectMode)
             {
                 if (Inject.Prepare(g).Notes is { Count: > 0 } notes) MainWindow.Current?.Toast(string.Join("\n", notes), true);
