@@ -102,6 +102,12 @@ public class GameModelTests
         Assert.False(new ModRegistry(id, mods).Get("ContentPatcher")!.Bool("enabled", true));   // kept in the file
         reg.SetEnabled("ContentPatcher", true);
         Assert.True(File.Exists(Path.Combine(mods, "ContentPatcher", "manifest.json")));
+        var slashed = new ModRegistry(id, mods + Path.DirectorySeparatorChar);                  // the folder named with its separator
+        slashed.SetEnabled("1915", false);
+        Assert.True(File.Exists(Path.Combine(mods + ".disabled", "ContentPatcher", "manifest.json")));
+        slashed.SetEnabled("1915", true);
+        slashed.Reconcile();
+        Assert.False(slashed.Get("1915")!.Bool("missing"));
 
         Directory.Delete(Path.Combine(mods, "LookupAnything"));
         reg.Reconcile();

@@ -11,7 +11,7 @@ public sealed class ModRegistry(string gameId, string modsDir)
 {
     readonly JsonFile file = new(Path.Combine(Paths.DataDir, "mods", gameId + ".json"), () => new JsonObject { ["mods"] = new JsonArray() });
 
-    public string ModsDir { get; } = Path.GetFullPath(modsDir);
+    public string ModsDir { get; } = Path.TrimEndingDirectorySeparator(Path.GetFullPath(modsDir));
 
     string DisabledDir => ModsDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + ".disabled";
 
