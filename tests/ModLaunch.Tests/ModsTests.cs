@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -70,6 +72,48 @@ public sealed class ValheimStandIn : IDisposable
 public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
 {
     static GameDef Valheim => GameCatalog.ById("valheim")!;
+
+    /// <summary>A game of a Thunderstore community of its own, whose list nothing has asked for yet (the stand-in has none).</summary>
+    static GameDef NewCommunity()
+    {
+        var id = "c" + Guid.NewGuid().ToString("N")[..10];
+        return new() { Id = id, Name = id, ShortName = id, LoaderName = "BepInEx", Accent = "#C7943E", Folder = id,
+            ModsPath = "BepInEx/plugins", LoaderFile = "BepInEx/core/BepInEx*.dll", Community = id };
+    }
+
+    /// <summary>thunderstore.io sent to a listener of the test's own, whose first request waits until the test answers
+    /// it with Valheim's list; disposing it sends the host back to the stand-in.</summary>
+    sealed class HeldList : IDisposable
+    {
+        readonly HttpListener server;
+        readonly string? hosts = Environment.GetEnvironmentVariable("MODLAUNCH_HOSTS");
+        public readonly Task<HttpListenerContext> Asked;
+
+        public HeldList()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+            server.Start();
+            Asked = server.GetContextAsync();
+            Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", $"thunderstore.io=http://127.0.0.1:{port}");
+        }
+
+        public async Task Answer(string data)
+        {
+            var ctx = await Asked;
+            ctx.Response.OutputStream.Write(File.ReadAllBytes(Path.Combine(data, "thunderstore", "valheim.json")));
+            ctx.Response.Close();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", hosts);
+            server.Close();
+        }
+    }
 
     /// <summary>Valheim in a fresh folder with a start script, and no mods known for it yet.</summary>
     static GameState FreshValheim(bool loader = false)
@@ -212,6 +256,30 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
         Assert.True(File.Exists(Path.Combine(g.Registry.ModsDir, "Stray.dll")));                // an adopted file is only forgotten
         w.Close();
         g.SetPath(null);
+    }
+
+    [AvaloniaFact]
+    public async Task APlayWhoseAutopilotCannotReachTheCatalogueFailsItsStep()
+    {
+        var g = new GameState(NewCommunity());
+        var dir = DataDir.Temp();
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "core"));
+        File.WriteAllText(Path.Combine(dir, "BepInEx", "core", "BepInEx.dll"), "core");
+        g.SetPath(dir);
+        Directory.CreateDirectory(Path.Combine(g.Registry!.ModsDir, "A-One"));
+        g.Registry.Put(new JsonObject { ["id"] = "A-One", ["rel"] = "A-One", ["enabled"] = true, ["deps"] = new JsonArray("B-Lib") });
+        Settings.Data["autopilotBeforePlay"] = true;
+        var w = new MainWindow();
+        try
+        {
+            w.Show();
+            Actions.Play(g, quiet: true);
+            string? Failed() => w.GetVisualDescendants().OfType<LaunchScreen>().SelectMany(s => s.GetVisualDescendants().OfType<TextBlock>())
+                .FirstOrDefault(t => t.IsVisible && t.Text?.Contains("404") == true)?.Text;
+            for (var i = 0; i < 100 && Failed() is null; i++) { await Task.Delay(50); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+            Assert.NotNull(Failed());                                                                // the step says why
+        }
+        finally { Settings.Data.Remove("autopilotBeforePlay"); g.SetPath(null); w.Close(); }
     }
 
     [AvaloniaFact]

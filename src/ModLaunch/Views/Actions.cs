@@ -49,7 +49,8 @@ public static class Actions
             if (!quiet) MainWindow.Current?.Toast(I18n.T(vanilla ? "games.startedVanilla" : "games.started", ("game", g.Def.Name)));
             HideLaunchSoon(screen, 1.2);
         }
-        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception
+                                   or HttpRequestException or TaskCanceledException)
         {
             screen?.SetStep(step, LaunchScreen.State.Failed, e.Message);
             HideLaunchSoon(screen, 4);
