@@ -160,6 +160,8 @@ public class MarketTests(SocialStandIn standIn) : IClassFixture<SocialStandIn>
         string[] Injected() => Directory.GetFiles(Path.Combine(dir, "game"), "modscript_*");
         try
         {
+            Settings.Data.Remove("injectMode");
+            Assert.Equal("off", Inject.Status(g));                                                 // off until it is turned on
             Inject.SetOn(true);
             Actions.Play(g, quiet: true);
             Assert.True(Inject.Live(g.Def.Id));

@@ -26,7 +26,7 @@ public static class Inject
     static readonly JsonFile Lib = new(Path.Combine(Paths.DataDir, "injects", "library.json"),
         () => new JsonObject { ["items"] = new JsonObject() });
 
-    public static bool InjectMode => Settings.Data.Bool("injectMode", true);
+    public static bool InjectMode => Settings.Data.Bool("injectMode", false);
 
     public static void SetOn(bool on)
     {
