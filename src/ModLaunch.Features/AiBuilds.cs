@@ -345,8 +345,15 @@ public static class AiBuilds
             picks.Add(new(top[i], Clip(JsonExt.Str(row, "why") ?? "", 120), row?["fit"] is JsonValue v && v.TryGetValue<int>(out var f) ? Math.Clamp(f, 0, 99) : Match(top[i], intent)));
         }
         if (picks.Count == 0) throw new InvalidDataException("empty");
+        picks = picks.Take(size).ToList();
+        // pull in dependencies, as the local picker does — otherwise the mod will not start
+        foreach (var dep in picks.SelectMany(p => p.Mod.Dependencies).Select(Recommend.Bare).Distinct().ToList())
+        {
+            var m = pool.FirstOrDefault(m => Recommend.Bare(m.Id) == dep);
+            if (m != null && picks.All(p => p.Mod.Id != m.Id)) picks.Add(new(m, I18n.T("v98.ai.why.dep"), Match(m, intent)));
+        }
         var name = Clip(JsonExt.Str(js, "name") ?? "", Max);
-        return new AiBuild(Guid.NewGuid().ToString("N")[..10], g.Def.Id, name == "" ? Title(prompt, style, g) : name, prompt, style, "claude", Clip(JsonExt.Str(js, "note") ?? "", 200), DateTime.UtcNow, picks.Take(size).ToList(), 0);
+        return new AiBuild(Guid.NewGuid().ToString("N")[..10], g.Def.Id, name == "" ? Title(prompt, style, g) : name, prompt, style, "claude", Clip(JsonExt.Str(js, "note") ?? "", 200), DateTime.UtcNow, picks, 0);
     }
 
     static string Clip(string s, int max)

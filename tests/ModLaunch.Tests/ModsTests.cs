@@ -375,7 +375,7 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
             Settings.Data["aiKey"] = "sk-stand-in-key-123";
             var claude = await AiBuilds.Generate(g, "farming", "vanilla", 3, true);
             Assert.Equal("claude", claude.Engine);
-            Assert.Equal(["Mira-Cheap_Seeds"], claude.Picks.Select(p => p.Mod.Id));
+            Assert.Equal(["Mira-Cheap_Seeds", "Abi-Core_Lib"], claude.Picks.Select(p => p.Mod.Id));     // its dependency comes along too
 
             var liked = AiBuilds.Like(claude);
             var refined = await AiBuilds.Refine(g, liked, "more mods", 3, true, default);
