@@ -162,6 +162,21 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
     }
 
     [Fact]
+    public async Task ABrowseThatIsCancelledLeavesTheSharedListToTheOthers()
+    {
+        var game = NewCommunity();
+        using var held = new HeldList();
+        using var cts = new CancellationTokenSource();
+        var first = Catalog.Browse(game, new Query(), cts.Token);
+        var second = Catalog.Browse(game, new Query("farming"));
+        await held.Asked;
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        await held.Answer(standIn.Server.Data);
+        Assert.Equal(["Mira-Cheap_Seeds"], (await second).Mods.Select(m => m.Id));
+    }
+
+    [Fact]
     public async Task InstallingManagesModsAsJobsAndTakesUpdates()
     {
         var g = FreshValheim();

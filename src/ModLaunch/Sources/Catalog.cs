@@ -50,17 +50,18 @@ public static class Catalog
                ?? all.FirstOrDefault(m => m.Name.Equals(id.Replace('_', ' '), StringComparison.OrdinalIgnoreCase));
     }
 
-    /// <summary>The whole list, from the half-hour copy when there is one.</summary>
+    /// <summary>The whole list, from the half-hour copy when there is one. The download is shared, so one caller's
+    /// token stops only that caller's wait, not the download the others wait for.</summary>
     static Task<List<ModInfo>> All(GameDef game, CancellationToken ct)
     {
         if (game.Community is not { } community) return Task.FromResult(new List<ModInfo>());
         lock (Lists)
         {
             if (Lists.TryGetValue(community, out var kept) && DateTime.UtcNow - kept.At < Keep && !kept.List.IsFaulted && !kept.List.IsCanceled)
-                return kept.List;
-            var list = Fetch(community, ct);
+                return kept.List.WaitAsync(ct);
+            var list = Fetch(community, CancellationToken.None);
             Lists[community] = (DateTime.UtcNow, list);
-            return list;
+            return list.WaitAsync(ct);
         }
     }
 
