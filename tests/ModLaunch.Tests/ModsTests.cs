@@ -176,6 +176,33 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
         Assert.Equal(["Mira-Cheap_Seeds"], (await second).Mods.Select(m => m.Id));
     }
 
+    /// <summary>A load for the words before that ends after the one for the new words leaves the new one's mods.</summary>
+    [AvaloniaFact]
+    public async Task TheCatalogueShowsTheLastSearchWhenAnOlderLoadEndsLater()
+    {
+        var g = new GameState(NewCommunity());
+        AppState.Games.Add(g);
+        g.SetPath(DataDir.Temp());
+        var page = new GamePage(g.Def.Id, "catalog", "all");
+        var w = new Window { Content = page };
+        using var held = new HeldList();
+        try
+        {
+            w.Show();
+            Task<CatalogPage> list = null!;
+            await Task.Run(() => { list = Catalog.Browse(g.Def, new Query()); });      // the list is asked for off the window's thread
+            page.Build();                                                               // its load waits for the list
+            await Task.Run(() => held.Answer(standIn.Server.Data));
+            list.Wait();
+            page.Search("farming");                                                     // the list is in: this load ends at once
+            for (var i = 0; i < 10; i++) { await Task.Delay(20); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+            var names = page.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+            Assert.Contains("Cheap Seeds", names);
+            Assert.DoesNotContain("Core Lib", names);
+        }
+        finally { g.SetPath(null); AppState.Games.Remove(g); w.Close(); }
+    }
+
     [Fact]
     public async Task InstallingManagesModsAsJobsAndTakesUpdates()
     {

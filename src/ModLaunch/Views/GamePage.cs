@@ -21,6 +21,7 @@ public sealed class GamePage : Page
     string query = "";
     SortBy sort = SortBy.Popular;
     int pages = 1;
+    int loads;                  // the catalogue loads started; only the last one shows what it found
     StackPanel catalog = new() { Spacing = 10 };
 
     public GamePage(string gameId, string section = "", string sub = "")
@@ -242,6 +243,7 @@ public sealed class GamePage : Page
     async Task LoadCatalog()
     {
         var g = Game;
+        var load = ++loads;
         catalog.Children.Clear();
         catalog.Children.Add(StoreKit.Placeholder(double.NaN, 80));
         List<ModInfo> mods;
@@ -262,10 +264,12 @@ public sealed class GamePage : Page
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or System.Text.Json.JsonException)
         {
+            if (load != loads) return;
             catalog.Children.Clear();
             catalog.Children.Add(UiHelpers.Text(I18n.T("mods.offline", ("why", Jobs.Explain(e))), "muted", wrap: true));
             return;
         }
+        if (load != loads) return;
         catalog.Children.Clear();
         if (mods.Count == 0) catalog.Children.Add(UiHelpers.Text(I18n.T("mods.empty"), "muted"));
         foreach (var m in mods) catalog.Children.Add(ModCard(g, m));
