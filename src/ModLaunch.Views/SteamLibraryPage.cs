@@ -133,7 +133,19 @@ public sealed class SteamLibraryPage : Page
 		content.Children.Add(name);
 		var b = new Button { Classes = { "ghost", "steam-row" }, Content = content, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new(8, 5) };
 		if (g.AppId == _selected) { b.Classes.Add("active"); b.Background = UiHelpers.Res("Surface2"); }
-		b.Click += (_, _) => { _selected = g.AppId; Settings.Data["steamLibSel"] = g.AppId; Settings.Save(); RenderList(); RenderDetail(); };
+		b.Tag = g.AppId;
+		// The rows stay (the second click of a double-click must land on this one); only the mark moves.
+		b.Click += (_, _) =>
+		{
+			_selected = g.AppId; Settings.Data["steamLibSel"] = g.AppId; Settings.Save();
+			foreach (var r in ((Panel)_list.Content!).Children.OfType<Button>())
+			{
+				bool on = Equals(r.Tag, g.AppId);
+				r.Classes.Set("active", on);
+				if (on) r.Background = UiHelpers.Res("Surface2"); else r.ClearValue(BackgroundProperty);
+			}
+			RenderDetail();
+		};
 		b.DoubleTapped += (_, _) => { if (g.IsInstalled) SteamLibrary.Play(g.AppId); };
 		ToolTip.SetTip(b, g.Name);
 		return b;

@@ -27,6 +27,34 @@ public class PagesTests
         w.Close();
     }
 
+    /// <summary>A click on a row of the Steam library moves the mark to it and keeps the row, so that the second click
+    /// of a double-click lands on it too.</summary>
+    [AvaloniaFact]
+    public void TheSteamLibraryKeepsTheRowThatIsClicked()
+    {
+        static void Rescan() { foreach (var (t, f) in new[] { (typeof(SteamAccount), "_games"), (typeof(SteamLibrary), "_installed") })
+            t.GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null); }
+        Program.Screenshot = true;                                                                   // the demo library
+        Rescan();
+        Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", "cdn.akamai.steamstatic.com=http://127.0.0.1:9");
+        var page = new SteamLibraryPage();
+        var w = new Window { Content = page };
+        try
+        {
+            w.Show();
+            page.Build();
+            w.UpdateLayout();
+            var rows = page.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("steam-row")).ToList();
+            var was = rows.First(b => b.Classes.Contains("active"));
+            var row = rows.First(b => !b.Classes.Contains("active"));
+            row.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Same(w, TopLevel.GetTopLevel(row));
+            Assert.Contains("active", row.Classes);
+            Assert.DoesNotContain("active", was.Classes);
+        }
+        finally { Program.Screenshot = false; Rescan(); Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", null); w.Close(); }
+    }
+
     [AvaloniaFact]
     public void AddingAFoundGameUsesItsFolderAndOpensItsPage()
     {
