@@ -50,4 +50,23 @@ public class StandInTests
             I18n.Set("ru");
         }
     }
+
+    /// <summary>Without a key the store search is asked; its Games category also holds a soundtrack and a server,
+    /// which stay out as they do from the master list.</summary>
+    [Fact]
+    public async Task GenSteamLeavesTheStoreSearchsSoundtracksAndServersOut()
+    {
+        var apps = new JsonArray(App(620, "Portal 2"), App(400, "Portal"), App(409700, "Portal 2 Soundtrack"), App(629760, "Portal 2 Dedicated Server"));
+        var output = Path.Combine(Directory.CreateTempSubdirectory("modlaunch-self-gen-").FullName, "out.tsv.gz");
+        var log = new StringWriter();
+        var console = Console.Out;
+        using (var standIn = new StandIn(data => File.WriteAllText(Path.Combine(data, "steam.json"), new JsonObject { ["apps"] = apps }.ToJsonString()),
+            "store.steampowered.com", "api.steampowered.com"))
+        {
+            Console.SetOut(log);
+            try { Assert.Equal(1, await SteamCatalog.Generate(["--gen-steam", output])); }                   // too few to write
+            finally { Console.SetOut(console); }
+        }
+        Assert.Contains(log.ToString().Split('\n'), l => l.StartsWith("steam: store search → 2 games"));
+    }
 }

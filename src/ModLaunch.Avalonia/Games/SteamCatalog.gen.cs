@@ -93,7 +93,8 @@ public static partial class SteamCatalog
             }
             await Task.Delay(350);
         }
-        return list;
+        // the non-games leave here, not row by row above, where a page of them would count as an empty one
+        return list.FindAll(g => LooksLikeGame(g.Name));
     }
 
     /// <summary>games, not their pieces: the search category is broader than the name says.</summary>
