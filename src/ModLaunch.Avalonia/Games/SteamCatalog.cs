@@ -155,6 +155,8 @@ public static partial class SteamCatalog
             var f = d.Folded[i];
             if (f.Length < q.Length)
                 continue;                // a name shorter than the query cannot hold all of it
+            if (skip is not null && skip.Contains(d.Ids[i]))
+                continue;                // skipped before the lists fill, so take is still reached
             if (f == q)
             {
                 if (exact.Count < take) exact.Add(i);
