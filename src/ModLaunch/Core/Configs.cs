@@ -410,7 +410,7 @@ widget playtime s"),
         if (c is null || c.Lines.Count == 0) return null;
         var dest = Path.Combine(Dir, Path.GetFileName(path));
         try { if (!Path.GetFullPath(dest).Equals(Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)) File.Copy(path, dest, true); }
-        catch { }
+        catch { dest = path; }   // не скопировался — применяем сам импортируемый файл, а не тот, что мешал
         var imported = Read(dest) ?? c;
         Apply(imported);
         return imported;
