@@ -407,7 +407,8 @@ public sealed class AiBuildsPage : Page
         var w = MainWindow.Current;
         var path = await w.PickSaveFile(I18n.T("dialog.packExport"), b.Game + "-ai.modhub.json");
         if (path is null) return;
-        await File.WriteAllTextAsync(path, ModLaunch.Features.AiBuilds.Export(b));
+        try { await File.WriteAllTextAsync(path, ModLaunch.Features.AiBuilds.Export(b)); }
+        catch (Exception ex) { w.Toast(Jobs.Explain(ex), true); return; }
         w.Toast(I18n.T("pack.exported", ("n", b.Picks.Count)), false);
     }
 
