@@ -52,6 +52,7 @@ public static class Images
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or ArgumentException or InvalidOperationException)
         {
+            lock (Loading) Loading.Remove(url + "|" + decodeWidth);     // not kept: asked again next time
             return null;
         }
     }
