@@ -16,6 +16,8 @@ public static class ModUpdates
         {
             if (m.Str("source") is not ("thunderstore" or "demo") || m.Str("id") is not { } id || m.Str("version") is not { } from) continue;
             if (await Catalog.Get(g.Def, id, ct) is not { } latest || Versions.Same(from, latest.Version)) continue;
+            if (System.Version.TryParse(from.TrimStart('v'), out var have) && System.Version.TryParse(latest.Version.TrimStart('v'), out var now)
+                && now < have) continue;                // an older version is not an update
             found.Add(new ModUpdate(g.Def.Id + ":" + id, id, latest.Name, from, latest.Version, null,
                 from.TrimStart('v').Split('.')[0] != latest.Version.TrimStart('v').Split('.')[0], latest.Source));
         }
