@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -71,6 +73,48 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
 {
     static GameDef Valheim => GameCatalog.ById("valheim")!;
 
+    /// <summary>A game of a Thunderstore community of its own, whose list nothing has asked for yet (the stand-in has none).</summary>
+    static GameDef NewCommunity()
+    {
+        var id = "c" + Guid.NewGuid().ToString("N")[..10];
+        return new() { Id = id, Name = id, ShortName = id, LoaderName = "BepInEx", Accent = "#C7943E", Folder = id,
+            ModsPath = "BepInEx/plugins", LoaderFile = "BepInEx/core/BepInEx*.dll", Community = id };
+    }
+
+    /// <summary>thunderstore.io sent to a listener of the test's own, whose first request waits until the test answers
+    /// it with Valheim's list; disposing it sends the host back to the stand-in.</summary>
+    sealed class HeldList : IDisposable
+    {
+        readonly HttpListener server;
+        readonly string? hosts = Environment.GetEnvironmentVariable("MODLAUNCH_HOSTS");
+        public readonly Task<HttpListenerContext> Asked;
+
+        public HeldList()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+            server.Start();
+            Asked = server.GetContextAsync();
+            Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", $"thunderstore.io=http://127.0.0.1:{port}");
+        }
+
+        public async Task Answer(string data)
+        {
+            var ctx = await Asked;
+            ctx.Response.OutputStream.Write(File.ReadAllBytes(Path.Combine(data, "thunderstore", "valheim.json")));
+            ctx.Response.Close();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", hosts);
+            server.Close();
+        }
+    }
+
     /// <summary>Valheim in a fresh folder with a start script, and no mods known for it yet.</summary>
     static GameState FreshValheim(bool loader = false)
     {
@@ -115,6 +159,48 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
         Assert.Equal(["https://example.com/a.png"], d.Images);
         Assert.Equal(["Abi-Core_Lib"], d.Requirements.Select(m => m.Id));
         await Assert.ThrowsAsync<KeyNotFoundException>(() => Details.Load(Valheim, "Nobody-Nothing", "thunderstore"));
+    }
+
+    [Fact]
+    public async Task ABrowseThatIsCancelledLeavesTheSharedListToTheOthers()
+    {
+        var game = NewCommunity();
+        using var held = new HeldList();
+        using var cts = new CancellationTokenSource();
+        var first = Catalog.Browse(game, new Query(), cts.Token);
+        var second = Catalog.Browse(game, new Query("farming"));
+        await held.Asked;
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        await held.Answer(standIn.Server.Data);
+        Assert.Equal(["Mira-Cheap_Seeds"], (await second).Mods.Select(m => m.Id));
+    }
+
+    /// <summary>A load for the words before that ends after the one for the new words leaves the new one's mods.</summary>
+    [AvaloniaFact]
+    public async Task TheCatalogueShowsTheLastSearchWhenAnOlderLoadEndsLater()
+    {
+        var g = new GameState(NewCommunity());
+        AppState.Games.Add(g);
+        g.SetPath(DataDir.Temp());
+        var page = new GamePage(g.Def.Id, "catalog", "all");
+        var w = new Window { Content = page };
+        using var held = new HeldList();
+        try
+        {
+            w.Show();
+            Task<CatalogPage> list = null!;
+            await Task.Run(() => { list = Catalog.Browse(g.Def, new Query()); });      // the list is asked for off the window's thread
+            page.Build();                                                               // its load waits for the list
+            await Task.Run(() => held.Answer(standIn.Server.Data));
+            list.Wait();
+            page.Search("farming");                                                     // the list is in: this load ends at once
+            for (var i = 0; i < 10; i++) { await Task.Delay(20); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+            var names = page.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+            Assert.Contains("Cheap Seeds", names);
+            Assert.DoesNotContain("Core Lib", names);
+        }
+        finally { g.SetPath(null); AppState.Games.Remove(g); w.Close(); }
     }
 
     [Fact]
@@ -215,6 +301,30 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
     }
 
     [AvaloniaFact]
+    public async Task APlayWhoseAutopilotCannotReachTheCatalogueFailsItsStep()
+    {
+        var g = new GameState(NewCommunity());
+        var dir = DataDir.Temp();
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "core"));
+        File.WriteAllText(Path.Combine(dir, "BepInEx", "core", "BepInEx.dll"), "core");
+        g.SetPath(dir);
+        Directory.CreateDirectory(Path.Combine(g.Registry!.ModsDir, "A-One"));
+        g.Registry.Put(new JsonObject { ["id"] = "A-One", ["rel"] = "A-One", ["enabled"] = true, ["deps"] = new JsonArray("B-Lib") });
+        Settings.Data["autopilotBeforePlay"] = true;
+        var w = new MainWindow();
+        try
+        {
+            w.Show();
+            Actions.Play(g, quiet: true);
+            string? Failed() => w.GetVisualDescendants().OfType<LaunchScreen>().SelectMany(s => s.GetVisualDescendants().OfType<TextBlock>())
+                .FirstOrDefault(t => t.IsVisible && t.Text?.Contains("404") == true)?.Text;
+            for (var i = 0; i < 100 && Failed() is null; i++) { await Task.Delay(50); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+            Assert.NotNull(Failed());                                                                // the step says why
+        }
+        finally { Settings.Data.Remove("autopilotBeforePlay"); g.SetPath(null); w.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task VanillaPlayParksTheLoaderForOneSession()
     {
         if (OperatingSystem.IsWindows()) return;
@@ -247,6 +357,20 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
         Assert.Equal("", Vanilla.Mode("valheim"));
         Assert.True(File.Exists(Path.Combine(g.Path!, "winhttp.dll")));
         Assert.Empty(g.Registry!.List());
+        g.SetPath(null);
+    }
+
+    [AvaloniaFact]
+    public void AVanillaStartThatCannotParkEveryFilePutsTheOthersBack()
+    {
+        var g = FreshValheim(loader: true);
+        File.WriteAllText(Path.Combine(g.Path!, "doorstop_config.ini"), "[General]");
+        Directory.CreateDirectory(Path.Combine(g.Path!, ".modlaunch-vanilla", "doorstop_config.ini"));     // in the way aside
+        Actions.Play(g, vanilla: true, quiet: true);
+        Assert.False(Launcher.IsRunning("valheim"));
+        Assert.True(File.Exists(Path.Combine(g.Path!, "winhttp.dll")));
+        Assert.True(File.Exists(Path.Combine(g.Path!, "doorstop_config.ini")));
+        Assert.False(Vanilla.IsParked("valheim"));
         g.SetPath(null);
     }
 
@@ -293,7 +417,7 @@ public class ModsTests(ValheimStandIn standIn) : IClassFixture<ValheimStandIn>
             Settings.Data["aiKey"] = "sk-stand-in-key-123";
             var claude = await AiBuilds.Generate(g, "farming", "vanilla", 3, true);
             Assert.Equal("claude", claude.Engine);
-            Assert.Equal(["Mira-Cheap_Seeds"], claude.Picks.Select(p => p.Mod.Id));
+            Assert.Equal(["Mira-Cheap_Seeds", "Abi-Core_Lib"], claude.Picks.Select(p => p.Mod.Id));     // its dependency comes along too
 
             var liked = AiBuilds.Like(claude);
             var refined = await AiBuilds.Refine(g, liked, "more mods", 3, true, default);

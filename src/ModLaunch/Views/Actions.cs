@@ -36,7 +36,7 @@ public static class Actions
             Next();
             if (clean) { CleanBoot.Run(g, quiet); Next(); }
             if (pilot) { await Pilot(g); Next(); }
-            if (vanilla) { if (g.Path is { } path) Vanilla.Park(g.Def, path, "play"); Next(); }
+            if (vanilla) { if (g.Path is { } path) try { Vanilla.Park(g.Def, path, "play"); } catch { Vanilla.Unpark(g.Def); throw; } Next(); }
             else if (Inject.InjectMode)
             {
                 if (Inject.Prepare(g).Notes is { Count: > 0 } notes) MainWindow.Current?.Toast(string.Join("\n", notes), true);
@@ -49,7 +49,8 @@ public static class Actions
             if (!quiet) MainWindow.Current?.Toast(I18n.T(vanilla ? "games.startedVanilla" : "games.started", ("game", g.Def.Name)));
             HideLaunchSoon(screen, 1.2);
         }
-        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception
+                                   or HttpRequestException or TaskCanceledException)
         {
             screen?.SetStep(step, LaunchScreen.State.Failed, e.Message);
             HideLaunchSoon(screen, 4);
