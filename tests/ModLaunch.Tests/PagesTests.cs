@@ -36,6 +36,7 @@ public class PagesTests
             t.GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null); }
         Program.Screenshot = true;                                                                   // the demo library
         Rescan();
+        var hosts = Environment.GetEnvironmentVariable("MODLAUNCH_HOSTS");
         Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", "cdn.akamai.steamstatic.com=http://127.0.0.1:9");
         var page = new SteamLibraryPage();
         var w = new Window { Content = page };
@@ -52,7 +53,7 @@ public class PagesTests
             Assert.Contains("active", row.Classes);
             Assert.DoesNotContain("active", was.Classes);
         }
-        finally { Program.Screenshot = false; Rescan(); Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", null); w.Close(); }
+        finally { Program.Screenshot = false; Rescan(); Environment.SetEnvironmentVariable("MODLAUNCH_HOSTS", hosts); w.Close(); }
     }
 
     [AvaloniaFact]
