@@ -187,6 +187,6 @@ public class MarketTests(SocialStandIn standIn) : IClassFixture<SocialStandIn>
             Assert.Empty(Injected());
             Assert.True(File.Exists(Path.Combine(dir, "game", "script.rpy")));
         }
-        finally { Inject.Remove(item!.Id); g.SetPath(null); w.Close(); }
+        finally { Settings.Data.Remove("injectMode"); Inject.Remove(item!.Id); g.SetPath(null); w.Close(); }
     }
 }

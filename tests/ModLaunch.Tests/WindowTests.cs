@@ -36,7 +36,7 @@ public class WindowTests
             w.UpdateLayout();
             var screen = Assert.Single(w.GetVisualDescendants().OfType<LaunchScreen>());
             var texts = Texts(screen);
-            Assert.Equal(["launch.step.check", "launch.step.inject", "launch.step.start"],
+            Assert.Equal(["launch.step.check", "launch.step.start"],                                 // inject mode is off until turned on
                 new[] { "launch.step.check", "launch.step.clean", "launch.step.pilot", "launch.step.vanilla", "launch.step.inject", "launch.step.start" }
                     .Where(k => texts.Contains(I18n.T(k))));
             Assert.Contains(I18n.T("launch.running", ("game", g.Def.Name)), texts);
