@@ -261,12 +261,7 @@ public static class AiBuilds
             names.Add(n);
             if (mainCat != null) cat[mainCat] = cat.GetValueOrDefault(mainCat) + 1;
         }
-        // pull in dependencies — otherwise the mod will not start
-        foreach (var dep in picks.SelectMany(p => p.Mod.Dependencies).Select(Recommend.Bare).Distinct().ToList())
-        {
-            var m = pool.FirstOrDefault(m => Recommend.Bare(m.Id) == dep);
-            if (m != null && picks.All(p => p.Mod.Id != m.Id)) picks.Add(new(m, I18n.T("v98.ai.why.dep"), Match(m, intent)));
-        }
+        AddDependencies(picks, pool, intent);
         var title = Title(prompt, style, g);
         var note = I18n.T("v16.ai.note", ("n", pool.Count), ("hit", picks.Count(p => p.Match >= 58)), ("avoid", intent.Avoid.Count == 0 ? "—" : string.Join(", ", intent.Avoid.Take(4))));
         return new AiBuild(Guid.NewGuid().ToString("N")[..10], g.Def.Id, title, prompt, style, "local", note, DateTime.UtcNow, picks, 0);
@@ -346,14 +341,19 @@ public static class AiBuilds
         }
         if (picks.Count == 0) throw new InvalidDataException("empty");
         picks = picks.Take(size).ToList();
-        // pull in dependencies, as the local picker does — otherwise the mod will not start
+        AddDependencies(picks, pool, intent);   // as the local picker does
+        var name = Clip(JsonExt.Str(js, "name") ?? "", Max);
+        return new AiBuild(Guid.NewGuid().ToString("N")[..10], g.Def.Id, name == "" ? Title(prompt, style, g) : name, prompt, style, "claude", Clip(JsonExt.Str(js, "note") ?? "", 200), DateTime.UtcNow, picks, 0);
+    }
+
+    /// <summary>Pulls in the picks' dependencies from the pool — otherwise the mod will not start.</summary>
+    static void AddDependencies(List<AiPick> picks, List<ModInfo> pool, Intent intent)
+    {
         foreach (var dep in picks.SelectMany(p => p.Mod.Dependencies).Select(Recommend.Bare).Distinct().ToList())
         {
             var m = pool.FirstOrDefault(m => Recommend.Bare(m.Id) == dep);
             if (m != null && picks.All(p => p.Mod.Id != m.Id)) picks.Add(new(m, I18n.T("v98.ai.why.dep"), Match(m, intent)));
         }
-        var name = Clip(JsonExt.Str(js, "name") ?? "", Max);
-        return new AiBuild(Guid.NewGuid().ToString("N")[..10], g.Def.Id, name == "" ? Title(prompt, style, g) : name, prompt, style, "claude", Clip(JsonExt.Str(js, "note") ?? "", 200), DateTime.UtcNow, picks, 0);
     }
 
     static string Clip(string s, int max)
