@@ -96,8 +96,7 @@ public sealed class McHostRun
                 if (!s.Online) continue;
                 if (s.Players != Players || s.Max != Max)
                 {
-                    var (p, m) = (s.Players, s.Max);
-                    Players = p; Max = m;
+                    Players = s.Players; Max = s.Max;
                     McHost.Notify();
                 }
             }
