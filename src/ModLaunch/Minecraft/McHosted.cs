@@ -47,8 +47,8 @@ public sealed class McHosted {
         s.GameVersion = n.Str("gameVersion") ?? "";
         s.Loader = n.Str("loader") == "fabric" ? "fabric" : "vanilla";
         s.LoaderVersion = n.Str("loaderVersion") ?? "";
-        s.Port = (int)Math.Clamp(n.Long("port") is var p0 && p0 > 0 ? p0 : 25565, 1024, 65535);
-        s.MaxPlayers = (int)Math.Clamp(n.Long("maxPlayers") is var p1 && p1 > 0 ? p1 : 10, 1, 100);
+        s.Port = (int)Math.Clamp(n.Long("port") is var port && port > 0 ? port : 25565, 1024, 65535);
+        s.MaxPlayers = (int)Math.Clamp(n.Long("maxPlayers") is var max && max > 0 ? max : 10, 1, 100);
         s.Motd = n.Str("motd") ?? "";
         s.Difficulty = McHost.Difficulties.Contains(n.Str("difficulty")) ? n.Str("difficulty")! : "normal";
         s.WhiteList = n.Bool("whiteList", false);
