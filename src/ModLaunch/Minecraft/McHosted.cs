@@ -18,7 +18,7 @@ public sealed class McHosted {
     public string Difficulty { get; set; } = "normal";
     public bool WhiteList { get; set; }
     public int MemoryMb { get; set; } = 2048;                // -Xmx
-    public string Board { get; set; } = "";                  // component board to install on first start
+    public string Board { get; set; } = "";                  // its entry on the server board, "" when not listed
     public DateTime Created { get; set; } = DateTime.UtcNow;
 
     public bool Fabric => Loader == "fabric";
