@@ -79,7 +79,7 @@ public static class CloudProfile
             };
         }
         var at = DateTime.UtcNow.ToString("o");
-        var devices = cloud?["devices"] as JsonObject is JsonObject d ? (JsonObject)d.DeepClone() : new JsonObject();
+        var devices = cloud?["devices"] is JsonObject d ? (JsonObject)d.DeepClone() : new JsonObject();
         devices[DeviceId] = new JsonObject
         {
             ["name"] = Environment.MachineName,
@@ -109,7 +109,7 @@ public static class CloudProfile
         var devices = cloud["devices"] as JsonObject ?? new JsonObject();
         return devices.Where(d => d.Key != DeviceId && d.Value is JsonObject)
             .OrderByDescending(d => d.Value.Str("at"))
-            .Select(d => ((string Id, JsonObject Record)?)((string)d.Key, (JsonObject)d.Value!))
+            .Select(d => ((string Id, JsonObject Record)?)(d.Key, (JsonObject)d.Value!))
             .FirstOrDefault();
     }
 
