@@ -7,7 +7,7 @@ using ModLaunch.Creator;
 
 namespace ModLaunch.Social;
 
-// v13.team: team lists, membership and shared projects. Every change is one Hub commit.
+// Team lists, membership and shared projects. Every change is one Hub commit.
 public static partial class Teams
 {
     public const int MaxName = 40;
@@ -34,7 +34,7 @@ public static partial class Teams
     [GeneratedRegex("\\s+")]
     private static partial Regex Spaces();
 
-    // v17.s1: in-memory fixture used in demo mode in place of the Hub.
+    // In-memory fixture used in demo mode in place of the Hub.
     internal static List<Team>? DemoMine { get; set; }
     internal static List<Team>? DemoInvites { get; set; }
     internal static Dictionary<string, List<TeamProject>>? DemoProjects { get; set; }
