@@ -32,15 +32,15 @@ public static partial class Servers
     /// <summary>Characters an entry id may use.</summary>
     const string IdAlphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
 
-    [System.Text.RegularExpressions.GeneratedRegex("^[A-Za-z0-9](?:[A-Za-z0-9-]{0,61}[A-Za-z0-9])?$")]
+    [GeneratedRegex("^[A-Za-z0-9](?:[A-Za-z0-9-]{0,61}[A-Za-z0-9])?$")]
     private static partial Regex Label();
-    [System.Text.RegularExpressions.GeneratedRegex("^[0-9A-Fa-f:.]+$")]
+    [GeneratedRegex("^[0-9A-Fa-f:.]+$")]
     private static partial Regex Hex6();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[\p{L}\p{N} .+_-]*$")]
+    [GeneratedRegex(@"^[\p{L}\p{N} .+_-]*$")]
     private static partial Regex VersionRe();
-    [System.Text.RegularExpressions.GeneratedRegex(@"[\u0000-\u001f\u007f]")]
+    [GeneratedRegex(@"[\u0000-\u001f\u007f]")]
     private static partial Regex Control();
-    [System.Text.RegularExpressions.GeneratedRegex(@"\s+")]
+    [GeneratedRegex(@"\s+")]
     private static partial Regex Spaces();
 
     static readonly SemaphoreSlim ListGate = new(1);
