@@ -80,7 +80,7 @@ public static class CreatorBuilds
             || !levels.SequenceEqual(levels.OrderBy(x => x)) || levels[0] < 2 || levels[^1] > 50)
             throw new Exception("levels must be unique, ascending, inside the road");
         var known = new HashSet<string>(Configs.Commands);
-        var ruxe = I18n.Raw("ru", "common.cancel") != null;
+        var stringsLoaded = I18n.Raw("ru", "common.cancel") != null;
         foreach (var b in All)
         {
             var c = Config(b);
@@ -95,13 +95,13 @@ public static class CreatorBuilds
                 throw new Exception(b.Id + ": widget line");
             if (c.Widgets().Count < 4) throw new Exception(b.Id + ": too few widgets");
             // Свои строки есть у каждого языка отдельно; проверяем, только если строки загружены.
-            if (ruxe)
+            if (stringsLoaded)
                 foreach (var l in new[] { "ru", "en" })
                 foreach (var key in new[] { "v99.config." + b.Id, "v17.cb." + b.Id + ".d" })
                     if (I18n.Raw(l, key) == null) throw new Exception($"{b.Id}: no {l} string {key}");
         }
         return $"{All.Length} creator builds on levels {string.Join(", ", levels)}; every command known"
-            + (ruxe ? "" : " (strings not loaded, skipped)");
+            + (stringsLoaded ? "" : " (strings not loaded, skipped)");
     }
 
     // Настройка от автора не оседает в предпочтениях: следующая сборка убирает ключи, которые
