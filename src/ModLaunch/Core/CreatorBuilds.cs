@@ -109,28 +109,28 @@ public static class CreatorBuilds
     [SelfTest]
     static string BuildsLeaveNoTrace()
     {
-        var backup = Settings.Data;
-        var sys = backup.DeepClone().AsObject();
+        var data = Settings.Data;
+        var saved = data.DeepClone().AsObject();
         try
         {
             // Чистый лист, чтобы не зависеть от того, как выглядит машинный config.json сейчас.
             foreach (var k in new[] { "smoothScroll", "compactLists", "splash", "animations", "config" })
-                backup.Remove(k);
+                data.Remove(k);
             Configs.Apply(Config(Find("light")!), apply: false);
-            if (backup.Bool("smoothScroll", true) || !backup.Bool("compactLists", false)
-                || backup.Bool("animations", true))
+            if (data.Bool("smoothScroll", true) || !data.Bool("compactLists", false)
+                || data.Bool("animations", true))
                 throw new Exception("«light» did not switch scrolling, compact lists and animations");
             var neutral = Configs.BuiltIn().First(c => c.Id == "modlaunch");
             Configs.Apply(neutral, apply: false);
-            if (backup.ContainsKey("smoothScroll") || backup.ContainsKey("compactLists")
-                || backup.ContainsKey("splash") || backup.ContainsKey("animations"))
+            if (data.ContainsKey("smoothScroll") || data.ContainsKey("compactLists")
+                || data.ContainsKey("splash") || data.ContainsKey("animations"))
                 throw new Exception("the next config kept the creator build's settings");
             return "a creator build's settings go back to normal with the next config";
         }
         finally
         {
-            foreach (var k in backup.Select(x => x.Key).ToList()) backup.Remove(k);
-            foreach (var (k, v) in sys) backup[k] = v?.DeepClone();
+            foreach (var k in data.Select(x => x.Key).ToList()) data.Remove(k);
+            foreach (var (k, v) in saved) data[k] = v?.DeepClone();
             Settings.Save();
         }
     }
