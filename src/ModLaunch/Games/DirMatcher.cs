@@ -94,16 +94,16 @@ public sealed class DirMatcher
     public DirGame? Match(int appId, string name, string folder)
     {
         // Where both carry an app id, they must be equal.
-        bool Dealt(DirGame g) => appId <= 0 || g.SteamAppId <= 0 || g.SteamAppId == appId;
+        bool IdsAgree(DirGame g) => appId <= 0 || g.SteamAppId <= 0 || g.SteamAppId == appId;
 
         if (appId > 0 && _steam.TryGetValue(appId, out DirGame? bySteam)) { return bySteam; }
 
-        if (_strict.TryGetValue(GameDirectory.StrictName(name), out DirGame? bySample) && Dealt(bySample))
+        if (_strict.TryGetValue(GameDirectory.StrictName(name), out DirGame? byStrict) && IdsAgree(byStrict))
         {
-            return bySample;
+            return byStrict;
         }
 
-        if (_name.TryGetValue(GameDirectory.Norm(name), out DirGame? byName) && Dealt(byName))
+        if (_name.TryGetValue(GameDirectory.Norm(name), out DirGame? byName) && IdsAgree(byName))
         {
             return byName;
         }
@@ -111,12 +111,12 @@ public sealed class DirMatcher
         // Before the affix tier, so a folder that is someone else's name ends the search
         // rather than making it guess.
         if (!string.IsNullOrWhiteSpace(folder) && _folder.TryGetValue(folder.Trim(), out DirGame? byFolder)
-            && Dealt(byFolder))
+            && IdsAgree(byFolder))
         {
             return byFolder;
         }
 
-        return Affix(Words(name), Dealt);
+        return Affix(Words(name), IdsAgree);
     }
 
     /// <summary>
