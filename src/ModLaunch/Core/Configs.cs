@@ -366,7 +366,7 @@ widget playtime s"),
         sb.AppendLine("// ModLaunch config — " + name);
         sb.AppendLine("// Каждая строка — команда «ключ значение», как autoexec.cfg в CS2. Можно править в Блокноте.");
         sb.AppendLine($"name \"{name.Replace("\"", "")}\"");
-        if (!string.IsNullOrWhiteSpace(author)) sb.AppendLine($"author \"{author!.Replace("\"", "")}\"");
+        if (!string.IsNullOrWhiteSpace(author)) sb.AppendLine($"author \"{author.Replace("\"", "")}\"");
         sb.AppendLine("theme " + Look.Theme);
         if (Look.Theme == "custom")
             foreach (var (key, cmd) in ColorCommand)
