@@ -89,7 +89,7 @@ public static class Widgets
     {
         get
         {
-            string value = JsonExt.Str(Settings.Data, "widgetCell");
+            string value = Settings.Data.Str("widgetCell");
             return value == null || !Densities.Contains(value) ? "normal" : value;
         }
     }
@@ -98,7 +98,7 @@ public static class Widgets
     {
         get
         {
-            string value = JsonExt.Str(Settings.Data, "widgetGap");
+            string value = Settings.Data.Str("widgetGap");
             return value == null || !Gaps.Contains(value) ? "normal" : value;
         }
     }
@@ -129,7 +129,7 @@ public static class Widgets
 
     public static void EnsureRoad()
     {
-        if (JsonExt.Bool(Settings.Data, "v16road", false)) return;
+        if (Settings.Data.Bool("v16road", false)) return;
         Settings.Data["v16road"] = true;
         if (Settings.Data["widgets"] is JsonArray && Entries().All(e => e.Id != "rewards"))
         {
