@@ -24,7 +24,7 @@ public static partial class SteamCatalog
         var key = Environment.GetEnvironmentVariable("STEAM_API_KEY");
         if (string.IsNullOrWhiteSpace(key))
             throw new InvalidOperationException("no STEAM_API_KEY");
-        var page = new List<(int Id, string Name)>();
+        var list = new List<(int Id, string Name)>();
         var last = 0;
         for (var safety = 0; safety < 20; safety++)
         {
@@ -39,14 +39,14 @@ public static partial class SteamCatalog
                     {
                         var n = nm.GetString();
                         if (n is { Length: > 0 })
-                            page.Add((id.GetInt32(), n));
+                            list.Add((id.GetInt32(), n));
                     }
             if (!response.TryGetProperty("have_more_results", out var more) || !more.GetBoolean()
                 || !response.TryGetProperty("last_appid", out var next))
                 break;
             last = next.GetInt32();
         }
-        return page;
+        return list;
     }
 
     // one search row per app: <span class="title">Portal 2</span> sits under data-ds-appid.
