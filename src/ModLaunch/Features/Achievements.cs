@@ -5,7 +5,7 @@ using ModLaunch.Core;
 namespace ModLaunch.Features;
 
 /// <summary>
-/// v9.9 · 成就(ModLaunch 全局 18 条 + 每款游戏 6 节点 × 游戏数)。
+/// 成就(ModLaunch 全局 18 条 + 每款游戏 6 节点 × 游戏数)。
 /// 没有贴地的死奖杯:每条都引一个真实计数器(局数/模组数/时长/备份/构建…),
 /// 这些计数器我们本来就有,所以成就是"诚实的"。
 /// </summary>
@@ -20,7 +20,7 @@ public static class Achievements
         return r;
     }
 
-    /// <summary>v9.9 · 全局 18 条(品类无关)。与游戏无关的那批:装/备份/收藏/时长/构建。</summary>
+    /// <summary>全局 18 条(品类无关)。与游戏无关的那批:装/备份/收藏/时长/构建。</summary>
     public static List<Achievement> Global()
     {
         var games = AppState.Games.Where(g => g.Status == Detect.Found).ToList();
@@ -60,7 +60,7 @@ public static class Achievements
         };
     }
 
-    /// <summary>v10.0 · 每款游戏 6 节点。</summary>
+    /// <summary>每款游戏 6 节点。</summary>
     public static readonly string[] Slots = ["play", "mods", "hours", "backup", "marathon", "master"];
 
     public static List<Achievement> ForGame(GameState g)
@@ -83,7 +83,7 @@ public static class Achievements
         return slots;
     }
 
-    /// <summary>v9.9 · 成就集合(组名 → 成就)。ModLaunch 自己一栏、每款游戏一栏,按"已点亮没点亮"排。</summary>
+    /// <summary>成就集合(组名 → 成就)。ModLaunch 自己一栏、每款游戏一栏,按"已点亮没点亮"排。</summary>
     public static List<(string set, List<Achievement> all)> Sets(List<Achievement>? all = null)
     {
         all ??= All();
@@ -108,14 +108,14 @@ public static class Achievements
             ("game", game ?? a.Set), ("n", a.Need));
     }
 
-    /// <summary>v9.9 · 跨集合总等级:既往点亮的信誉分相加,300 一级。</summary>
+    /// <summary>跨集合总等级:既往点亮的信誉分相加,300 一级。</summary>
     public static (int level, int xp, int nextIn) Level(List<Achievement> list)
     {
         int xp = list.Where(a => a.Done).Sum(a => a.Xp);
         return (1 + xp / 300, xp, 300 - xp % 300);
     }
 
-    /// <summary>v9.9 · "我的 ModLaunch 本季"卡:时长 TOP + 真实数据。</summary>
+    /// <summary>"我的 ModLaunch 本季"卡:时长 TOP + 真实数据。</summary>
     public static (long hours, long supported, List<(GameState g, long ms)> top) Replay()
     {
         var rows = AppState.Games.Select(g => (g, ms: PlayTime.Get(g.Def.Id).TotalMs))
@@ -124,7 +124,7 @@ public static class Achievements
         return (rows.Sum(r => r.ms) / 3600000, supported, rows.Take(5).ToList());
     }
 
-    /// <summary>v9.9 · "新点亮"提示:把已完成的、配置里没见过的成就当成刚点亮的。</summary>
+    /// <summary>"新点亮"提示:把已完成的、配置里没见过的成就当成刚点亮的。</summary>
     public static List<Achievement> TakeNew(List<Achievement>? all = null)
     {
         all ??= All();

@@ -5,9 +5,9 @@ using ModLaunch.Core;
 namespace ModLaunch.Features;
 
 /// <summary>
-/// v9.9 · "账号态"装扮(头像框/卡片横幅/称号/徽章)+ 等级路线。
+/// "账号态"装扮(头像框/卡片横幅/称号/徽章)+ 等级路线。
 /// 不碰游戏、纯前端、本地存。和 ThemePack 是同一条路(命名/中文由调用方给)。
-/// 解锁条件**就是**既有成就(v98 阶梯) —— 不再有单独的"皮肤商店"。
+/// 解锁条件**就是**既有成就 —— 不再有单独的"皮肤商店"。
 /// </summary>
 public static class Cosmetics
 {
@@ -30,7 +30,7 @@ public static class Cosmetics
         foreach (var a in all)
             if (a.Done && a.Reward is { } r) u.Add(r.Key);
         foreach (var r in LevelRoad.Unlocked(Achievements.Level(all).level)) u.Add(r.Key);
-        return u;   // v9.9 · 配置方案不在这份账号态里(读 CreatorBuilds 当下是否激活)
+        return u;   // 配置方案不在这份账号态里(读 CreatorBuilds 当下是否激活)
     }
 
     /// <summary>货架目录:(奖励, 解锁条件成就)。解锁条件用于页面灰态 + tooltip(等级路线为 null)。</summary>
@@ -83,7 +83,7 @@ public static class Cosmetics
         Changed?.Invoke();
     }
 
-    /// <summary>v9.9 · 任何一处戴装扮都广播 —— 订阅者重建。</summary>
+    /// <summary>任何一处戴装扮都广播 —— 订阅者重建。</summary>
     public static event Action? Changed;
 
     public static void Notify() => Changed?.Invoke();   // 配置方案戴上 ⇄ 成就是另一个模块,广播给订阅者
