@@ -26,7 +26,7 @@ public static class Achievements
         var games = AppState.Games.Where(g => g.Status == Detect.Found).ToList();
         long mods = 0;
         foreach (var g in games) { try { mods += g.ModCount; } catch { } }
-        long mins = AppState.Games.Sum(g => PlayTime.Get(g.Def.Id).TotalMs) / 3600000;    // 总游戏时长(小时)
+        long hours = AppState.Games.Sum(g => PlayTime.Get(g.Def.Id).TotalMs) / 3600000;    // 总游戏时长(小时)
         long sessions = AppState.Games.Sum(g => PlayTime.Get(g.Def.Id).Sessions);
         long backups = 0; foreach (var g in AppState.Games) { try { backups += Backups.List(g.Def.Id).Count; } catch { } }
         int installs = History.All().Count(h => h.Ok);
@@ -44,8 +44,8 @@ public static class Achievements
             new("first-mod",  "Package", mods, 1,    "common",       Main, new("title", "modder"), ""),
             new("mods-25",    "Layers",  mods, 25,   "rare",         Main, new("banner","aurora"), ""),
             new("mods-100",   "Trophy",  mods, 100,  "epic",         Main, new("frame", "gold"), ""),
-            new("hours-10",   "Clock",   mins, 10,   "common",       Main, new("badge", "clock"), ""),
-            new("hours-100",  "Flame",   mins, 100,  "epic",         Main, new("frame", "flame"), ""),
+            new("hours-10",   "Clock",   hours, 10,  "common",       Main, new("badge", "clock"), ""),
+            new("hours-100",  "Flame",   hours, 100, "epic",         Main, new("frame", "flame"), ""),
             new("sessions-50","Play",    sessions, 50, "rare",       Main, new("banner","sunset"), ""),
             new("ai-first",   "Sparkles",ai, 1,      "common",       Main, new("title", "builder"), ""),
             new("ai-5",       "Wand",    ai, 5,      "rare",         Main, new("frame", "neon"), ""),
@@ -116,12 +116,12 @@ public static class Achievements
     }
 
     /// <summary>"我的 ModLaunch 本季"卡:时长 TOP + 真实数据。</summary>
-    public static (long hours, long supported, List<(GameState g, long ms)> top) Replay()
+    public static (long hours, long sessions, List<(GameState g, long ms)> top) Replay()
     {
         var rows = AppState.Games.Select(g => (g, ms: PlayTime.Get(g.Def.Id).TotalMs))
             .Where(x => x.ms > 0).OrderByDescending(x => x.ms).ToList();
-        long supported = AppState.Games.Sum(g => PlayTime.Get(g.Def.Id).Sessions);
-        return (rows.Sum(r => r.ms) / 3600000, supported, rows.Take(5).ToList());
+        long sessions = AppState.Games.Sum(g => PlayTime.Get(g.Def.Id).Sessions);
+        return (rows.Sum(r => r.ms) / 3600000, sessions, rows.Take(5).ToList());
     }
 
     /// <summary>"新点亮"提示:把已完成的、配置里没见过的成就当成刚点亮的。</summary>
