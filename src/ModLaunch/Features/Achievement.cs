@@ -20,7 +20,7 @@ public sealed record Reward(string Kind, string Id)
 /// <c>modlaunch</c> is the program's own set and the default.
 /// </remarks>
 public sealed record Achievement(string Id, string Icon, long Have, long Need, string Tier, string Set = "modlaunch",
-                                 Reward Reward = null, string Slot = "")
+                                 Reward? Reward = null, string Slot = "")
 {
     public bool Done => Have >= Need;
     public double Progress => Need > 0 ? Math.Clamp((double)Have / Need, 0, 1) : 1;
