@@ -28,13 +28,12 @@ public static class AiBuilds
 
     public static List<AiBuild> All()
     {
-        var list = JsonExt.Arr(File.Data, "items").OfType<JsonObject>().Select(Read).OfType<AiBuild>().OrderByDescending(b => b.CreatedAt).ToList();
-        return list;
+        return JsonExt.Arr(File.Data, "items").OfType<JsonObject>().Select(Read).OfType<AiBuild>().OrderByDescending(b => b.CreatedAt).ToList();
     }
 
     public static void Save(AiBuild build)
     {
-        var all = JsonExt.Arr(File.Data, "items").OfType<JsonObject>().Where(o => JsonExt.Str(o, "id") != build.Id).Select(o => (JsonNode?)o.DeepClone()).ToList();
+        var all = JsonExt.Arr(File.Data, "items").OfType<JsonObject>().Where(o => JsonExt.Str(o, "id") != build.Id).Select(o => o.DeepClone()).ToList();
         all.Insert(0, Write(build));
         File.Data["items"] = new JsonArray(all.Take(Max).ToArray());
         File.Save();
@@ -43,7 +42,7 @@ public static class AiBuilds
     public static void Remove(string id)
     {
         File.Data["items"] = new JsonArray(JsonExt.Arr(File.Data, "items")
-            .OfType<JsonObject>().Where(o => JsonExt.Str(o, "id") != id).Select(o => (JsonNode?)o.DeepClone()).ToArray());
+            .OfType<JsonObject>().Where(o => JsonExt.Str(o, "id") != id).Select(o => o.DeepClone()).ToArray());
         File.Save();
     }
 
