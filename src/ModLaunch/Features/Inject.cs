@@ -57,8 +57,7 @@ public static class Inject
     static InjectItem? Read(string id, JsonObject? o)
     {
         if (o == null) return null;
-        DateTime added;
-        var when = DateTime.TryParse(o.Str("added"), out added) ? added.ToUniversalTime() : (DateTime?)null;
+        var when = DateTime.TryParse(o.Str("added"), out var added) ? added.ToUniversalTime() : (DateTime?)null;
         return new InjectItem(id, o.Str("title") ?? id, o.Str("game") ?? "", o.Str("kind") ?? "modx",
             o.Str("source") ?? "local", o.Str("listing"), o.Str("seller") ?? "",
             o.Str("fileName") ?? "", o.Str("sha256") ?? "", o.Bool("enabled", true),
