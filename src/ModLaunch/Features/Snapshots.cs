@@ -28,7 +28,7 @@ public static class Snapshots
         items.Insert(0, new JsonObject
         {
             ["reason"] = reason, ["at"] = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
-            ["mods"] = new JsonArray([.. (g.Registry?.List() ?? []).Select(m => (JsonNode?)m.DeepClone())]),
+            ["mods"] = new JsonArray([.. (g.Registry?.List() ?? []).Select(m => m.DeepClone())]),
         });
         while (items.Count > Keep) items.RemoveAt(items.Count - 1);
         file.Save();
