@@ -13,7 +13,7 @@ using ModScriptX;
 
 namespace ModLaunch.Creator;
 
-/// <summary>v21: pieces in plain ModScriptX text, inside the mod. Free built-ins
+/// <summary>Pieces in plain ModScriptX text, inside the mod. Free built-ins
 /// plus sealed ones earned in the workshop (their .modx comes through the World).
 /// </summary>
 public static partial class Pieces
@@ -142,7 +142,7 @@ public static partial class Pieces
         finally { ModxDoc.Pieces = old; }
     }
 
-    // v21: every sealed piece in the World's Inject folder, its .modx the one
+    // Every sealed piece in the World's Inject folder, its .modx the one
     // the workshop wrote (its file is removed with the piece). The reader is not
     // linked to that folder, so the World tells us when the list changes.
     private static readonly Dictionary<string, string?> Cache = new(StringComparer.OrdinalIgnoreCase);

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace ModLaunch.Creator;
 
 /// <summary>The blocks view: a mod as a nested tree of easy pieces. It reads the same grammar as ModScript X and
-/// writes it back, so every mod in this project has a block form. New in v21: this is a different way of
+/// writes it back, so every mod in this project has a block form. This is a different way of
 /// editing, not a different language, so a mod made in it plays everywhere the code does.</summary>
 public sealed partial class XBlockDoc
 {
