@@ -59,7 +59,7 @@ public sealed class XBlock
     public string Build()
     {
         if (!Dirty && Orig != "") return Orig;
-        string head = Kind switch
+        return Kind switch
         {
             "hook" => "hook " + this["event"],
             "fn" => $"fn {Name(this["name"], "my_command")}({this["params"].Trim()})",
@@ -79,7 +79,6 @@ public sealed class XBlock
             "note" => "# " + this["text"].Replace("\n", " "),
             _ => this["text"],
         };
-        return head;
     }
 
     static string Or(string v, string fallback) => v.Trim() == "" ? fallback : v.Trim();
