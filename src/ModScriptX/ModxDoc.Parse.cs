@@ -73,11 +73,11 @@ public sealed partial class ModxDoc
         }
 
         // the remaining lines give the header and top-level values: hooks and functions are not part of it
-        var body2 = ModScript.Compile(string.Join('\n', masked));
-        doc.Name = body2.Name; doc.Version = body2.Version; doc.Author = body2.Author; doc.About = body2.About; doc.Game = body2.Game;
-        doc.Diags.AddRange(body2.Diags.Where(d => d.Message != "err.noGame"));
+        var head = ModScript.Compile(string.Join('\n', masked));
+        doc.Name = head.Name; doc.Version = head.Version; doc.Author = head.Author; doc.About = head.About; doc.Game = head.Game;
+        doc.Diags.AddRange(head.Diags.Where(d => d.Message != "err.noGame"));
         foreach (var key in shared)
-            if (body2.Vars.TryGetValue(key, out var sv)) doc.Shared.Add((key, ToJson(sv)));
+            if (head.Vars.TryGetValue(key, out var sv)) doc.Shared.Add((key, ToJson(sv)));
 
         // pieces: 'use "name" (...)'
         Expand(doc, depth);
