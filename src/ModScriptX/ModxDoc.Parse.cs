@@ -65,7 +65,7 @@ public sealed partial class ModxDoc
                 continue;
             }
             if (EngineLine().Match(lines[i]) is { Success: true } em) { doc.Engine = em.Groups[1].Value.ToLowerInvariant(); continue; }
-            if (Indent(lines[i]) == 0 && lines[i].StartsWith("use", StringComparison.Ordinal) is true
+            if (Indent(lines[i]) == 0 && lines[i].StartsWith("use", StringComparison.Ordinal)
                 && ReadUse(lines[i], i + 1) is { } u) { doc.Uses.Add(u); continue; }
             if (LetLine().Match(lines[i]) is { Success: true } v && Indent(lines[i]) == 0 && !shared.Contains(v.Groups[1].Value))
                 shared.Add(v.Groups[1].Value);
@@ -143,7 +143,7 @@ public sealed partial class ModxDoc
             if (x == "") continue;
 
             // a line starting with '}' ends a block or continues it as "} else {" / "} else if COND {"
-            if (x.StartsWith('}') is true)
+            if (x.StartsWith('}'))
             {
                 string rest = x[1..].Trim();
                 if (Regex.IsMatch(rest, @"^else\s*\{$"))
