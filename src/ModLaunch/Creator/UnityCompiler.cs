@@ -77,7 +77,7 @@ namespace ModLaunch.Creator;
         // PortableExecutable's own check is the real test, the extension is just caught.
         static bool IsManaged(string file)
         {
-            try { using var fs = File.OpenRead(file); using var pe = new System.Reflection.PortableExecutable.PEReader(fs); return pe.HasMetadata; }
+            try { using var fs = File.OpenRead(file); using var pe = new PEReader(fs); return pe.HasMetadata; }
             catch { return false; }
         }
         /// <summary>The compiler's runtime assembly, out of our own manifest: the dynamic functions live behind it.</summary>
