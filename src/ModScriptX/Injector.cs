@@ -35,7 +35,7 @@ public static class Injector
         {
             var path = ProjectImport.Target(root, f.Path) ?? throw new InvalidOperationException("unsafe path " + f.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            if (f.bytes is { } bytes) File.WriteAllBytes(path, bytes);
+            if (f.Bytes is { } bytes) File.WriteAllBytes(path, bytes);
             else File.WriteAllText(path, f.Text);
             result.Files.Add(f.Path);
         }

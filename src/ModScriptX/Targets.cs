@@ -354,7 +354,7 @@ sealed class Godot : Target
             Add("mods-unpacked/" + ns + "/mod_main.gd", w.ToString());
             Add("mods-unpacked/" + ns + "/manifest.json", manifest);
         }
-        return [new OutFile("mods/" + ns + ".zip", "", bytes: ms.ToArray())];
+        return [new OutFile("mods/" + ns + ".zip", "", Bytes: ms.ToArray())];
     }
 }
 

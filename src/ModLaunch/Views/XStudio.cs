@@ -349,7 +349,7 @@ public sealed class XStudio(string projectId, string section, string panel) : Pa
         var col = UiHelpers.Col(10);
         foreach (var d in doc.Diags) col.Children.Add(UiHelpers.Text(CreatorPage.LxMsg(d), "small", null, UiHelpers.Res(d.Warning ? "Warn" : "Bad"), true));
         foreach (var f in files)
-            col.Children.Add(UiHelpers.Col(4, HubLook.Eyebrow(f.Path, HubLook.Cyan), f.bytes is { } bytes
+            col.Children.Add(UiHelpers.Col(4, HubLook.Eyebrow(f.Path, HubLook.Cyan), f.Bytes is { } bytes
                 ? UiHelpers.Text(GamePage.Size(bytes.Length), "small muted")
                 : new SelectableTextBlock { Text = f.Text, FontFamily = HubLook.Mono, FontSize = 12, TextWrapping = TextWrapping.NoWrap }));
         return new ScrollViewer { Content = col, MaxHeight = 420, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
