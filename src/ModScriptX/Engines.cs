@@ -23,10 +23,10 @@ public static class Engines
             if (Bridge.TargetOf(scan) is { } t) return t;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-        return DetectOld(gameDir);
+        return DetectByLayout(gameDir);
     }
 
-    static Target? DetectOld(string gameDir)
+    static Target? DetectByLayout(string gameDir)
     {
         bool Has(params string[] p) => Directory.Exists(Combine(p));
         bool HasFile(params string[] p) => File.Exists(Combine(p));
