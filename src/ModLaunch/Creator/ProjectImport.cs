@@ -285,9 +285,8 @@ public static class ProjectImport
             // Манифест в единственной общей папке: её имя становится префиксом
             // и именем мода.
             var tops = files.Select(e => e.Rel.Split('/')[0]).Distinct(StringComparer.Ordinal).ToList();
-            var single = tops.Count == 1 && files.All(e => e.Rel.Contains('/')) ? files.FirstOrDefault(e => e.Rel.Equals(tops[0] + "/manifest.json", StringComparison.OrdinalIgnoreCase)) : null;
-            manifest = single;
-            if (single is not null)
+            manifest = tops.Count == 1 && files.All(e => e.Rel.Contains('/')) ? files.FirstOrDefault(e => e.Rel.Equals(tops[0] + "/manifest.json", StringComparison.OrdinalIgnoreCase)) : null;
+            if (manifest is not null)
             {
                 m.Prefix = tops[0] + "/";
                 m.Name = tops[0];
