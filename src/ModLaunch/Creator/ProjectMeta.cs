@@ -316,7 +316,7 @@ public sealed class ProjectMeta
 
             // project.json remembers the build the script now produces — the newest kept version
             var m2 = Load(p.Dir);
-            if (m2.LastBuild is not { Ok: true } || m2.LastBuild.Version != $"1.0.{6}" || m2.LastBuild.Zip != kept[0].FullName)
+            if (m2.LastBuild is not { Ok: true } || m2.LastBuild.Version != "1.0.6" || m2.LastBuild.Zip != kept[0].FullName)
                 throw new Exception("meta " + m2.LastBuild);
             // A loose build (no project folder) is not a project build.
             var loose = Projects.Pack(ModScript.Compile(tpl)).GetAwaiter().GetResult();
@@ -333,7 +333,7 @@ public sealed class ProjectMeta
 
             Projects.Delete(p);
             if (Directory.Exists(Projects.BuildsDir(p.Id))) throw new Exception("builds left after delete");
-            return $"{5} of {7} versions kept in _build/{p.Id}, newest noted in project.json";
+            return $"5 of 7 versions kept in _build/{p.Id}, newest noted in project.json";
         }
         finally { Projects.Delete(p); }
     }
