@@ -1,16 +1,3 @@
-using System.Security.Cryptography;
-using System.IO.Compression;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using Avalonia.Controls;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Threading;
-using AvaloniaEdit;
-using AvaloniaEdit.Highlighting;
-using ModLaunch.Core;
-using ModScriptX;
-
 namespace ModLaunch.Creator;
 
 /// <summary>The wizard's result and the build it was asked for.</summary>
