@@ -14,7 +14,7 @@ using ModScriptX;
 namespace ModLaunch.Creator;
 
 /// <summary>Pieces in plain ModScriptX text, inside the mod. Free built-ins
-/// plus sealed ones earned in the workshop (their .modx comes through the World).
+/// plus sealed ones earned in the workshop (their .modx comes through Inject).
 /// </summary>
 public static partial class Pieces
 {
@@ -142,9 +142,9 @@ public static partial class Pieces
         finally { ModxDoc.Pieces = old; }
     }
 
-    // Every sealed piece in the World's Inject folder, its .modx the one
+    // Every sealed piece in the Inject folder, its .modx the one
     // the workshop wrote (its file is removed with the piece). The reader is not
-    // linked to that folder, so the World tells us when the list changes.
+    // linked to that folder, so Inject tells us when the list changes.
     private static readonly Dictionary<string, string?> Cache = new(StringComparer.OrdinalIgnoreCase);
     private static bool _watching;
 
