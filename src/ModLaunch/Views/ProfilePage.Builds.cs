@@ -19,7 +19,7 @@ namespace ModLaunch.Views;
 
 public sealed partial class ProfilePage
 {
-    /// v11.0 — one card per build: how long you've played it, where it stands on
+    /// One card per build: how long you've played it, where it stands on
     /// the road to “a whole life”, and the bar that shows it sized against the
     /// build you've poured the most time into.
     private static Control BuildsView()
@@ -195,7 +195,7 @@ public sealed partial class ProfilePage
         var faint = new SolidColorBrush(Color.FromArgb(200, 255, 255, 255));
 
         var head = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 26 };
-        // moment 8.9: a picture reads as the person, not a category (v17.0.62)
+        // A picture reads as the person, not a category.
         head.Children.Add(ProfileKit.Avatar(name, 132, null, 7));
         var who = new StackPanel { Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
         who.Children.Add(CreateText(name, 46, white, FontWeight.Bold, true));
@@ -226,8 +226,8 @@ public sealed partial class ProfilePage
         builds.Margin = new Avalonia.Thickness(0, 40, 0, 0);
         stack.Children.Add(builds);
 
-        // moment 8.15: the share card speaks your own look, not our default.
-        // banner at the size you chose, then a scrim so the white text still reads (v17.0.38)
+        // The share card speaks your own look, not our default.
+        // banner at the size you chose, then a scrim so the white text still reads
         return new Panel
         {
             Width = 1200, Height = 630,

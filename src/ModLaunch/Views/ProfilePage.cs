@@ -14,7 +14,7 @@ using ModLaunch.Features;
 namespace ModLaunch.Views;
 
 /// <summary>
-/// v9.8 — the player's home: identity, achievements,
+/// The player's home: identity, achievements,
 /// your rewards with visual previews, and your play-time replay.
 /// </summary>
 public sealed partial class ProfilePage : Page
@@ -45,7 +45,7 @@ public sealed partial class ProfilePage : Page
             Tab("rewards", I18n.T("v99.tab.rewards", ("n", unlocked.Count)), Icons.Star),
             Tab("replay", I18n.T("v98.replay"), Icons.Chart)));
 
-        // v11.4 — offer to write the achievements + build history where people
+        // Offer to write the achievements + build history where people
         // actually share files: a JSON to back up and a card for social.
         var save = UiHelpers.Button(I18n.T("v11.bt.save"), () => _ = SaveAll(all), "", "M19 21H5a2 2 0 0 1-2-2V5a2 2 0 0 1 2-2h11l5 5v11a2 2 0 0 1-2 2z M17 21v-8H7v8 M7 3v5h8", I18n.T("v11.bt.save.tip"));
         var tabs = root.Children[^1] as StackPanel;
@@ -56,7 +56,7 @@ public sealed partial class ProfilePage : Page
         row.Children.Add(tabs);
         root.Children.Add(row);
 
-        // v11.0 — the builds deserve their own room next to the achievements
+        // The builds deserve their own room next to the achievements
         root.Children.Add(Animated(_tab switch
         {
             "rewards" => Rewards(all, unlocked),
@@ -78,7 +78,7 @@ public sealed partial class ProfilePage : Page
         return b;
     }
 
-    // ── v9.8 — your player card ───────────────────────────────────────────────
+    // ── your player card ─────────────────────────────────────────────────────
 
     private static Control Header(List<Achievement> all, HashSet<string> unlocked)
     {
@@ -113,7 +113,7 @@ public sealed partial class ProfilePage : Page
             new TextBlock { Text = I18n.T("v98.level.next", ("n", need)) + " · " + I18n.T("v98.ach.count", ("done", done), ("all", all.Count)), FontSize = 12, Foreground = UiHelpers.Hex("#C9CFDB") });
         info.VerticalAlignment = VerticalAlignment.Bottom;
 
-        // ── v16.0.82 "Showcase" — your earned badges live on the card you show ────
+        // ── "Showcase" — your earned badges live on the card you show ────
         var earned = Cosmetics.Badges(unlocked);
         var shelf = UiHelpers.Row(8);
         foreach (var k in earned) shelf.Children.Add(ProfileKit.Badge(k, 48));
@@ -137,13 +137,13 @@ public sealed partial class ProfilePage : Page
         };
     }
 
-    // ── v9.8 — achievements: sets across, achievements beneath ────────────────
+    // ── achievements: sets across, achievements beneath ────────────────
 
     private static Control AchievementsView(List<Achievement> all)
     {
         var sets = Achievements.Sets(all);
         if (!sets.Any(s => s.Item1 == _set)) _set = "modlaunch";
-        // v16.0.82 — sets are one click: picking one shows its achievements beneath.
+        // Sets are one click: picking one shows its achievements beneath.
         var columns = new WrapPanel();
         foreach (var (key, m) in sets)
         {
@@ -248,12 +248,12 @@ public sealed partial class ProfilePage : Page
         };
     }
 
-    // ── v9.8 — rewards, with the real thing rendered in full ──────────────────
+    // ── rewards, with the real thing rendered in full ──────────────────
 
     private static Control Rewards(List<Achievement> all, HashSet<string> unlocked)
     {
         var name = ProfileKit.PlayerName();
-        // v16.0.50 — we show what a reward IS, by category, the way a store does it.
+        // We show what a reward IS, by category, the way a store does it.
         var root = UiHelpers.Col(18);
         root.Children.Add(UiHelpers.Text(I18n.T("v99.rewards.text"), "muted", wrap: true));
         var catalog = Cosmetics.Catalog(all);
@@ -306,7 +306,7 @@ public sealed partial class ProfilePage : Page
         };
     }
 
-    // ── v9.8 — your replay ────────────────────────────────────────────────────
+    // ── your replay ──────────────────────────────────────────────────────────
 
     private static Control Replay()
     {
@@ -343,7 +343,7 @@ public sealed partial class ProfilePage : Page
     {
         var fresh = Achievements.TakeNew();
         var win = MainWindow.Current;
-        // v16.0.48 — when level rolls over, the road has new rewards to offer
+        // When level rolls over, the road has new rewards to offer
         if (win != null)
         {
             var lv = Achievements.Level(Achievements.All()).Item1;
