@@ -221,7 +221,7 @@ public static class BackupPanel
     static Control Places(List<BackupTarget> targets, BackupTarget current)
     {
         var grid = new Grid { ColumnSpacing = 10, RowSpacing = 10 };
-        var cards = targets.Select(t => Place(t, t.Id == current.Id) as Control).ToList();
+        var cards = targets.Select(t => Place(t, t.Id == current.Id)).ToList();
 
         // Up to three columns on a wide window, one on a narrow one.
         void Lay(int cols)
@@ -236,7 +236,7 @@ public static class BackupPanel
             {
                 Grid.SetColumn(cards[i], i % cols);
                 Grid.SetRow(cards[i], i / cols);
-                grid.Children.Add(cards[i]!);
+                grid.Children.Add(cards[i]);
             }
         }
 

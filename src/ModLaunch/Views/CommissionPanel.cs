@@ -65,7 +65,7 @@ public sealed class CommissionPanel : UserControl
 
         if (!Account.Owner)
         {
-            ((Panel)col).Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("v14.fee.ownerOnly"), "muted",
+            col.Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("v14.fee.ownerOnly"), "muted",
                 wrap: true), padding: 22));
             Content = col;
             return;
@@ -74,7 +74,7 @@ public sealed class CommissionPanel : UserControl
         if (_sales == null && _error == null)
         {
             Load();
-            ((Panel)col).Children.Add(UiHelpers.Card(UiHelpers.Row(12,
+            col.Children.Add(UiHelpers.Card(UiHelpers.Row(12,
                 new ProgressBar { IsIndeterminate = true, Width = 120 },
                 UiHelpers.Text(I18n.T("v14.fee.loading"), "muted")), padding: 22));
             Content = col;
@@ -83,7 +83,7 @@ public sealed class CommissionPanel : UserControl
 
         if (_error != null)
         {
-            ((Panel)col).Children.Add(UiHelpers.Card(UiHelpers.Col(10,
+            col.Children.Add(UiHelpers.Card(UiHelpers.Col(10,
                 UiHelpers.Text(I18n.T("v14.fee.error"), "h3"),
                 UiHelpers.Text(_error, "small muted", wrap: true),
                 UiHelpers.Text(I18n.T("v14.fee.rules"), "small muted", wrap: true),
@@ -105,7 +105,7 @@ public sealed class CommissionPanel : UserControl
             I18n.T("v14.fee.pending.sub")));
         stats.Children.Add(Stat(I18n.T("v14.fee.turnover"), Market.Money(sum.Turnover),
             I18n.T("v14.fee.turnover.sub")));
-        ((Panel)col).Children.Add(stats);
+        col.Children.Add(stats);
 
         // ---- процент: ползунок и сразу же, сколько достанется --------------
         var value = new TextBlock
@@ -166,10 +166,10 @@ public sealed class CommissionPanel : UserControl
         top.Children.Add(rateCard);
         Grid.SetColumn(walletCard, 1);
         top.Children.Add(walletCard);
-        ((Panel)col).Children.Add(top);
+        col.Children.Add(top);
 
         if (_note != null)
-            ((Panel)col).Children.Add(UiHelpers.Text(_note, "small muted", wrap: true));
+            col.Children.Add(UiHelpers.Text(_note, "small muted", wrap: true));
 
         // ---- таблица продаж -------------------------------------------------
         var table = UiHelpers.Col();
@@ -187,11 +187,11 @@ public sealed class CommissionPanel : UserControl
         if (sum.Recent.Count == 0)
             table.Children.Add(new Border { Padding = new Thickness(0, 12), Child = UiHelpers.Text(I18n.T("v14.fee.none"), "small muted", wrap: true) });
 
-        ((Panel)col).Children.Add(UiHelpers.Card(UiHelpers.Col(10,
+        col.Children.Add(UiHelpers.Card(UiHelpers.Col(10,
             UiHelpers.Text(I18n.T("v14.fee.sales"), "h3"), table), padding: 22));
 
         // ---- как это выплачивается -----------------------------------------
-        ((Panel)col).Children.Add(UiHelpers.Card(UiHelpers.Row(16,
+        col.Children.Add(UiHelpers.Card(UiHelpers.Row(16,
             UiHelpers.Icon("M12 22s8-4 8-10V5l-8-3-8 3v7c0 6 8 10 8 10z", 22, UiHelpers.Res("Muted")),
             UiHelpers.Col(4,
                 UiHelpers.Text(I18n.T("v14.fee.pay"), "h3"),

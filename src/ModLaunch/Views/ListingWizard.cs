@@ -34,7 +34,7 @@ namespace ModLaunch.Views
 				return;
 			if (!Account.SignedIn && !Program.Screenshot)
 			{
-				w.Navigate(() => (Page)new AccountPage("profile"));
+				w.Navigate(() => new AccountPage("profile"));
 				return;
 			}
 

@@ -49,12 +49,12 @@ public sealed partial class ProfilePage
     {
         var g = GameCatalog.ById(b.Game);
         var art = g != null
-            ? (Control)new Border
+            ? new Border
             {
                 Width = 52, Height = 52, CornerRadius = new CornerRadius(12), ClipToBounds = true,
                 Child = UiHelpers.GameImage(g, 160, Stretch.UniformToFill, Images.Art.Cover),
             }
-            : (Control)new Border
+            : new Border
             {
                 Width = 52, Height = 52, CornerRadius = new CornerRadius(12), Background = UiHelpers.Res("Surface2"),
                 Child = UiHelpers.Icon(Icons.Bricks, 20, UiHelpers.Res("Muted")),

@@ -150,7 +150,7 @@ public sealed partial class ProfilePage : Page
             var active = key == _set;
             int d = m.Count(a => a.Done);
             var badge = key == "modlaunch"
-                ? (Control)new Border
+                ? new Border
                 {
                     Width = 34, Height = 34, CornerRadius = new CornerRadius(10), Background = UiHelpers.Res("BrandSoft"),
                     Child = new Image { Source = Images.Asset("icon.png", 64), Width = 22, Height = 22 },
