@@ -93,7 +93,7 @@ namespace ModLaunch.Views
 				file = f;
 				var n = new System.IO.FileInfo(f).Length;
 				fileName.Text = System.IO.Path.GetFileName(f) + " · " + GamePage.Size(n);
-				fileName.Foreground = n > 8_388_608 ? UiHelpers.Res("Bad") : UiHelpers.Res("Text");
+				fileName.Foreground = n > Market.MaxFile ? UiHelpers.Res("Bad") : UiHelpers.Res("Text");
 			}
 
 			async void Pick()
@@ -177,7 +177,7 @@ namespace ModLaunch.Views
 			var pick = UiHelpers.Button(I18n.T("mk.f.pick"), Pick, icon: "M14 2H6a2 2 0 0 0-2 2v16a2 2 0 0 0 2 2h12a2 2 0 0 0 2-2V8z M14 2v6h6 M12 18v-6 M9 15h6");
 			var dropzone = new Border { Classes = { "lw-drop" }, Padding = new Thickness(16, 14), CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1.5), BorderBrush = UiHelpers.Res("Line"), Background = UiHelpers.Res("Surface2"),
 				Child = UiHelpers.Row(12, UiHelpers.Icon("M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12", 22, UiHelpers.Res("Brand2")),
-					UiHelpers.Col(2, fileName, UiHelpers.Text(I18n.T("lw.file.hint", ("max", GamePage.Size(8_388_608))), "small muted")), pick) };
+					UiHelpers.Col(2, fileName, UiHelpers.Text(I18n.T("lw.file.hint", ("max", GamePage.Size(Market.MaxFile))), "small muted")), pick) };
 			DragDrop.SetAllowDrop(dropzone, true);
 			dropzone.AddHandler(DragDrop.DropEvent, Drop);
 
@@ -244,8 +244,8 @@ namespace ModLaunch.Views
 					none.Add(I18n.T("lw.miss.title"));
 				if (s >= 1 && l == null && file == null)
 					none.Add(I18n.T("lw.miss.file"));
-				if (s >= 1 && file != null && new System.IO.FileInfo(file).Length > 8_388_608)
-					none.Add(I18n.T("lw.miss.big", ("max", GamePage.Size(8_388_608))));
+				if (s >= 1 && file != null && new System.IO.FileInfo(file).Length > Market.MaxFile)
+					none.Add(I18n.T("lw.miss.big", ("max", GamePage.Size(Market.MaxFile))));
 				if (s >= 2 && Market.ParseMoney(price.Text) == null)
 					none.Add(I18n.T("mk.f.price.bad"));
 				if (s >= 2 && !System.Text.RegularExpressions.Regex.IsMatch((version.Text ?? "").Trim(), @"^\d+\.\d+\.\d+$"))
