@@ -157,7 +157,7 @@ namespace ModLaunch.Views
 				kindGrid.Children.Add(b);
 			}
 
-			var kids = UiHelpers.Col(14,
+			var ideaStep = UiHelpers.Col(14,
 				CreateLabeledField(I18n.T("mk.f.title"), title, l == null ? I18n.T("lw.title.hint") : null),
 				CreateLabeledField(I18n.T("mk.f.kind"), kindGrid, null),
 				CreateLabeledField(I18n.T("mk.f.game"), game),
@@ -194,7 +194,7 @@ namespace ModLaunch.Views
 				tagWrap.Children.Add(chip);
 			}
 
-			var b3 = UiHelpers.Col(14,
+			var packageStep = UiHelpers.Col(14,
 				CreateLabeledField(I18n.T("mk.f.file"), dropzone),
 				CreateLabeledField(I18n.T("mk.f.description"), description),
 				CreateLabeledField(I18n.T("hub.f.images"), images, I18n.T("lw.images.hint")),
@@ -213,7 +213,7 @@ namespace ModLaunch.Views
 				licenses.Children.Add(b);
 			}
 			var quote = new Border { Classes = { "card" }, Padding = new Thickness(16, 12), Child = UiHelpers.Col(4, UiHelpers.Text(I18n.T("lw.youGet"), "small muted"), net, netText) };
-			var b4 = UiHelpers.Col(14,
+			var releaseStep = UiHelpers.Col(14,
 				CreateLabeledField(I18n.T("mk.f.price", ("cur", Market.Currency)), UiHelpers.Col(8, UiHelpers.Row(10, price, UiHelpers.Text(Market.Currency, "muted")), quick)),
 				quote,
 				CreateLabeledField(I18n.T("mk.f.license"), licenses),
@@ -234,23 +234,23 @@ namespace ModLaunch.Views
 			var bar = new ProgressBar { Minimum = 0, Maximum = 1, IsVisible = false, Height = 4, MinHeight = 4 };
 			var step = Math.Clamp(ShotStep >= 0 ? ShotStep : 0, 0, 2);
 
-			var steps = new Control[] { kids, b3, b4 };
+			var steps = new Control[] { ideaStep, packageStep, releaseStep };
 			var stepKeys = new[] { "lw.s1", "lw.s2", "lw.s3" };
 
 			List<string> Issues(int s)
 			{
-				var none = new List<string>();
+				var missing = new List<string>();
 				if (s >= 0 && string.IsNullOrWhiteSpace(title.Text))
-					none.Add(I18n.T("lw.miss.title"));
+					missing.Add(I18n.T("lw.miss.title"));
 				if (s >= 1 && l == null && file == null)
-					none.Add(I18n.T("lw.miss.file"));
+					missing.Add(I18n.T("lw.miss.file"));
 				if (s >= 1 && file != null && new System.IO.FileInfo(file).Length > Market.MaxFile)
-					none.Add(I18n.T("lw.miss.big", ("max", GamePage.Size(Market.MaxFile))));
+					missing.Add(I18n.T("lw.miss.big", ("max", GamePage.Size(Market.MaxFile))));
 				if (s >= 2 && Market.ParseMoney(price.Text) == null)
-					none.Add(I18n.T("mk.f.price.bad"));
+					missing.Add(I18n.T("mk.f.price.bad"));
 				if (s >= 2 && !System.Text.RegularExpressions.Regex.IsMatch((version.Text ?? "").Trim(), @"^\d+\.\d+\.\d+$"))
-					none.Add(I18n.T("lw.miss.version"));
-				return none;
+					missing.Add(I18n.T("lw.miss.version"));
+				return missing;
 			}
 
 			void Go(int s)
