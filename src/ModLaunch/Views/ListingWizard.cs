@@ -184,8 +184,7 @@ namespace ModLaunch.Views
 			var tagWrap = new WrapPanel();
 			foreach (var t in Hub.Tags)
 			{
-				Button? chip = null;
-				chip = UiHelpers.Button("#" + I18n.T("hub.tag." + t), () => { }, "chip");
+				var chip = UiHelpers.Button("#" + I18n.T("hub.tag." + t), () => { }, "chip");
 				chip.Margin = new Thickness(0, 0, 6, 6);
 				chip.Padding = new Thickness(10, 4);
 				chip.FontSize = 12;
