@@ -21,26 +21,26 @@ public static class SmoothScroll
     }
     private sealed class WheelScrollContext
     {
-        public State State2;
+        public State State;
         public ScrollViewer viewer;
         public TopLevel top;
         internal void AnimateFrame(TimeSpan now)
         {
             // First frame has stale/zero timestamps — assume a nominal 60Hz frame instead of
             // clamping to ~0 and freezing the animation forever.
-            double dt = State2.Last == TimeSpan.Zero ? 1.0 / 60.0 : Math.Clamp((now - State2.Last).TotalSeconds, 0.001, 0.05);
-            State2.Last = now;
+            double dt = State.Last == TimeSpan.Zero ? 1.0 / 60.0 : Math.Clamp((now - State.Last).TotalSeconds, 0.001, 0.05);
+            State.Last = now;
             double cur = viewer.Offset.Y;
             double mx = Math.Max(0, viewer.Extent.Height - viewer.Viewport.Height);
-            State2.Target = Math.Min(State2.Target, mx);
+            State.Target = Math.Min(State.Target, mx);
             // Exponential ease toward the (possibly retargeted) goal.
-            double next = cur + (State2.Target - cur) * (1 - Math.Exp(-dt * 16.0));
-            if (Math.Abs(State2.Target - next) < 0.5) next = State2.Target;
+            double next = cur + (State.Target - cur) * (1 - Math.Exp(-dt * 16.0));
+            if (Math.Abs(State.Target - next) < 0.5) next = State.Target;
             viewer.Offset = new Avalonia.Vector(viewer.Offset.X, next);
-            if (next != State2.Target && viewer.IsAttachedToVisualTree())
+            if (next != State.Target && viewer.IsAttachedToVisualTree())
                 top.RequestAnimationFrame(AnimateFrame);
             else
-                State2.Running = false;
+                State.Running = false;
         }
     }
     private static readonly ConditionalWeakTable<ScrollViewer, State> States = new ConditionalWeakTable<ScrollViewer, State>();
@@ -70,19 +70,19 @@ public static class SmoothScroll
         }
         if (viewer == null) return;   // nothing scrollable in that direction → don't swallow
         e.Handled = true;
-        var st2 = States.GetValue(viewer, _ => new State());
-        double max2 = Math.Max(0, viewer.Extent.Height - viewer.Viewport.Height);
-        double current = st2.Running ? st2.Target : viewer.Offset.Y;
-        st2.Target = Math.Clamp(current - e.Delta.Y * 100.0, 0, max2);
+        var state = States.GetValue(viewer, _ => new State());
+        double maxOffset = Math.Max(0, viewer.Extent.Height - viewer.Viewport.Height);
+        double current = state.Running ? state.Target : viewer.Offset.Y;
+        state.Target = Math.Clamp(current - e.Delta.Y * 100.0, 0, maxOffset);
         if (!Animate.On)
         {
-            viewer.Offset = new Avalonia.Vector(viewer.Offset.X, st2.Target);
+            viewer.Offset = new Avalonia.Vector(viewer.Offset.X, state.Target);
             return;
         }
-        if (st2.Running) return;    // loop already running; it retargets
-        st2.Running = true;
-        st2.Last = TimeSpan.Zero;
-        var context = new WheelScrollContext { State2 = st2, viewer = viewer, top = top };
+        if (state.Running) return;    // loop already running; it retargets
+        state.Running = true;
+        state.Last = TimeSpan.Zero;
+        var context = new WheelScrollContext { State = state, viewer = viewer, top = top };
         top.RequestAnimationFrame(context.AnimateFrame);
     }
 }
