@@ -191,7 +191,7 @@ public static class HubLook
 
         public override void Render(DrawingContext ctx)
         {
-            var kleurGeel = HubLook.Light
+            var rasterKleur = HubLook.Light
                 ? Avalonia.Media.Color.FromRgb(0x2B, 0x4C, 0x9B)
                 : Avalonia.Media.Color.FromRgb(0x8C, 0x9A, 0xFF);
             double breedte = Bounds.Width, hoogte = Bounds.Height;
@@ -213,8 +213,8 @@ public static class HubLook
             };
             if (!Look.Mature) ctx.FillRectangle(warmte, new Rect(0, 0, breedte, hoogte));
 
-            var penF = new Pen(new SolidColorBrush(Color.FromArgb(HubLook.Light ? (byte)16 : (byte)13, kleurGeel.R, kleurGeel.G, kleurGeel.B)));
-            var penD = new Pen(new SolidColorBrush(Color.FromArgb(HubLook.Light ? (byte)30 : (byte)25, kleurGeel.R, kleurGeel.G, kleurGeel.B)));
+            var penF = new Pen(new SolidColorBrush(Color.FromArgb(HubLook.Light ? (byte)16 : (byte)13, rasterKleur.R, rasterKleur.G, rasterKleur.B)));
+            var penD = new Pen(new SolidColorBrush(Color.FromArgb(HubLook.Light ? (byte)30 : (byte)25, rasterKleur.R, rasterKleur.G, rasterKleur.B)));
             for (int i = 1; i * Cel < breedte; i++)
                 ctx.DrawLine(i % 5 == 0 ? penD : penF, new Point(i * Cel + .5, 0), new Point(i * Cel + .5, hoogte));
             for (int j = 1; j * Cel < hoogte; j++)
