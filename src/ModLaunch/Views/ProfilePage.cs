@@ -208,7 +208,7 @@ public sealed partial class ProfilePage : Page
             VerticalAlignment = VerticalAlignment.Top,
         };
 
-        var tier1 = new TextBlock
+        var tierText = new TextBlock
         {
             Text = I18n.T($"v99.tier.{a.Tier}") + " · " + a.Xp + " XP",
             FontSize = 11, FontWeight = FontWeight.Bold, Foreground = UiHelpers.Hex(tier),
@@ -217,7 +217,7 @@ public sealed partial class ProfilePage : Page
             UiHelpers.Text(a.Title, "h3"),
             UiHelpers.Text(a.Desc, "small muted", wrap: true),
             new ProgressBar { Minimum = 0, Maximum = 1, Value = a.Progress, Height = 4, Margin = new Avalonia.Thickness(0, 2) },
-            UiHelpers.Row(8, tier1, UiHelpers.Text(a.Done ? I18n.T("v98.ach.done") : $"{Math.Min(a.Have, a.Need)} / {a.Need}", "small muted")));
+            UiHelpers.Row(8, tierText, UiHelpers.Text(a.Done ? I18n.T("v98.ach.done") : $"{Math.Min(a.Have, a.Need)} / {a.Need}", "small muted")));
 
         // What it pays — so a locked item has a visible reason to chase
         if (a.Reward is { } r)
