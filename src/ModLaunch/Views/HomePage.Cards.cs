@@ -374,7 +374,7 @@ public sealed partial class HomePage
     /// <summary>The level road: the level, Claim while the road gave rewards not seen yet, else the next ones ahead.</summary>
     static Control Road(int w)
     {
-        var level = RoadKit.Now().Item1;
+        var level = RoadKit.Now().Level;
         var fresh = LevelRoad.Fresh(level).Count;
         var side = UiHelpers.Col(8, Tags2.Stat(level.ToString(), I18n.T("v12w.level"), UiHelpers.Res("Brand2"), 30));
         if (fresh > 0)

@@ -142,7 +142,7 @@ public sealed partial class ProfilePage : Page
     private static Control AchievementsView(List<Achievement> all)
     {
         var sets = Achievements.Sets(all);
-        if (!sets.Any(s => s.Item1 == _set)) _set = "modlaunch";
+        if (!sets.Any(s => s.set == _set)) _set = "modlaunch";
         // Sets are one click: picking one shows its achievements beneath.
         var columns = new WrapPanel();
         foreach (var (key, m) in sets)
@@ -180,7 +180,7 @@ public sealed partial class ProfilePage : Page
             columns.Children.Add(col);
         }
 
-        var current = sets.First(s => s.Item1 == _set).Item2;
+        var current = sets.First(s => s.set == _set).all;
         var grid = new UniformGrid { Columns = 3 };
         foreach (var a in current.OrderByDescending(a => a.Done).ThenByDescending(a => a.Progress))
             grid.Children.Add(AchCard(a));
@@ -259,9 +259,9 @@ public sealed partial class ProfilePage : Page
         var catalog = Cosmetics.Catalog(all);
         foreach (var kind in Cosmetics.Shelves)
         {
-            var shelf = catalog.Where(x => x.Item1.Kind == kind).OrderByDescending(x => unlocked.Contains(x.Item1.Key)).ToList();
+            var shelf = catalog.Where(x => x.r.Kind == kind).OrderByDescending(x => unlocked.Contains(x.r.Key)).ToList();
             if (shelf.Count == 0) continue;
-            int have = shelf.Count(x => unlocked.Contains(x.Item1.Key));
+            int have = shelf.Count(x => unlocked.Contains(x.r.Key));
             var grid = new WrapPanel();
             UiHelpers.Fill(grid, shelf.Select<(Reward, Achievement), Func<Control>>(x => () => RewardCard(x.Item1, x.Item2, unlocked, name)).ToList(), 8, 8);
             root.Children.Add(UiHelpers.Col(10, UiHelpers.Row(10, UiHelpers.Text(I18n.T($"v99.kind.{kind}.many"), "h2"), Tags2.Tag($"{have} / {shelf.Count}", UiHelpers.Res("Surface3"), null, 11.5)), grid));
@@ -311,7 +311,7 @@ public sealed partial class ProfilePage : Page
     private static Control Replay()
     {
         var (total, sessions, byGame) = Achievements.Replay();
-        var max = Math.Max(1, byGame.Count > 0 ? byGame[0].Item2 : 1);
+        var max = Math.Max(1, byGame.Count > 0 ? byGame[0].ms : 1);
 
         var col = UiHelpers.Col(12,
             UiHelpers.Row(8, UiHelpers.Icon(Icons.Chart, 18, UiHelpers.Res("Brand2")), UiHelpers.Text(I18n.T("v98.replay"), "h2")),
@@ -346,13 +346,13 @@ public sealed partial class ProfilePage : Page
         // When level rolls over, the road has new rewards to offer
         if (win != null)
         {
-            var lv = Achievements.Level(Achievements.All()).Item1;
+            var lv = Achievements.Level(Achievements.All()).level;
             var next = LevelRoad.Fresh(lv);
-            if (next is { Count: > 0 } && JsonExt.Long(JsonExt.Obj(Settings.Data, "profile"), "roadToast") < next[^1].Item1)
+            if (next is { Count: > 0 } && JsonExt.Long(JsonExt.Obj(Settings.Data, "profile"), "roadToast") < next[^1].Level)
             {
-                JsonExt.Obj(Settings.Data, "profile")["roadToast"] = next[^1].Item1;
+                JsonExt.Obj(Settings.Data, "profile")["roadToast"] = next[^1].Level;
                 Settings.Save();
-                win.Toast(I18n.T("v16.road.toast", ("level", next[^1].Item1), ("n", next.Count)));
+                win.Toast(I18n.T("v16.road.toast", ("level", next[^1].Level), ("n", next.Count)));
             }
         }
         if (fresh.Count == 0 || win == null) return;
