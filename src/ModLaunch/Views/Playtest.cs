@@ -118,17 +118,17 @@ public sealed class Playtest
         if (g?.Path is null || g.Registry is null) { Fail(Core.I18n.T("cr.install.noGame")); return; }
         if (!g.LoaderInstalled)
         {
-            Fail(Core.I18n.T("games.loaderMissing", ("loader", g.Def.LoaderName)!)); return;
+            Fail(Core.I18n.T("games.loaderMissing", ("loader", g.Def.LoaderName))); return;
         }
         if (Features.Launcher.IsRunning(GameId))
         {
             // Only the game of the previous test run may be closed for a new one;
             // everything else goes through the "close it first" answer.
-            if (previous is not { Step: Stage.Running } || previous.GameId != GameId) { Fail(Core.I18n.T("v12.pj.err.running", ("game", g.Def.Name)!)); return; }
+            if (previous is not { Step: Stage.Running } || previous.GameId != GameId) { Fail(Core.I18n.T("v12.pj.err.running", ("game", g.Def.Name))); return; }
             // Close what the previous run left running and wait for it to go away
             Features.Launcher.Stop(GameId);
             for (var i = 0; i < 60 && Features.Launcher.IsRunning(GameId); i++) await Task.Delay(250);
-            if (Features.Launcher.IsRunning(GameId)) { Fail(Core.I18n.T("v12.pj.err.running", ("game", g.Def.Name)!)); return; }
+            if (Features.Launcher.IsRunning(GameId)) { Fail(Core.I18n.T("v12.pj.err.running", ("game", g.Def.Name))); return; }
         }
 
         Set(Stage.Install);
@@ -149,7 +149,7 @@ public sealed class Playtest
             }
             if (found.Count > 0 && !_cancel) await Actions.InstallQueue(g, Name, [.. found.Select(m => (m, (Pin?)null))]);
             var still = Projects.MissingNeeds(g, _build);
-            if (still is { Count: > 0 }) Notes.Add(Core.I18n.T("cr.install.needs", ("mods", string.Join(", ", still))!));
+            if (still is { Count: > 0 }) Notes.Add(Core.I18n.T("cr.install.needs", ("mods", string.Join(", ", still))));
         }
         if (_cancel) { Fail(Core.I18n.T("v12.pj.cancelled")); return; }
 
@@ -201,7 +201,7 @@ public sealed class Playtest
             ProjectMeta.Update(Dir, m => m.LastTest = note);
             Step = Stage.Done;
             Changed?.Invoke();
-            MainWindow.Current?.Toast(Core.I18n.T(note.Ok ? "v12.pj.toast.ok" : "v12.pj.toast.bad", ("name", Name)!), !note.Ok);
+            MainWindow.Current?.Toast(Core.I18n.T(note.Ok ? "v12.pj.toast.ok" : "v12.pj.toast.bad", ("name", Name)), !note.Ok);
         }
         catch (Exception e) { if (Active) Fail(Core.Jobs.Explain(e)); }
     }
@@ -209,8 +209,7 @@ public sealed class Playtest
     internal static void Demo(Project? p, Stage step = Stage.Running, TimeSpan? ago = null)
     {
         if (p is null) { Current = null; return; }
-        var x = new Playtest(p, ModScript.Compile(File.ReadAllText(p.Script))) { Step = step,
+        Current = new Playtest(p, ModScript.Compile(File.ReadAllText(p.Script))) { Step = step,
             Started = DateTime.UtcNow - (ago ?? TimeSpan.FromSeconds(83)) };
-        Current = x;
     }
 }
