@@ -255,7 +255,6 @@ public sealed class CommissionPanel : UserControl
         bool head = false, bool taken = false)
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("140,*,110,110,120") };
-        grid.Margin = new Thickness(0, head ? 0 : 0, 0, 0);
         string[] cells = [date, item, price, fee, state];
         for (var i = 0; i < cells.Length; i++)
         {
