@@ -25,12 +25,12 @@ namespace ModLaunch.Views
 
             if (Mc.Active is { } active)
             {
-                MinecraftPage.ShotIconDialog(active);
+                MinecraftPage.IconDialog(active);
                 s.Pump(700);
                 s.Save("v94-2-icon-dialog");
                 w.CloseDialog();
 
-                MinecraftPage.ShotExportDialog(active);
+                MinecraftPage.ExportDialog(active);
                 s.Pump(700);
                 s.Save("v94-3-export");
                 w.CloseDialog();

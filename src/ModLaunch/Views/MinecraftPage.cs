@@ -191,14 +191,14 @@ public sealed class MinecraftPage : Page
             var buttons = UiHelpers.Row(6);
             if (b.Id != active?.Id) buttons.Children.Add(UiHelpers.Button(I18n.T("mc.activate"), () => { Mc.Active = b; Build(); }, ""));
             else buttons.Children.Add(StoreKit.Pill(I18n.T("mc.active"), UiHelpers.Res("Good")));
-            buttons.Children.Add(UiHelpers.Button(I18n.T("mc.export"), () => ShotExportDialog(b), "ghost", Icons.Package));
+            buttons.Children.Add(UiHelpers.Button(I18n.T("mc.export"), () => ExportDialog(b), "ghost", Icons.Package));
             buttons.Children.Add(UiHelpers.Button(I18n.T(b.Linked ? "mc.unlink" : "mods.remove"), () => { Mc.Delete(b); Build(); }, "ghost"));
             var row = new DockPanel();
             DockPanel.SetDock(buttons, Dock.Right);
             row.Children.Add(buttons);
             var picture = new Button { Classes = { "ghost" }, Padding = new Thickness(0), Content = Picture(McIcons.Effective(b), 40) };
             ToolTip.SetTip(picture, I18n.T("mc.icon"));
-            picture.Click += (_, _) => ShotIconDialog(b);
+            picture.Click += (_, _) => IconDialog(b);
             row.Children.Add(UiHelpers.Row(12, picture, LoaderBadge(b.Loader, 32), UiHelpers.Col(2, UiHelpers.Text(b.Name, "h3"),
                 UiHelpers.Text(b.Label + (b.Linked ? " · " + I18n.T("mc.linked") : "") + " · " + I18n.T("games.mods", ("n", McContent.Count(b, "mod"))), "small muted"))));
             col.Children.Add(UiHelpers.Card(row, 10));
@@ -255,7 +255,7 @@ public sealed class MinecraftPage : Page
     }
 
     /// <summary>The picture dialog: one of the shipped pictures, one of the player's own, or back to the default.</summary>
-    public static void ShotIconDialog(McInstance i)
+    public static void IconDialog(McInstance i)
     {
         var w = MainWindow.Current;
         if (w is null) return;
@@ -278,7 +278,7 @@ public sealed class MinecraftPage : Page
     }
 
     /// <summary>The export dialog: name, version and what goes in; the pack is written as a job, its result a toast.</summary>
-    public static void ShotExportDialog(McInstance i)
+    public static void ExportDialog(McInstance i)
     {
         var w = MainWindow.Current;
         if (w is null) return;
