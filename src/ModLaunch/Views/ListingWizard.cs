@@ -34,7 +34,7 @@ namespace ModLaunch.Views
 				return;
 			if (!Account.SignedIn && !Program.Screenshot)
 			{
-				w.Navigate(() => (Page)new AccountPage("profile"));
+				w.Navigate(() => new AccountPage("profile"));
 				return;
 			}
 
@@ -93,7 +93,7 @@ namespace ModLaunch.Views
 				file = f;
 				var n = new System.IO.FileInfo(f).Length;
 				fileName.Text = System.IO.Path.GetFileName(f) + " · " + GamePage.Size(n);
-				fileName.Foreground = n > 8_388_608 ? UiHelpers.Res("Bad") : UiHelpers.Res("Text");
+				fileName.Foreground = n > Market.MaxFile ? UiHelpers.Res("Bad") : UiHelpers.Res("Text");
 			}
 
 			async void Pick()
@@ -157,7 +157,7 @@ namespace ModLaunch.Views
 				kindGrid.Children.Add(b);
 			}
 
-			var kids = UiHelpers.Col(14,
+			var ideaStep = UiHelpers.Col(14,
 				CreateLabeledField(I18n.T("mk.f.title"), title, l == null ? I18n.T("lw.title.hint") : null),
 				CreateLabeledField(I18n.T("mk.f.kind"), kindGrid, null),
 				CreateLabeledField(I18n.T("mk.f.game"), game),
@@ -177,15 +177,14 @@ namespace ModLaunch.Views
 			var pick = UiHelpers.Button(I18n.T("mk.f.pick"), Pick, icon: "M14 2H6a2 2 0 0 0-2 2v16a2 2 0 0 0 2 2h12a2 2 0 0 0 2-2V8z M14 2v6h6 M12 18v-6 M9 15h6");
 			var dropzone = new Border { Classes = { "lw-drop" }, Padding = new Thickness(16, 14), CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1.5), BorderBrush = UiHelpers.Res("Line"), Background = UiHelpers.Res("Surface2"),
 				Child = UiHelpers.Row(12, UiHelpers.Icon("M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12", 22, UiHelpers.Res("Brand2")),
-					UiHelpers.Col(2, fileName, UiHelpers.Text(I18n.T("lw.file.hint", ("max", GamePage.Size(8_388_608))), "small muted")), pick) };
+					UiHelpers.Col(2, fileName, UiHelpers.Text(I18n.T("lw.file.hint", ("max", GamePage.Size(Market.MaxFile))), "small muted")), pick) };
 			DragDrop.SetAllowDrop(dropzone, true);
 			dropzone.AddHandler(DragDrop.DropEvent, Drop);
 
 			var tagWrap = new WrapPanel();
 			foreach (var t in Hub.Tags)
 			{
-				Button? chip = null;
-				chip = UiHelpers.Button("#" + I18n.T("hub.tag." + t), () => { }, "chip");
+				var chip = UiHelpers.Button("#" + I18n.T("hub.tag." + t), () => { }, "chip");
 				chip.Margin = new Thickness(0, 0, 6, 6);
 				chip.Padding = new Thickness(10, 4);
 				chip.FontSize = 12;
@@ -194,7 +193,7 @@ namespace ModLaunch.Views
 				tagWrap.Children.Add(chip);
 			}
 
-			var b3 = UiHelpers.Col(14,
+			var packageStep = UiHelpers.Col(14,
 				CreateLabeledField(I18n.T("mk.f.file"), dropzone),
 				CreateLabeledField(I18n.T("mk.f.description"), description),
 				CreateLabeledField(I18n.T("hub.f.images"), images, I18n.T("lw.images.hint")),
@@ -213,7 +212,7 @@ namespace ModLaunch.Views
 				licenses.Children.Add(b);
 			}
 			var quote = new Border { Classes = { "card" }, Padding = new Thickness(16, 12), Child = UiHelpers.Col(4, UiHelpers.Text(I18n.T("lw.youGet"), "small muted"), net, netText) };
-			var b4 = UiHelpers.Col(14,
+			var releaseStep = UiHelpers.Col(14,
 				CreateLabeledField(I18n.T("mk.f.price", ("cur", Market.Currency)), UiHelpers.Col(8, UiHelpers.Row(10, price, UiHelpers.Text(Market.Currency, "muted")), quick)),
 				quote,
 				CreateLabeledField(I18n.T("mk.f.license"), licenses),
@@ -234,23 +233,23 @@ namespace ModLaunch.Views
 			var bar = new ProgressBar { Minimum = 0, Maximum = 1, IsVisible = false, Height = 4, MinHeight = 4 };
 			var step = Math.Clamp(ShotStep >= 0 ? ShotStep : 0, 0, 2);
 
-			var steps = new Control[] { kids, b3, b4 };
+			var steps = new Control[] { ideaStep, packageStep, releaseStep };
 			var stepKeys = new[] { "lw.s1", "lw.s2", "lw.s3" };
 
 			List<string> Issues(int s)
 			{
-				var none = new List<string>();
+				var missing = new List<string>();
 				if (s >= 0 && string.IsNullOrWhiteSpace(title.Text))
-					none.Add(I18n.T("lw.miss.title"));
+					missing.Add(I18n.T("lw.miss.title"));
 				if (s >= 1 && l == null && file == null)
-					none.Add(I18n.T("lw.miss.file"));
-				if (s >= 1 && file != null && new System.IO.FileInfo(file).Length > 8_388_608)
-					none.Add(I18n.T("lw.miss.big", ("max", GamePage.Size(8_388_608))));
+					missing.Add(I18n.T("lw.miss.file"));
+				if (s >= 1 && file != null && new System.IO.FileInfo(file).Length > Market.MaxFile)
+					missing.Add(I18n.T("lw.miss.big", ("max", GamePage.Size(Market.MaxFile))));
 				if (s >= 2 && Market.ParseMoney(price.Text) == null)
-					none.Add(I18n.T("mk.f.price.bad"));
+					missing.Add(I18n.T("mk.f.price.bad"));
 				if (s >= 2 && !System.Text.RegularExpressions.Regex.IsMatch((version.Text ?? "").Trim(), @"^\d+\.\d+\.\d+$"))
-					none.Add(I18n.T("lw.miss.version"));
-				return none;
+					missing.Add(I18n.T("lw.miss.version"));
+				return missing;
 			}
 
 			void Go(int s)

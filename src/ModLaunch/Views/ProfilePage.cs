@@ -14,7 +14,7 @@ using ModLaunch.Features;
 namespace ModLaunch.Views;
 
 /// <summary>
-/// v9.8 — the player's home: identity, achievements,
+/// The player's home: identity, achievements,
 /// your rewards with visual previews, and your play-time replay.
 /// </summary>
 public sealed partial class ProfilePage : Page
@@ -45,7 +45,7 @@ public sealed partial class ProfilePage : Page
             Tab("rewards", I18n.T("v99.tab.rewards", ("n", unlocked.Count)), Icons.Star),
             Tab("replay", I18n.T("v98.replay"), Icons.Chart)));
 
-        // v11.4 — offer to write the achievements + build history where people
+        // Offer to write the achievements + build history where people
         // actually share files: a JSON to back up and a card for social.
         var save = UiHelpers.Button(I18n.T("v11.bt.save"), () => _ = SaveAll(all), "", "M19 21H5a2 2 0 0 1-2-2V5a2 2 0 0 1 2-2h11l5 5v11a2 2 0 0 1-2 2z M17 21v-8H7v8 M7 3v5h8", I18n.T("v11.bt.save.tip"));
         var tabs = root.Children[^1] as StackPanel;
@@ -56,7 +56,7 @@ public sealed partial class ProfilePage : Page
         row.Children.Add(tabs);
         root.Children.Add(row);
 
-        // v11.0 — the builds deserve their own room next to the achievements
+        // The builds deserve their own room next to the achievements
         root.Children.Add(Animated(_tab switch
         {
             "rewards" => Rewards(all, unlocked),
@@ -78,7 +78,7 @@ public sealed partial class ProfilePage : Page
         return b;
     }
 
-    // ── v9.8 — your player card ───────────────────────────────────────────────
+    // ── your player card ─────────────────────────────────────────────────────
 
     private static Control Header(List<Achievement> all, HashSet<string> unlocked)
     {
@@ -113,7 +113,7 @@ public sealed partial class ProfilePage : Page
             new TextBlock { Text = I18n.T("v98.level.next", ("n", need)) + " · " + I18n.T("v98.ach.count", ("done", done), ("all", all.Count)), FontSize = 12, Foreground = UiHelpers.Hex("#C9CFDB") });
         info.VerticalAlignment = VerticalAlignment.Bottom;
 
-        // ── v16.0.82 "Showcase" — your earned badges live on the card you show ────
+        // ── "Showcase" — your earned badges live on the card you show ────
         var earned = Cosmetics.Badges(unlocked);
         var shelf = UiHelpers.Row(8);
         foreach (var k in earned) shelf.Children.Add(ProfileKit.Badge(k, 48));
@@ -137,20 +137,20 @@ public sealed partial class ProfilePage : Page
         };
     }
 
-    // ── v9.8 — achievements: sets across, achievements beneath ────────────────
+    // ── achievements: sets across, achievements beneath ────────────────
 
     private static Control AchievementsView(List<Achievement> all)
     {
         var sets = Achievements.Sets(all);
-        if (!sets.Any(s => s.Item1 == _set)) _set = "modlaunch";
-        // v16.0.82 — sets are one click: picking one shows its achievements beneath.
+        if (!sets.Any(s => s.set == _set)) _set = "modlaunch";
+        // Sets are one click: picking one shows its achievements beneath.
         var columns = new WrapPanel();
         foreach (var (key, m) in sets)
         {
             var active = key == _set;
             int d = m.Count(a => a.Done);
             var badge = key == "modlaunch"
-                ? (Control)new Border
+                ? new Border
                 {
                     Width = 34, Height = 34, CornerRadius = new CornerRadius(10), Background = UiHelpers.Res("BrandSoft"),
                     Child = new Image { Source = Images.Asset("icon.png", 64), Width = 22, Height = 22 },
@@ -180,7 +180,7 @@ public sealed partial class ProfilePage : Page
             columns.Children.Add(col);
         }
 
-        var current = sets.First(s => s.Item1 == _set).Item2;
+        var current = sets.First(s => s.set == _set).all;
         var grid = new UniformGrid { Columns = 3 };
         foreach (var a in current.OrderByDescending(a => a.Done).ThenByDescending(a => a.Progress))
             grid.Children.Add(AchCard(a));
@@ -208,7 +208,7 @@ public sealed partial class ProfilePage : Page
             VerticalAlignment = VerticalAlignment.Top,
         };
 
-        var tier1 = new TextBlock
+        var tierText = new TextBlock
         {
             Text = I18n.T($"v99.tier.{a.Tier}") + " · " + a.Xp + " XP",
             FontSize = 11, FontWeight = FontWeight.Bold, Foreground = UiHelpers.Hex(tier),
@@ -217,7 +217,7 @@ public sealed partial class ProfilePage : Page
             UiHelpers.Text(a.Title, "h3"),
             UiHelpers.Text(a.Desc, "small muted", wrap: true),
             new ProgressBar { Minimum = 0, Maximum = 1, Value = a.Progress, Height = 4, Margin = new Avalonia.Thickness(0, 2) },
-            UiHelpers.Row(8, tier1, UiHelpers.Text(a.Done ? I18n.T("v98.ach.done") : $"{Math.Min(a.Have, a.Need)} / {a.Need}", "small muted")));
+            UiHelpers.Row(8, tierText, UiHelpers.Text(a.Done ? I18n.T("v98.ach.done") : $"{Math.Min(a.Have, a.Need)} / {a.Need}", "small muted")));
 
         // What it pays — so a locked item has a visible reason to chase
         if (a.Reward is { } r)
@@ -248,20 +248,20 @@ public sealed partial class ProfilePage : Page
         };
     }
 
-    // ── v9.8 — rewards, with the real thing rendered in full ──────────────────
+    // ── rewards, with the real thing rendered in full ──────────────────
 
     private static Control Rewards(List<Achievement> all, HashSet<string> unlocked)
     {
         var name = ProfileKit.PlayerName();
-        // v16.0.50 — we show what a reward IS, by category, the way a store does it.
+        // We show what a reward IS, by category, the way a store does it.
         var root = UiHelpers.Col(18);
         root.Children.Add(UiHelpers.Text(I18n.T("v99.rewards.text"), "muted", wrap: true));
         var catalog = Cosmetics.Catalog(all);
         foreach (var kind in Cosmetics.Shelves)
         {
-            var shelf = catalog.Where(x => x.Item1.Kind == kind).OrderByDescending(x => unlocked.Contains(x.Item1.Key)).ToList();
+            var shelf = catalog.Where(x => x.r.Kind == kind).OrderByDescending(x => unlocked.Contains(x.r.Key)).ToList();
             if (shelf.Count == 0) continue;
-            int have = shelf.Count(x => unlocked.Contains(x.Item1.Key));
+            int have = shelf.Count(x => unlocked.Contains(x.r.Key));
             var grid = new WrapPanel();
             UiHelpers.Fill(grid, shelf.Select<(Reward, Achievement), Func<Control>>(x => () => RewardCard(x.Item1, x.Item2, unlocked, name)).ToList(), 8, 8);
             root.Children.Add(UiHelpers.Col(10, UiHelpers.Row(10, UiHelpers.Text(I18n.T($"v99.kind.{kind}.many"), "h2"), Tags2.Tag($"{have} / {shelf.Count}", UiHelpers.Res("Surface3"), null, 11.5)), grid));
@@ -306,12 +306,12 @@ public sealed partial class ProfilePage : Page
         };
     }
 
-    // ── v9.8 — your replay ────────────────────────────────────────────────────
+    // ── your replay ──────────────────────────────────────────────────────────
 
     private static Control Replay()
     {
         var (total, sessions, byGame) = Achievements.Replay();
-        var max = Math.Max(1, byGame.Count > 0 ? byGame[0].Item2 : 1);
+        var max = Math.Max(1, byGame.Count > 0 ? byGame[0].ms : 1);
 
         var col = UiHelpers.Col(12,
             UiHelpers.Row(8, UiHelpers.Icon(Icons.Chart, 18, UiHelpers.Res("Brand2")), UiHelpers.Text(I18n.T("v98.replay"), "h2")),
@@ -343,16 +343,16 @@ public sealed partial class ProfilePage : Page
     {
         var fresh = Achievements.TakeNew();
         var win = MainWindow.Current;
-        // v16.0.48 — when level rolls over, the road has new rewards to offer
+        // When level rolls over, the road has new rewards to offer
         if (win != null)
         {
-            var lv = Achievements.Level(Achievements.All()).Item1;
+            var lv = Achievements.Level(Achievements.All()).level;
             var next = LevelRoad.Fresh(lv);
-            if (next is { Count: > 0 } && JsonExt.Long(JsonExt.Obj(Settings.Data, "profile"), "roadToast") < next[^1].Item1)
+            if (next is { Count: > 0 } && JsonExt.Long(JsonExt.Obj(Settings.Data, "profile"), "roadToast") < next[^1].Level)
             {
-                JsonExt.Obj(Settings.Data, "profile")["roadToast"] = next[^1].Item1;
+                JsonExt.Obj(Settings.Data, "profile")["roadToast"] = next[^1].Level;
                 Settings.Save();
-                win.Toast(I18n.T("v16.road.toast", ("level", next[^1].Item1), ("n", next.Count)));
+                win.Toast(I18n.T("v16.road.toast", ("level", next[^1].Level), ("n", next.Count)));
             }
         }
         if (fresh.Count == 0 || win == null) return;
