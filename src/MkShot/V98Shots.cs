@@ -7,7 +7,7 @@ using ModLaunch.Features;
 // 0.98: AI-assisted mod-list builds.
 namespace ModLaunch.Views
 {
-    public static class V98Shots
+    public static class AiBuildsShots
     {
         static ScrollViewer? FindScroll(Avalonia.Controls.Window w) =>
             (w.GetVisualDescendants().OfType<AiBuildsPage>().FirstOrDefault()?.Content as ScrollViewer);

@@ -13,7 +13,7 @@ namespace ModLaunch.Views;
 
 /// <summary>v12: the «Добавить игру» page with preset detection results, in RU and EN, scrolled
 /// to the game directory table and after a search filtered it, plus the library scrolled and searched.</summary>
-public static class V12GamesIntegrationShots
+public static class GamesIntegrationShots
 {
     /// <summary>Sample detection results: Steam hits linked to their game directory entry (left out
     /// when the directory has none or only a built-in one), an unlinked Steam game and a GOG game.</summary>
@@ -85,7 +85,7 @@ public static class V12GamesIntegrationShots
 
 /// <summary>v12 Creator screenshots: start page, project list, editor and the market studio, in the
 /// dark theme, the light palette and in English.</summary>
-public static class V12HubDesignShots
+public static class HubDesignShots
 {
     /// <summary>Seeds sample projects from templates when fewer than three exist.</summary>
     static void Seed()
@@ -134,7 +134,7 @@ public static class V12HubDesignShots
 
 /// <summary>v12 new-project wizard screenshots (blank, template, import, English), the project
 /// search and the command palette.</summary>
-public static class V12HubNavWizardShots
+public static class HubNavWizardShots
 {
     static void SeedProjects()
     {

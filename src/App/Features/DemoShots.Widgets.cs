@@ -11,7 +11,7 @@ namespace ModLaunch.Views;
 
 /// <summary>v12 "Виджеты" - screenshots of the home widgets, the widget gallery, the per-widget
 /// editor and the Steam games page.</summary>
-public static class V12WidgetsShots
+public static class WidgetsShots
 {
     /// <summary>A preset widget layout: a large game tile, a note, clock, playtime, random game,
     /// Steam and continue widgets.</summary>
