@@ -4,7 +4,7 @@ using Avalonia.VisualTree;
 using ModLaunch.Core;
 using ModLaunch.Features;
 
-// 0.98: AI-assisted mod-list builds.
+// AI-assisted mod-list builds.
 namespace ModLaunch.Views
 {
     public static class AiBuildsShots

@@ -6,7 +6,7 @@ using ModLaunch.Social;
 
 namespace ModLaunch.Views;
 
-/// <summary>v10 — pulling your setup down onto THIS PC. When a person signs in somewhere new, they shouldn't do an hour of "what did I have installed" again from scratch. So: compare what the cloud remembers against what is here and actually on disk, show them the difference, and let them take it over properly — the same way "fix missing" does it, runtime and downloads and all.</summary>
+/// <summary>Pulling your setup down onto THIS PC. When a person signs in somewhere new, they shouldn't do an hour of "what did I have installed" again from scratch. So: compare what the cloud remembers against what is here and actually on disk, show them the difference, and let them take it over properly — the same way "fix missing" does it, runtime and downloads and all.</summary>
 public static class CloudFlow
 {
     static int _busy;

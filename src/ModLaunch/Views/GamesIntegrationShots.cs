@@ -11,7 +11,7 @@ using ModLaunch.Games;
 
 namespace ModLaunch.Views;
 
-/// <summary>v12: the «Добавить игру» page with preset detection results, in RU and EN, scrolled
+/// <summary>The «Добавить игру» page with preset detection results, in RU and EN, scrolled
 /// to the game directory table and after a search filtered it, plus the library scrolled and searched.</summary>
 public static class GamesIntegrationShots
 {
@@ -83,7 +83,7 @@ public static class GamesIntegrationShots
     }
 }
 
-/// <summary>v12 Creator screenshots: start page, project list, editor and the market studio, in the
+/// <summary>Creator screenshots: start page, project list, editor and the market studio, in the
 /// dark theme, the light palette and in English.</summary>
 public static class HubDesignShots
 {
@@ -132,7 +132,7 @@ public static class HubDesignShots
     }
 }
 
-/// <summary>v12 new-project wizard screenshots (blank, template, import, English), the project
+/// <summary>New-project wizard screenshots (blank, template, import, English), the project
 /// search and the command palette.</summary>
 public static class HubNavWizardShots
 {

@@ -24,7 +24,7 @@ public static class HubNav
 {
     /// <summary>Where the '🛒 Shop' rail item goes. Remembered app-wide so the
     /// shop rail points at the last tab you were in instead of always resetting
-    /// to Products on a page change (Round 14b).</summary>
+    /// to Products on a page change.</summary>
     static string? _lastShop;
     public static bool IsMarketTab(string id) => id is "store" or "queue" or "browse" or "workshop" or "wishlist" or "authors" or "library";
 
@@ -92,8 +92,8 @@ public static class HubNav
     static readonly Rail[] Main =
     [
         new("create", "v18.hub.create", "M12 5v14 M5 12h14"),
-        // One page, not two (Round 24): Workspaces is a stack inside it.
-        // v20.hub.projects, not bare "Workspaces" (Round 26): two rows with one
+        // One page, not two: Workspaces is a stack inside it.
+        // v20.hub.projects, not bare "Workspaces": two rows with one
         // name, and rows are identified by owner's words.
         new("available", "v20.hub.projects", "M3 3h7v7H3z M14 3h7v7h-7z M3 14h7v7H3z M14 14h7v7h-7z"),
     ];
@@ -128,7 +128,7 @@ public static class HubNav
     /// <summary>The identical chrome either a market tab or a creator page renders into:
     /// the same rail, the same title, the same stat strips, the same frame
     /// padding. The body arrives as a finished control and does not repaint
-    /// anything — that is the whole of the constitutional rule (Round 23).</summary>
+    /// anything — that is the whole of the constitutional rule.</summary>
     /// <param name="current">The tab whose page this is (drives the head's tab strip).</param>
     /// <param name="rail">The rail row this page sits under — equal to <paramref name="current"/>
     /// on a page of its own, not on a stack inside another one.</param>
@@ -150,7 +150,7 @@ public static class HubNav
         frame.Classes.Add("hub-space");
         frame.Children.Add(new HubLook.Blueprint());
         frame.Children.Add(host);   // the grid takes the full canvas
-        HubLook.Scope(frame);   // one coat for the whole page (Round 24)
+        HubLook.Scope(frame);   // one coat for the whole page
         return frame;
     }
 
@@ -180,7 +180,7 @@ public static class HubNav
         var inner = new DockPanel { LastChildFill = true };
         inner.Children.Add(mark);
         DockPanel.SetDock(mark, Dock.Left);
-        // Round 10: the label leads, the count takes the right edge.
+        // The label leads, the count takes the right edge.
         if (count is not null)
         {
             var badge = HubLook.MonoText(count, 10.5);
@@ -248,7 +248,7 @@ public static class HubNav
         groups.Children.Add(RailButton(MarketRail, current == "shop", 0, () => Go("shop", inPage, local)));
 
         var work = UiHelpers.Col(2);
-        // One team (v21-6): the rail means the team the user is IN, not the team
+        // One team: the rail means the team the user is IN, not the team
         // at the head of the unsorted directory.
         var team = ModLaunch.Social.Teams.Mine.FirstOrDefault();
         if (team is not null)
@@ -283,7 +283,7 @@ public static class HubNav
         };
     }
 
-    /// <summary>The page's own head, and now also the launcher's. Round 20: outside a card, an eyebrow line (TeamPage's pattern) then a
+    /// <summary>The page's own head, and now also the launcher's. Outside a card, an eyebrow line (TeamPage's pattern) then a
     /// 26pt title — and an action can stand beside it. It answers where you are
     /// (the tab's group), which tab ("Marketplace", "ModScript X" …), and
     /// carries the one primary action of the page (Marketplace's is Sell).</summary>
@@ -305,7 +305,7 @@ public static class HubNav
         });
         text.VerticalAlignment = VerticalAlignment.Bottom;
 
-        // On the shop itself the primary action is Sell (Round 35).
+        // On the shop itself the primary action is Sell.
         action ??= rail == "shop"
             ? UiHelpers.Button(I18n.T("mk.sell"), () => ListingWizard.Show(null, sold ?? MarketData.Reload), "primary",
                 "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12")
@@ -378,7 +378,7 @@ public static class HubNav
 
         return new Border
         {
-            // Round 11: the white frames these came with are gone. A tab row is a
+            // The white frames these came with are gone. A tab row is a
             // row of words now — a hairline under it is all that says "one strip".
             BorderBrush = HubLook.Edge, BorderThickness = new(0, 0, 0, 1),
             Child = new ScrollViewer { Content = children, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled },
@@ -423,7 +423,7 @@ public static class HubNav
                 if (CreatorPage.SearchTab(current, creator, body) != want)
                     throw new Exception($"search on {current} → {CreatorPage.SearchTab(current, creator, body)}");
 
-            // Round 20: the launcher now wears this rail — the same two families
+            // The launcher now wears this rail — the same two families
             // its creator pages already wore.
             if (string.Join(",", Main.Select(m => m.Id)) != "create,available" || MarketRail.Id != "shop")
                 throw new Exception("Creator Hub: ModScript X (create, available) + market");

@@ -11,7 +11,7 @@ using ModLaunch.Games;
 
 namespace ModLaunch.Views;
 
-/// <summary>v10 screenshots of the main pages</summary>
+/// <summary>Screenshots of the main pages</summary>
 public static class V10Shots
 {
     [DemoShots]

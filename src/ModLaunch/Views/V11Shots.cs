@@ -7,7 +7,7 @@ using ModLaunch.Games;
 
 namespace ModLaunch.Views;
 
-/// <summary>v11 screenshots: home, injects, build hours, settings tabs and offline mode</summary>
+/// <summary>Screenshots: home, injects, build hours, settings tabs and offline mode</summary>
 public static class V11Shots
 {
     [DemoShots]
@@ -57,7 +57,7 @@ public static class V11Shots
     }
 }
 
-/// <summary>v12 screenshots: home and the launch screen</summary>
+/// <summary>Screenshots: home and the launch screen</summary>
 public static class V12Shots
 {
     [DemoShots]

@@ -7,7 +7,7 @@ using ModLaunch.Social;
 
 namespace ModLaunch.Views;
 
-/// <summary>Демо-кадры v13: хаб создателя (проекты / консоль / команды / команда) и виджеты
+/// <summary>Демо-кадры: хаб создателя (проекты / консоль / команды / команда) и виджеты
 /// главной. Вызываются через [DemoShots].</summary>
 public static class V13Shots
 {
@@ -174,7 +174,7 @@ public static class V13Shots
     }
 }
 
-/// <summary>Демо-кадры v14: главная, страницы Steam-игр, заявки, магазин и хаб.</summary>
+/// <summary>Демо-кадры: главная, страницы Steam-игр, заявки, магазин и хаб.</summary>
 public static class V14Shots
 {
     /// <summary>Главная.</summary>
@@ -233,7 +233,7 @@ public static class V14Shots
     }
 }
 
-/// <summary>Демо-кадры v15: страница Minecraft по вкладкам, панель разработчика, студия с
+/// <summary>Демо-кадры: страница Minecraft по вкладкам, панель разработчика, студия с
 /// нижними панелями и добавление игры.</summary>
 public static class V15Shots
 {
@@ -296,7 +296,7 @@ public static class V15Shots
     private static void V15Games(Shots s) => Shot(s, "v15-games", () => new AddGamePage(), 2500);
 }
 
-/// <summary>Демо-кадры v15.1: библиотека с поиском и главная с меткой новой игры.</summary>
+/// <summary>Демо-кадры: библиотека с поиском и главная с меткой новой игры.</summary>
 public static class V151Shots
 {
     /// <summary>Помечает новинкой первую найденную, ещё не запущенную игру (кроме Minecraft).</summary>
@@ -342,7 +342,7 @@ public static class V151Shots
     }
 }
 
-/// <summary>Демо-кадры v16: ИИ-сборки, награды, подборки на странице игры, анкета и студия.</summary>
+/// <summary>Демо-кадры: ИИ-сборки, награды, подборки на странице игры, анкета и студия.</summary>
 public static class V16Shots
 {
     private static void Shot(Shots s, string name, Func<Views.Page> make, int ms = 1200)
@@ -413,7 +413,7 @@ public static class V16Shots
     }
 }
 
-/// <summary>Демо-кадры v17: темы и акценты, сборки создателя на лестнице наград.</summary>
+/// <summary>Демо-кадры: темы и акценты, сборки создателя на лестнице наград.</summary>
 public static class V17Shots
 {
     private static void Shot(Shots s, string name, Func<Views.Page> make, int ms = 1200)

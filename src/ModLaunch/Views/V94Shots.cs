@@ -5,7 +5,6 @@ using ModLaunch.Core;
 using ModLaunch.Features;
 using ModLaunch.Minecraft;
 
-// Screens introduced in 0.94.
 namespace ModLaunch.Views
 {
     public static class V94Shots

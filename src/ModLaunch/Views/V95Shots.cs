@@ -10,7 +10,7 @@ using ModLaunch.Features;
 using ModLaunch.Minecraft;
 using ModLaunch.Social;
 
-// 0.95: Home, calm → busy with real-looking data, and the Hub wallet.
+// Home, calm → busy with real-looking data, and the Hub wallet.
 namespace ModLaunch.Views
 {
     public static class V95Shots

@@ -4,7 +4,7 @@ using Avalonia.VisualTree;
 using ModLaunch.Core;
 using ModLaunch.Features;
 
-// 0.99: rewards and achievements.
+// Rewards and achievements.
 namespace ModLaunch.Views
 {
     public static class V99Shots

@@ -9,7 +9,7 @@ using ModLaunch.Core;
 
 namespace ModLaunch.Views;
 
-/// <summary>v12 "Виджеты" - screenshots of the home widgets, the widget gallery, the per-widget
+/// <summary>"Виджеты" - screenshots of the home widgets, the widget gallery, the per-widget
 /// editor and the Steam games page.</summary>
 public static class WidgetsShots
 {
