@@ -6,7 +6,6 @@ using Avalonia.Media;
 using ModLaunch.Core;
 using ModLaunch.Features;
 using ModLaunch.Mods;
-using MD = Avalonia.Controls.DockPanel;
 
 namespace ModLaunch.Views;
 
@@ -195,8 +194,8 @@ public sealed class AutopilotPage : Page
             Settings.Data["autopilotBeforePlay"] = toggle.IsChecked ?? false;
             Settings.Save();
         };
-        MD pilot = new () { Margin = new Thickness(0, 10, 0, 0) };
-        MD.SetDock(toggle, Dock.Right);
+        DockPanel pilot = new() { Margin = new Thickness(0, 10, 0, 0) };
+        DockPanel.SetDock(toggle, Dock.Right);
         pilot.Children.Add(toggle);
         pilot.Children.Add(UiHelpers.Col(2,
             UiHelpers.Text(I18n.T("v10.ap.before"), "h3"),
