@@ -1023,7 +1023,7 @@ public sealed partial class CommunityPage : Page
         var mods = d.Mods;
         var visibility = d.Visibility == "public" ? "public" : "friends";
 
-        var name = new TextBox { Text = d.Name, MaxLength = 40, Watermark = I18n.T("v11.cm.d.name.hint") };
+        var name = new TextBox { Text = d.Name, MaxLength = Social.Servers.MaxName, Watermark = I18n.T("v11.cm.d.name.hint") };
         // Игра — выпадающий список с картинками.
         var game = new ComboBox { MinWidth = 300, MaxDropDownHeight = 380 };
         foreach (var g in games)
@@ -1033,14 +1033,14 @@ public sealed partial class CommunityPage : Page
                 Tag = g.Id,
             });
         game.SelectedItem = game.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == gameId);
-        var address = new TextBox { Text = d.Address, MaxLength = 100, FontFamily = Mono, Watermark = I18n.T("v11.cm.d.address.hint"), MinWidth = 300 };
+        var address = new TextBox { Text = d.Address, MaxLength = Social.Servers.MaxAddress, FontFamily = Mono, Watermark = I18n.T("v11.cm.d.address.hint"), MinWidth = 300 };
         var fromLan = UiHelpers.Button(I18n.T("v11.cm.d.address.lan"), () =>
         {
             var ip = McHost.LanIp();
             if (ip == null) { w.Toast(I18n.T("v11.cm.d.address.noLan"), true); return; }
             address.Text = gameId == "minecraft" ? $"{ip}:{25565}" : ip;
         }, "ghost", "M5 12.55a11 11 0 0 1 14.08 0 M1.42 9a16 16 0 0 1 21.16 0 M8.53 16.11a6 6 0 0 1 6.95 0 M12 20h.01");
-        var build = new TextBox { Text = d.Build, MaxLength = 64, FontFamily = Mono, Watermark = "018f2c3a-…", MinWidth = 300 };
+        var build = new TextBox { Text = d.Build, MaxLength = Social.Servers.MaxBuild, FontFamily = Mono, Watermark = "018f2c3a-…", MinWidth = 300 };
         // Код сборки можно сделать прямо из формы.
         var makeCode = UiHelpers.Button(I18n.T("v11.cm.d.build.make"), () => { }, "ghost", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12",
             I18n.T("v11.cm.d.build.make.tip"));
@@ -1099,8 +1099,8 @@ public sealed partial class CommunityPage : Page
         }
         Vis();
 
-        var version = new TextBox { Text = d.Version, MaxLength = 24, Watermark = "1.21.1", Width = 180 };
-        var max = new NumericUpDown { Value = Math.Clamp(d.Max, 1, 1000), Minimum = 1, Maximum = 1000, Increment = 1, FormatString = "0", Width = 150 };
+        var version = new TextBox { Text = d.Version, MaxLength = Social.Servers.MaxVersion, Watermark = "1.21.1", Width = 180 };
+        var max = new NumericUpDown { Value = Math.Clamp(d.Max, 1, Social.Servers.MaxPlayers), Minimum = 1, Maximum = Social.Servers.MaxPlayers, Increment = 1, FormatString = "0", Width = 150 };
         var go = UiHelpers.Button(I18n.T(edit == null ? "v11.cm.d.publish" : "common.save"), () => { }, "primary",
             edit == null ? "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12" : "M19 21H5a2 2 0 0 1-2-2V5a2 2 0 0 1 2-2h11l5 5v11a2 2 0 0 1-2 2z M17 21v-8H7v8 M7 3v5h8");
         async void Go()
@@ -1113,7 +1113,7 @@ public sealed partial class CommunityPage : Page
             if (bad is { Count: > 0 })
             {
                 var code = bad[0];
-                error.Text = I18n.T(code, ("n", 40));
+                error.Text = I18n.T(code, ("n", Social.Servers.MaxName));
                 return;
             }
             go.IsEnabled = false;
