@@ -148,7 +148,7 @@ public sealed class AutopilotPage : Page
         // The latest snapshot taken by Autopilot, offered as an undo.
         var undo = Snapshots.List(g.Def.Id).FirstOrDefault(s => s.Reason == "autopilot");
 
-        Control left = UiHelpers.Col(10, ring, grade, caption,
+        var left = UiHelpers.Col(10, ring, grade, caption,
             new Border { Height = 6 },
             run);
         if (undo != null)
@@ -157,7 +157,7 @@ public sealed class AutopilotPage : Page
                 variant: "ghost", icon: "M3 7v6h6 M21 17a9 9 0 0 0-15-6.7L3 13",
                 tooltip: I18n.T("v10.ap.undo.tip", ("when", UiHelpers.Ago(undo.At))));
             revert.HorizontalAlignment = HorizontalAlignment.Center;
-            ((StackPanel)left).Children.Add(revert);
+            left.Children.Add(revert);
         }
         left.Width = 240;
 

@@ -209,7 +209,7 @@ public static class HubNavWizardShots
         s.Window.CommandPalette();
         s.Pump(300);
         var box = s.Window.GetVisualDescendants().OfType<TextBox>()
-            .FirstOrDefault(b => (string?)b.Watermark == I18n.T("cmd.hint"));
+            .FirstOrDefault(b => b.Watermark == I18n.T("cmd.hint"));
         if (box is not null) box.Text = I18n.Lang == "ru" ? "проект" : "project";
         s.Pump(400);
         s.Save("v12-hnw-6-palette");

@@ -168,7 +168,7 @@ public static class HubNav
     /// with an optional count on the right edge.</summary>
     static Button RailButton(Rail r, bool on, double indent, Action click, string? count = null)
     {
-        var mark = new Border { Width = 3, Height = 20, CornerRadius = new(2), Background = on ? HubLook.Signature(255) : (IBrush)Brushes.Transparent, Margin = new(0, 0, 10 + indent, 0) };
+        var mark = new Border { Width = 3, Height = 20, CornerRadius = new(2), Background = on ? HubLook.Signature(255) : Brushes.Transparent, Margin = new(0, 0, 10 + indent, 0) };
         var text = new TextBlock
         {
             Text = I18n.T(r.Key),

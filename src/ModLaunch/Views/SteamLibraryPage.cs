@@ -65,7 +65,7 @@ public sealed class SteamLibraryPage : Page
 			int n = f switch { "installed" => games.Count(g => g.IsInstalled), "notInstalled" => games.Count(g => !g.IsInstalled), _ => games.Count };
 			chips.Children.Add(UiHelpers.Button($"{I18n.T("v14.steam.f." + f)} {n.ToString("N0", I18n.Culture)}",
 				() => { _filter = f; Settings.Data["steamLibFilter"] = f; Settings.Save(); Build(); }, f == _filter ? "chip active" : "chip", null));
-			((Control)chips.Children[^1]).Margin = new(0, 0, 4, 4);
+			chips.Children[^1].Margin = new(0, 0, 4, 4);
 		}
 		long hours = games.Sum(g => g.Minutes) / 60;
 		var head = UiHelpers.Col(10,

@@ -503,7 +503,7 @@ public sealed class WalletPanel : UserControl
             return;
         var amount = new TextBox { Watermark = (Market.MinPayout / 100).ToString(I18n.Culture), Width = 160 };
         Button maxBtn = UiHelpers.Button(I18n.T("acc.payout.all"),
-            () => amount.Text = ((decimal)balance / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture),
+            () => amount.Text = (balance / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture),
             "chip");
         maxBtn.Padding = new Thickness(10, 4);
         var method = new TextBox { Watermark = I18n.T("acc.payout.method"), MaxLength = 300 };
