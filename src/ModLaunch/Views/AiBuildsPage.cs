@@ -451,7 +451,7 @@ public sealed class AiBuildsPage : Page
             presets.Children.Add(b2);
         }
 
-        var wrap = new Border
+        return new Border
         {
             Padding = new Thickness(14, 12), CornerRadius = new CornerRadius(12),
             BorderBrush = UiHelpers.Res("Line"), BorderThickness = new Thickness(1),
@@ -460,7 +460,6 @@ public sealed class AiBuildsPage : Page
                     UiHelpers.Text(I18n.T("v16.ai.refine.title"), "strong")),
                 field, presets),
         };
-        return wrap;
     }
 
     /// Apply an instruction to the current build and swap it in.
@@ -657,9 +656,8 @@ public sealed class AiBuildsPage : Page
         {
             var area = UiHelpers.Col(6, UiHelpers.Row(8, UiHelpers.Icon("M16 3h5v5 M4 20 21 3 M21 16v5h-5 M15 15l6 6 M4 4l5 5", 14, UiHelpers.Res("Brand2")),
                 UiHelpers.Text(I18n.T("v16.ai.peek.alts"), "small strong")));
-            foreach (var alt in alts)
+            foreach (var a in alts)
             {
-                var a = alt;
                 var pick = UiHelpers.Button(I18n.T("v16.ai.peek.swap"), () =>
                 {
                     _result = ModLaunch.Features.AiBuilds.Replace(b, mod.Id, a);
@@ -851,11 +849,10 @@ public sealed class AiBuildsPage : Page
             icons,
             meta);
         info.Margin = new Thickness(14, 12, 14, 14);
-        var card = new Border
+        return new Border
         {
             Classes = { "card" }, Padding = new Thickness(0), Width = 300, ClipToBounds = true,
             Margin = new Thickness(0, 0, 16, 16), Child = UiHelpers.Col(0, art, info),
         };
-        return card;
     }
 }

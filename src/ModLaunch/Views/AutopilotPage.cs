@@ -43,8 +43,7 @@ public sealed class AutopilotPage : Page
         if (games.Count == 0)
         {
             col.Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("v10.w.ap.none"), "muted", wrap: true), 24));
-            ScrollViewer empty = new() { Content = col };
-            Content = empty;
+            Content = new ScrollViewer { Content = col };
             return;
         }
 

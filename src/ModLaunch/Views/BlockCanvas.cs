@@ -128,7 +128,7 @@ public sealed partial class BlockCanvas : UserControl
 
     private static TextBox Field(string text, string watermark, bool mono = true, double min = 38)
     {
-        var box = new TextBox
+        return new TextBox
         {
             Text = text, Watermark = watermark, MinWidth = min, MaxWidth = 420, MinHeight = 26,
             Padding = new Thickness(9, 3), FontSize = 12.5, FontFamily = mono ? HubLook.Mono : FontFamily.Default,
@@ -139,7 +139,6 @@ public sealed partial class BlockCanvas : UserControl
             Background = Look.IsLight ? new SolidColorBrush(Color.FromArgb(235, 255, 255, 255)) : new SolidColorBrush(Color.FromArgb(150, 6, 8, 14)),
             BorderBrush = Look.IsLight ? new SolidColorBrush(Color.FromArgb(40, 0, 0, 0)) : new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
         };
-        return box;
     }
 
     /// <summary>A text slot that writes straight back into the block.</summary>
@@ -901,14 +900,12 @@ public sealed partial class BlockCanvas : UserControl
         var items = new List<object>();
         foreach (var piece in all.Where(p => !p.Free))
         {
-            var name = piece.Title;
-            items.Add(Ctx.Item(piece.Title + "  ·  " + piece.Seller, "M16.5 9.4l-9-5.19 M21 16V8a2 2 0 0 0-1-1.73l-7-4a2 2 0 0 0-2 0l-7 4A2 2 0 0 0 3 8v8a2 2 0 0 0 1 1.73l7 4a2 2 0 0 0 2 0l7-4A2 2 0 0 0 21 16z M3.27 6.96L12 12.01l8.73-5.05 M12 22.08V12", () => add(name)));
+            items.Add(Ctx.Item(piece.Title + "  ·  " + piece.Seller, "M16.5 9.4l-9-5.19 M21 16V8a2 2 0 0 0-1-1.73l-7-4a2 2 0 0 0-2 0l-7 4A2 2 0 0 0 3 8v8a2 2 0 0 0 1 1.73l7 4a2 2 0 0 0 2 0l7-4A2 2 0 0 0 21 16z M3.27 6.96L12 12.01l8.73-5.05 M12 22.08V12", () => add(piece.Title)));
         }
         if (items.Count > 0) items.Add("-");
         foreach (var piece in all.Where(p => p.Free))
         {
-            var name = piece.Title;
-            items.Add(Ctx.Item(piece.Title, piece.Icon, () => add(name)));
+            items.Add(Ctx.Item(piece.Title, piece.Icon, () => add(piece.Title)));
         }
         items.Add("-");
         items.Add(Ctx.Item(I18n.T("v21.piece.market"), "M6 2L3 6v14a2 2 0 0 0 2 2h14a2 2 0 0 0 2-2V6l-3-4z M3 6h18 M16 10a4 4 0 0 1-8 0",

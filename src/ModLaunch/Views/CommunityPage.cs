@@ -287,15 +287,13 @@ public sealed partial class CommunityPage : Page
             var reqs = UiHelpers.Col(6, UiHelpers.Text(I18n.T("v11.cm.f.requests"), "h3"));
             foreach (var r in view.Incoming)
             {
-                var uid = r.Uid;
                 reqs.Children.Add(PersonRow(r.Name, I18n.T("v11.cm.f.wantsYou") + (r.At == null ? "" : " · " + Ago(r.At)), UiHelpers.Res("Warn"), null,
-                    UiHelpers.Button(I18n.T("v11.cm.f.accept"), () => Do(() => Friends.Accept(uid)), "primary", "M20 6L9 17l-5-5"),
-                    UiHelpers.Button(I18n.T("v11.cm.f.decline"), () => Do(() => Friends.Remove(uid)), "ghost")));
+                    UiHelpers.Button(I18n.T("v11.cm.f.accept"), () => Do(() => Friends.Accept(r.Uid)), "primary", "M20 6L9 17l-5-5"),
+                    UiHelpers.Button(I18n.T("v11.cm.f.decline"), () => Do(() => Friends.Remove(r.Uid)), "ghost")));
             }
             foreach (var r in view.Outgoing)
             {
-                var uid = r.Uid;
-                reqs.Children.Add(PersonRow(r.Name, I18n.T("v11.cm.f.waiting"), UiHelpers.Res("Faint"), null, UiHelpers.Button(I18n.T("v11.cm.f.cancel"), () => Do(() => Friends.Remove(uid)), "ghost")));
+                reqs.Children.Add(PersonRow(r.Name, I18n.T("v11.cm.f.waiting"), UiHelpers.Res("Faint"), null, UiHelpers.Button(I18n.T("v11.cm.f.cancel"), () => Do(() => Friends.Remove(r.Uid)), "ghost")));
             }
             col.Children.Add(UiHelpers.Card(reqs, 18));
         }
@@ -363,7 +361,6 @@ public sealed partial class CommunityPage : Page
             var row = new WrapPanel();
             foreach (var s in servers.Take(4))
             {
-                var server = s;
                 var online = Social.Servers.IsOnline(s);
                 var join = new Button
                 {
@@ -371,7 +368,7 @@ public sealed partial class CommunityPage : Page
                     Content = UiHelpers.Row(6, UiHelpers.Dot(online ? UiHelpers.Res("Good") : UiHelpers.Res("Faint"), 7), new TextBlock { Text = s.Name, FontSize = 12, VerticalAlignment = VerticalAlignment.Center }, new TextBlock { Text = I18n.T("v11.cm.s.players", ("n", s.Players), ("max", s.Max)), FontSize = 12, Foreground = UiHelpers.Res("Muted"), VerticalAlignment = VerticalAlignment.Center }),
                 };
                 ToolTip.SetTip(join, I18n.T("v11.cm.f.serverTip", ("game", GameCatalog.ById(s.Game)?.Name ?? s.Game)));
-                join.Click += (_, _) => Join(server);
+                join.Click += (_, _) => Join(s);
                 row.Children.Add(join);
             }
             joins = row;
@@ -385,9 +382,7 @@ public sealed partial class CommunityPage : Page
             actions.Add(pic);
             actions.Add(UiHelpers.Button(I18n.T("v11.cm.f.toGame"), () => MainWindow.Current?.Navigate(() => new GamePage(g.Id)), "ghost", "M6 3l14 9-14 9z"));
         }
-        var uid = f.Uid;
-        var nm = f.Name;
-        actions.Add(UiHelpers.Button("", () => ConfirmRemove(uid, nm), "icon ghost", "M3 6h18 M19 6l-1 14a2 2 0 0 1-2 2H8a2 2 0 0 1-2-2L5 6 M10 11v6 M14 11v6 M9 6V4a1 1 0 0 1 1-1h4a1 1 0 0 1 1 1v2", I18n.T("v11.cm.f.remove")));
+        actions.Add(UiHelpers.Button("", () => ConfirmRemove(f.Uid, f.Name), "icon ghost", "M3 6h18 M19 6l-1 14a2 2 0 0 1-2 2H8a2 2 0 0 1-2-2L5 6 M10 11v6 M14 11v6 M9 6V4a1 1 0 0 1 1-1h4a1 1 0 0 1 1 1v2", I18n.T("v11.cm.f.remove")));
 
         return PersonRow(f.Name, sub, dot, joins, actions.ToArray());
     }
@@ -937,19 +932,18 @@ public sealed partial class CommunityPage : Page
                 copy));
         }
 
-        var server = s;
-        var join = UiHelpers.Button(I18n.T("v11.cm.s.join"), () => Join(server), "primary", "M6 3l14 9-14 9z");
+        var join = UiHelpers.Button(I18n.T("v11.cm.s.join"), () => Join(s), "primary", "M6 3l14 9-14 9z");
         var right = UiHelpers.Col(8, join);
         if (mine)
         {
             // Свой сервер: правка, пауза или возобновление, удаление.
             var live = Social.Servers.IsLive(s.Id);
             var own = UiHelpers.Row(4,
-                UiHelpers.Button("", () => ServerDialog(server), "icon ghost", "M12 20h9 M16.5 3.5a2.12 2.12 0 0 1 3 3L7 19l-4 1 1-4z", I18n.T("v11.cm.s.edit")),
-                UiHelpers.Button("", () => ToggleLive(server), "icon ghost", live
+                UiHelpers.Button("", () => ServerDialog(s), "icon ghost", "M12 20h9 M16.5 3.5a2.12 2.12 0 0 1 3 3L7 19l-4 1 1-4z", I18n.T("v11.cm.s.edit")),
+                UiHelpers.Button("", () => ToggleLive(s), "icon ghost", live
                     ? "M1 1l22 22 M16.72 11.06A10.94 10.94 0 0 1 19 12.55 M5 12.55a10.94 10.94 0 0 1 5.17-2.39 M10.71 5.05A16 16 0 0 1 22.58 9 M1.42 9a15.91 15.91 0 0 1 4.7-2.88 M8.53 16.11a6 6 0 0 1 6.95 0 M12 20h.01"
                     : "M5 12.55a11 11 0 0 1 14.08 0 M1.42 9a16 16 0 0 1 21.16 0 M8.53 16.11a6 6 0 0 1 6.95 0 M12 20h.01", I18n.T(live ? "v11.cm.s.pause" : "v11.cm.s.resume")),
-                UiHelpers.Button("", () => ConfirmRemoveServer(server), "icon ghost", "M3 6h18 M19 6l-1 14a2 2 0 0 1-2 2H8a2 2 0 0 1-2-2L5 6 M10 11v6 M14 11v6 M9 6V4a1 1 0 0 1 1-1h4a1 1 0 0 1 1 1v2", I18n.T("v11.cm.s.remove")));
+                UiHelpers.Button("", () => ConfirmRemoveServer(s), "icon ghost", "M3 6h18 M19 6l-1 14a2 2 0 0 1-2 2H8a2 2 0 0 1-2-2L5 6 M10 11v6 M14 11v6 M9 6V4a1 1 0 0 1 1-1h4a1 1 0 0 1 1 1v2", I18n.T("v11.cm.s.remove")));
             own.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
             right.Children.Add(own);
         }
@@ -1087,9 +1081,8 @@ public sealed partial class CommunityPage : Page
         void Vis()
         {
             chips.Children.Clear();
-            foreach (var (value, key) in new[] { ("friends", "v11.cm.d.vis.friends"), ("public", "v11.cm.d.vis.public") })
+            foreach (var (v, key) in new[] { ("friends", "v11.cm.d.vis.friends"), ("public", "v11.cm.d.vis.public") })
             {
-                var v = value;
                 var chip = UiHelpers.Button(I18n.T(key), () => { visibility = v; Vis(); }, "chip", v == "public"
                     ? "M12 22a10 10 0 1 0 0-20 10 10 0 0 0 0 20z M2 12h20 M12 2a15.3 15.3 0 0 1 4 10 15.3 15.3 0 0 1-4 10 15.3 15.3 0 0 1-4-10 15.3 15.3 0 0 1 4-10z"
                     : "M17 21v-2a4 4 0 0 0-4-4H5a4 4 0 0 0-4 4v2 M9 11a4 4 0 1 0 0-8 4 4 0 0 0 0 8z M23 21v-2a4 4 0 0 0-3-3.87 M16 3.13a4 4 0 0 1 0 7.75");
@@ -1112,8 +1105,7 @@ public sealed partial class CommunityPage : Page
             var bad = Social.Servers.Check(values);
             if (bad is { Count: > 0 })
             {
-                var code = bad[0];
-                error.Text = I18n.T(code, ("n", Social.Servers.MaxName));
+                error.Text = I18n.T(bad[0], ("n", Social.Servers.MaxName));
                 return;
             }
             go.IsEnabled = false;

@@ -218,7 +218,7 @@ public static class HubNav
             kids.Children.Add(RailButton(m, id == current, 6, () => Go(id, inPage, local), count));
         }
 
-        var block = new Border
+        return new Border
         {
             Background = creatorFront ? HubLook.Raised : HubLook.Ink,
             BorderBrush = HubLook.Premium(creatorFront ? (byte)200 : (byte)110),
@@ -230,7 +230,6 @@ public static class HubNav
                 new Border { Height = 1, Background = HubLook.Edge, Margin = new(8, 4, 8, 0) },
                 kids),
         };
-        return block;
     }
 
     static Control RailPanel(string current, Action<string>? inPage, Func<string, bool>? local)
@@ -332,11 +331,10 @@ public static class HubNav
         {
             foreach (var (id, key) in ShopTabs)
             {
-                var tab = id;
                 var label = I18n.T(key);
                 if (id == "wishlist" && MarketLocal.WishCount > 0)
                     label += $"  {MarketLocal.WishCount}";
-                var b = UiHelpers.Button(label, () => Open(tab, inPage), "hub-tab");
+                var b = UiHelpers.Button(label, () => Open(id, inPage), "hub-tab");
                 if (current == id) b.Classes.Add("active");
                 children.Children.Add(b);
             }
@@ -351,7 +349,6 @@ public static class HubNav
             var menu = new Avalonia.Controls.MenuFlyout { Placement = Avalonia.Controls.PlacementMode.BottomEdgeAlignedLeft };
             foreach (var (id, key, icon) in ShopMore)
             {
-                var tab = id;
                 var label = I18n.T(key);
                 if (id == "wishlist" && MarketLocal.WishCount > 0)
                     label += $"  {MarketLocal.WishCount}";
@@ -360,7 +357,7 @@ public static class HubNav
                     Header = label,
                     Icon = UiHelpers.Icon(icon, 14),
                 };
-                it.Click += (_, _) => Open(tab, inPage);
+                it.Click += (_, _) => Open(id, inPage);
                 menu.Items.Add(it);
             }
             more.Flyout = menu;

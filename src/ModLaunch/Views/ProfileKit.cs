@@ -166,8 +166,7 @@ public static class ProfileKit
             var g = AppState.Games.FirstOrDefault(x => x.Def.Id == arg);
             if (g is not null)
             {
-                var img = new Border { CornerRadius = new CornerRadius(size / 2), ClipToBounds = true, Child = UiHelpers.GameImage(g.Def, 160, Stretch.UniformToFill, Images.Art.Cover) };
-                shape = img;
+                shape = new Border { CornerRadius = new CornerRadius(size / 2), ClipToBounds = true, Child = UiHelpers.GameImage(g.Def, 160, Stretch.UniformToFill, Images.Art.Cover) };
             }
         }
         if (shape is null)

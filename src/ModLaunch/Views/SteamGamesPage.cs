@@ -55,9 +55,8 @@ public sealed class SteamGamesPage : Page
 
         // Toolbar — sort options.
         var toolbar = UiHelpers.Row(6);
-        foreach (var s in new[] { "recent", "name", "size" })
+        foreach (var so in new[] { "recent", "name", "size" })
         {
-            var so = s;
             toolbar.Children.Add(UiHelpers.Button(I18n.T("v12w.opt.sort." + so),
                 () => { _sort = so; Build(); }, so == _sort ? "primary" : "ghost"));
         }

@@ -452,7 +452,6 @@ public static class V17Shots
     [DemoShots]
     private static void V17Builds(Shots s)
     {
-        var win = s.Window;
         Shot(s, "v17-cb-1-settings", () => new SettingsPage("look"));
         Shot(s, "v17-cb-2-profile", () => new ProfilePage("rewards"));
         Bottom(s); s.Save("v17-cb-3-shelf");
@@ -465,7 +464,7 @@ public static class V17Shots
             RoadKit.Claim();
             s.Pump(900);
             s.Save("v17-cb-5-claim");
-            win.CloseDialog();
+            s.Window.CloseDialog();
         }
         foreach (string id in new[] { "legend", "morning" })
         {

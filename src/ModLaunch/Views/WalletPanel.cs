@@ -430,9 +430,8 @@ public sealed class WalletPanel : UserControl
         string uid = Account.Uid ?? "";
         var amount = new TextBox { Watermark = "500", Width = 160 };
         StackPanel presets = UiHelpers.Row(6);
-        foreach (int preset in new[] { 100, 300, 500, 1000 })
+        foreach (int p in new[] { 100, 300, 500, 1000 })
         {
-            int p = preset;
             Button chip = UiHelpers.Button($"{p} {Market.Currency}",
                 () => amount.Text = p.ToString(I18n.Culture), "chip");
             chip.Padding = new Thickness(10, 4);
