@@ -292,16 +292,16 @@ public sealed class AiBuildsPage : Page
         var g = AppState.Games.FirstOrDefault(x => x.Def.Id == b.Game);
         var on = b.Picks.Where(p => !_off.Contains(p.Mod.Id)).ToList();
 
-        var swap = UiHelpers.Button(I18n.T("v98.install", ("n", on.Count)), () => Install(b, on),
+        var install = UiHelpers.Button(I18n.T("v98.install", ("n", on.Count)), () => Install(b, on),
             "primary", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3");
-        swap.IsEnabled = on.Count > 0 && g?.Registry is not null;
+        install.IsEnabled = on.Count > 0 && g?.Registry is not null;
 
         var bar = UiHelpers.Row(8,
             UiHelpers.Button(I18n.T("v98.again"), () => _ = Generate(), "ghost",
                 "M16 3h5v5 M4 20 21 3 M21 16v5h-5 M15 15l6 6 M4 4l5 5"),
             UiHelpers.Button(I18n.T("v98.export"), () => _ = ExportFile(b), "",
                 "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12"),
-            swap);
+            install);
         var head = new DockPanel();
         DockPanel.SetDock(bar, Dock.Right);
         head.Children.Add(bar);
@@ -633,7 +633,7 @@ public sealed class AiBuildsPage : Page
 
         var off = _off.Contains(mod.Id);
         var g = AppState.Games.FirstOrDefault(x => x.Def.Id == b.Game);
-        var add = UiHelpers.Button(I18n.T("v16.ai.peek.page"), () =>
+        var modPage = UiHelpers.Button(I18n.T("v16.ai.peek.page"), () =>
         {
             if (g is not null) MainWindow.Current?.Navigate(() => new ModPage(g.Def.Id, full, "about"));
         }, "primary", "M18 13v6a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2V8a2 2 0 0 1 2-2h6 M15 3h6v6 M10 14L21 3");
@@ -644,7 +644,7 @@ public sealed class AiBuildsPage : Page
             I18n.T("v16.ai.peek.installOne"));
         installOne.IsEnabled = g?.Registry is not null;
         var actions = new WrapPanel();
-        foreach (var c in new Control[] { add, toggle, installOne })
+        foreach (var c in new Control[] { modPage, toggle, installOne })
         {
             c.Margin = new Thickness(0, 0, 8, 6);
             actions.Children.Add(c);

@@ -258,13 +258,13 @@ public sealed partial class BlockCanvas : UserControl
                                     : Bind(b, "expr", "\"text\""));
                     break;
                 default:
-                    var name = text switch
+                    var watermark = text switch
                     {
                         "name" => "gold", "target" => "gold", "value" => "10", "var" => "i",
                         "from" => "1", "to" => "3", "source" => "items",
                         "expr" => "my_command()", "params" => "a, b", _ => "",
                     };
-                    Add(Bind(b, text, name));
+                    Add(Bind(b, text, watermark));
                     break;
             }
         }

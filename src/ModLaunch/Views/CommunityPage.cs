@@ -449,7 +449,7 @@ public sealed partial class CommunityPage : Page
     }
 
     /// <summary>Перерисовать текст консоли, только если пришли новые строки, и доехать до конца.</summary>
-    private void FlushConsole(object _, EventArgs _2)
+    private void FlushConsole(object _, EventArgs e)
     {
         if (!_consoleDirty || _consoleRun == null || _console == null) return;
         _consoleDirty = false;
@@ -521,11 +521,11 @@ public sealed partial class CommunityPage : Page
             list.Children.Add(card);
         }
 
-        var three = UiHelpers.Col(16, HostCard(h, run, lan), ConsoleCard(h, run));
+        var selected = UiHelpers.Col(16, HostCard(h, run, lan), ConsoleCard(h, run));
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("280,*"), ColumnSpacing = 16 };
         grid.Children.Add(list);
-        Grid.SetColumn(three, 1);
-        grid.Children.Add(three);
+        Grid.SetColumn(selected, 1);
+        grid.Children.Add(selected);
         page.Children.Add(grid);
         return page;
     }
