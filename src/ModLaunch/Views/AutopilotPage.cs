@@ -6,7 +6,6 @@ using Avalonia.Media;
 using ModLaunch.Core;
 using ModLaunch.Features;
 using ModLaunch.Mods;
-using MD = Avalonia.Controls.DockPanel;
 
 namespace ModLaunch.Views;
 
@@ -44,8 +43,7 @@ public sealed class AutopilotPage : Page
         if (games.Count == 0)
         {
             col.Children.Add(UiHelpers.Card(UiHelpers.Text(I18n.T("v10.w.ap.none"), "muted", wrap: true), 24));
-            ScrollViewer empty = new() { Content = col };
-            Content = empty;
+            Content = new ScrollViewer { Content = col };
             return;
         }
 
@@ -149,7 +147,7 @@ public sealed class AutopilotPage : Page
         // The latest snapshot taken by Autopilot, offered as an undo.
         var undo = Snapshots.List(g.Def.Id).FirstOrDefault(s => s.Reason == "autopilot");
 
-        Control left = UiHelpers.Col(10, ring, grade, caption,
+        var left = UiHelpers.Col(10, ring, grade, caption,
             new Border { Height = 6 },
             run);
         if (undo != null)
@@ -158,7 +156,7 @@ public sealed class AutopilotPage : Page
                 variant: "ghost", icon: "M3 7v6h6 M21 17a9 9 0 0 0-15-6.7L3 13",
                 tooltip: I18n.T("v10.ap.undo.tip", ("when", UiHelpers.Ago(undo.At))));
             revert.HorizontalAlignment = HorizontalAlignment.Center;
-            ((StackPanel)left).Children.Add(revert);
+            left.Children.Add(revert);
         }
         left.Width = 240;
 
@@ -195,8 +193,8 @@ public sealed class AutopilotPage : Page
             Settings.Data["autopilotBeforePlay"] = toggle.IsChecked ?? false;
             Settings.Save();
         };
-        MD pilot = new () { Margin = new Thickness(0, 10, 0, 0) };
-        MD.SetDock(toggle, Dock.Right);
+        DockPanel pilot = new() { Margin = new Thickness(0, 10, 0, 0) };
+        DockPanel.SetDock(toggle, Dock.Right);
         pilot.Children.Add(toggle);
         pilot.Children.Add(UiHelpers.Col(2,
             UiHelpers.Text(I18n.T("v10.ap.before"), "h3"),

@@ -430,9 +430,8 @@ public sealed class WalletPanel : UserControl
         string uid = Account.Uid ?? "";
         var amount = new TextBox { Watermark = "500", Width = 160 };
         StackPanel presets = UiHelpers.Row(6);
-        foreach (int preset in new[] { 100, 300, 500, 1000 })
+        foreach (int p in new[] { 100, 300, 500, 1000 })
         {
-            int p = preset;
             Button chip = UiHelpers.Button($"{p} {Market.Currency}",
                 () => amount.Text = p.ToString(I18n.Culture), "chip");
             chip.Padding = new Thickness(10, 4);
@@ -503,7 +502,7 @@ public sealed class WalletPanel : UserControl
             return;
         var amount = new TextBox { Watermark = (Market.MinPayout / 100).ToString(I18n.Culture), Width = 160 };
         Button maxBtn = UiHelpers.Button(I18n.T("acc.payout.all"),
-            () => amount.Text = ((decimal)balance / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture),
+            () => amount.Text = (balance / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture),
             "chip");
         maxBtn.Padding = new Thickness(10, 4);
         var method = new TextBox { Watermark = I18n.T("acc.payout.method"), MaxLength = 300 };

@@ -292,16 +292,16 @@ public sealed class AiBuildsPage : Page
         var g = AppState.Games.FirstOrDefault(x => x.Def.Id == b.Game);
         var on = b.Picks.Where(p => !_off.Contains(p.Mod.Id)).ToList();
 
-        var swap = UiHelpers.Button(I18n.T("v98.install", ("n", on.Count)), () => Install(b, on),
+        var install = UiHelpers.Button(I18n.T("v98.install", ("n", on.Count)), () => Install(b, on),
             "primary", "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M7 10l5 5 5-5 M12 15V3");
-        swap.IsEnabled = on.Count > 0 && g?.Registry is not null;
+        install.IsEnabled = on.Count > 0 && g?.Registry is not null;
 
         var bar = UiHelpers.Row(8,
             UiHelpers.Button(I18n.T("v98.again"), () => _ = Generate(), "ghost",
                 "M16 3h5v5 M4 20 21 3 M21 16v5h-5 M15 15l6 6 M4 4l5 5"),
             UiHelpers.Button(I18n.T("v98.export"), () => _ = ExportFile(b), "",
                 "M21 15v4a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2v-4 M17 8l-5-5-5 5 M12 3v12"),
-            swap);
+            install);
         var head = new DockPanel();
         DockPanel.SetDock(bar, Dock.Right);
         head.Children.Add(bar);
@@ -451,7 +451,7 @@ public sealed class AiBuildsPage : Page
             presets.Children.Add(b2);
         }
 
-        var wrap = new Border
+        return new Border
         {
             Padding = new Thickness(14, 12), CornerRadius = new CornerRadius(12),
             BorderBrush = UiHelpers.Res("Line"), BorderThickness = new Thickness(1),
@@ -460,7 +460,6 @@ public sealed class AiBuildsPage : Page
                     UiHelpers.Text(I18n.T("v16.ai.refine.title"), "strong")),
                 field, presets),
         };
-        return wrap;
     }
 
     /// Apply an instruction to the current build and swap it in.
@@ -634,7 +633,7 @@ public sealed class AiBuildsPage : Page
 
         var off = _off.Contains(mod.Id);
         var g = AppState.Games.FirstOrDefault(x => x.Def.Id == b.Game);
-        var add = UiHelpers.Button(I18n.T("v16.ai.peek.page"), () =>
+        var modPage = UiHelpers.Button(I18n.T("v16.ai.peek.page"), () =>
         {
             if (g is not null) MainWindow.Current?.Navigate(() => new ModPage(g.Def.Id, full, "about"));
         }, "primary", "M18 13v6a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2V8a2 2 0 0 1 2-2h6 M15 3h6v6 M10 14L21 3");
@@ -645,7 +644,7 @@ public sealed class AiBuildsPage : Page
             I18n.T("v16.ai.peek.installOne"));
         installOne.IsEnabled = g?.Registry is not null;
         var actions = new WrapPanel();
-        foreach (var c in new Control[] { add, toggle, installOne })
+        foreach (var c in new Control[] { modPage, toggle, installOne })
         {
             c.Margin = new Thickness(0, 0, 8, 6);
             actions.Children.Add(c);
@@ -657,9 +656,8 @@ public sealed class AiBuildsPage : Page
         {
             var area = UiHelpers.Col(6, UiHelpers.Row(8, UiHelpers.Icon("M16 3h5v5 M4 20 21 3 M21 16v5h-5 M15 15l6 6 M4 4l5 5", 14, UiHelpers.Res("Brand2")),
                 UiHelpers.Text(I18n.T("v16.ai.peek.alts"), "small strong")));
-            foreach (var alt in alts)
+            foreach (var a in alts)
             {
-                var a = alt;
                 var pick = UiHelpers.Button(I18n.T("v16.ai.peek.swap"), () =>
                 {
                     _result = ModLaunch.Features.AiBuilds.Replace(b, mod.Id, a);
@@ -851,11 +849,10 @@ public sealed class AiBuildsPage : Page
             icons,
             meta);
         info.Margin = new Thickness(14, 12, 14, 14);
-        var card = new Border
+        return new Border
         {
             Classes = { "card" }, Padding = new Thickness(0), Width = 300, ClipToBounds = true,
             Margin = new Thickness(0, 0, 16, 16), Child = UiHelpers.Col(0, art, info),
         };
-        return card;
     }
 }

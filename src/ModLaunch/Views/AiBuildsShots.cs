@@ -4,10 +4,10 @@ using Avalonia.VisualTree;
 using ModLaunch.Core;
 using ModLaunch.Features;
 
-// 0.98: AI-assisted mod-list builds.
+// AI-assisted mod-list builds.
 namespace ModLaunch.Views
 {
-    public static class V98Shots
+    public static class AiBuildsShots
     {
         static ScrollViewer? FindScroll(Avalonia.Controls.Window w) =>
             (w.GetVisualDescendants().OfType<AiBuildsPage>().FirstOrDefault()?.Content as ScrollViewer);
